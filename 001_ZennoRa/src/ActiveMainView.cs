@@ -46,5 +46,14 @@ namespace ZennoRa
 		public static int LastActiveOpenPage { get; set; }
 
 		public static int ActiveButtonAction { get; set; }
+
+		/// <summary>
+		/// Values of ActiveButtonAction: the main bar's open documents and history buttons.
+		/// </summary>
+		public static class ActiveButtonActions
+		{
+			public const int SeeDocuments = 0;
+			public const int SeeHistory = 2;
+		}
 	}
 }

@@ -212,7 +212,7 @@ namespace ZennoRa
             };
             // The star column is hidden or shown per item through IsVisibleMode, overriding the
             // IsVisible set above.
-            favoriteStackLayout.SetBinding(IsVisibleProperty, "IsVisibleMode");
+            favoriteStackLayout.SetBinding(VisualElement.IsVisibleProperty, "IsVisibleMode");
 
             var searchFavoriteTap = new TapGestureRecognizer
             {

@@ -1,4 +1,5 @@
 using Xamarin.Forms;
+using ZennoRa.Custom_Controls;
 
 namespace ZennoRa
 {

@@ -10,6 +10,13 @@ namespace ZennoRa
         public const int Approved = 2;
         public const int Rejected = 3;
         public const int Paid = 4;
+
+        // HistoryStatus of a document from the service, as ParseExpenseXml reads it.
+        public const int HistoryStatusUnknown = 0;
+        public const int HistoryApproved = 1;
+        public const int HistoryApprovedWithChanges = 2;
+        public const int HistoryRejected = 3;
+        public const int HistoryNotReleased = 4;
         /// <summary>
         /// Next's upper bound is exclusive, so this gives only Sent (1) or Approved (2).
         /// </summary>

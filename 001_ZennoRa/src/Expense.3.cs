@@ -314,7 +314,7 @@ namespace ZennoRa
                     ExpenseStatus = fromWeb ? 3 : DataStructure.ReadRegAttributeInt(doc, "ExpenseStatus", (int)ExpenseStatusEnum.Open);
                     if (DocumentCompleted && fromWeb)
                     {
-                        ExpenseStatus = (int)Expense.ExpenseStatusEnum.Sent;
+                        ExpenseStatus = (int)ExpenseStatusEnum.Sent;
                     }
                     // When the attribute is missing, the status before submit defaults to the
                     // status just set.

@@ -491,7 +491,7 @@ namespace ZennoRa
         private bool IsFieldExcludedFromValidation(FieldDefinition field)
         {
             // Exclude settlement.pre-approval amount when feature is not enable in BC
-            if (IsSettlement && field.FieldName == "S-PREAPPROVAL AMOUNT" && PreApprovalStatus == PreApprovalStatusEnum.NotSet)
+            if (IsSettlement && field.FieldName == "S-PREAPPROVAL AMOUNT" && PreApprovalStatus == PreApprovalStatusEnum.Unknown)
             {
                 // Only a settlement whose pre-approval status is NotSet skips this check, and only
                 // when the feature is Disabled or Optional.
@@ -699,7 +699,7 @@ namespace ZennoRa
             return FormatDoubleValue(fieldName, decimalValue, formatAsAmount, returnEmptyIfZero);
         }
 
-        public string FormatAmountValue(string fieldName, string valueStr, bool formatAsAmount, bool returnEmptyIfZero = true)
+        public string FormatAmountValue(string fieldName, string valueStr, bool formatAsAmount = true, bool returnEmptyIfZero = true)
         {
             // Uses the currency parser rather than GetDoubleFromString, so amounts are read with
             // amount rules.

@@ -308,7 +308,7 @@ namespace ZennoRa
                                 string fieldContent = (string)xmlChild.Attribute("FieldHeader");
                                 string fieldDescription = (string)xmlChild.Attribute("FieldDescription");
 
-                                SearchDescription pinnedValue = new SearchDescription(fieldContent, fieldDescription, keyValue1, keyValue2);
+                                SearchDescription pinnedValue = new SearchDescription(fieldContent, fieldDescription, keyValue1, keyValue2, true, false);
                                 DataStructure.AddPinnedValue(keyValue1, keyValue2, pinnedValue);
                             }
                         }

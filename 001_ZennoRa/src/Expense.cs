@@ -940,19 +940,6 @@ namespace ZennoRa
 
 		public bool DocumentCompleted { get; set; }
 
-		/// <summary>
-		/// Values are implicit from Written = 1, so Published is 2 and WaitForCancel is 7.
-		/// Inserting or reordering members changes the number of every member after it.
-		/// </summary>
-		public enum PreApprovalStatusEnum {
-			Written = 1,
-			Published,
-			StartedApproval,
-			Approved,
-			Rejected,
-			Postpone,
-			WaitForCancel
-		};
 		public PreApprovalStatusEnum PreApprovalStatus { get; set; }
 		public bool IsNegativeAmount
 		{

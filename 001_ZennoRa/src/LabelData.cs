@@ -10,8 +10,8 @@ namespace ZennoRa
     public LabelData()
     {
       FontSize=12;
-      TextColor=ZennoRa.Model.DataStructure.IsDelegateSession ? HelperConstants.ColorDelegateSession : Color.Gray;
-      FontAttributes=ZennoRa.Model.DataStructure.IsDelegateSession ? FontAttributes.Bold : FontAttributes.None;
+      TextColor=ZennoRa.DataStructure.IsDelegateSession ? HelperConstants.ColorDelegateSession : Color.Gray;
+      FontAttributes=ZennoRa.DataStructure.IsDelegateSession ? FontAttributes.Bold : FontAttributes.None;
       HorizontalTextAlignment=TextAlignment.Start;
       LineBreakMode=LineBreakMode.TailTruncation;
     }

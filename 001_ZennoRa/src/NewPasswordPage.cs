@@ -196,7 +196,7 @@ namespace ZennoRa
 
             // Assigned after the handlers were attached; they only use contentBackgroundLayout
             // when clicked, by which time it is set.
-            contentBackgroundLayout = new BackgroundBoxLayout(scrollLayout, DalrodexResources.NewPasswordPageTitle, false);
+            contentBackgroundLayout = new BackgroundBoxLayout(scrollLayout, DalrodexResources.NewPasswordPageTitle, false, false);
 
             Content = contentBackgroundLayout;
         }

@@ -47,7 +47,7 @@ namespace ZennoRa
                 }
                 else
                 {
-                    bool result = await ZennoRa.Core.FileHelper.CameraPermissionAllowed();
+                    bool result = await ZennoRa.FileHelper.CameraPermissionAllowed();
                     if ( result == false )
                     {
 						// On Android the permission request is sent through MessagingCenter with

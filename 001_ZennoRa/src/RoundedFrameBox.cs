@@ -16,7 +16,7 @@ namespace ZennoRa
         /// <param name="width">Width of frame</param>
         /// <param name="height">Height in frame - when passing circle, width is used instead of height</param>
         /// <param name="highContrastShadow">Sets whether or not this has a high contrast shadow or a subtle shadow</param>
-        public RoundedFrameBox(RoundedFrameBoxType isCircle, double width, double height, bool shadow = true, bool highContrastShadow = false)
+        public RoundedFrameBox(RoundedFrameBoxType isCircle, double width, double height, bool haveShadow = true, bool highContrastShadow = false)
         {
             WidthRequest = width;
             // A circle is square and sized from width. For a circle, the height argument then only

@@ -302,7 +302,7 @@ namespace ZennoRa
             // IsRunning and IsVisible are also bound to ActivityIsRunning on the binding context.
             // A context change can override what SetRefreshIndicator set.
             this.indicator.SetBinding(ActivityIndicator.IsRunningProperty, "ActivityIsRunning", BindingMode.OneWay);
-            this.indicator.SetBinding(VisualElement.IsVisibleProperty, "ActivityIsRunning", BindingMode.OneWay);
+            this.indicator.SetBinding(ActivityIndicator.IsVisibleProperty, "ActivityIsRunning", BindingMode.OneWay);
 
             if (Device.OS == TargetPlatform.Android)
             {

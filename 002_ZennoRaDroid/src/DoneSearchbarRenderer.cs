@@ -6,7 +6,7 @@ using ZennoRa.Control;
 using ZennoRa.Droid;
 
 
-[assembly: ExportRenderer(typeof(DoneSearchbar), typeof(DoneSearchbarRenderer))]
+[assembly: ExportRenderer(typeof(ZennoRa.DoneSearchBar), typeof(DoneSearchbarRenderer))]
 namespace ZennoRa.Droid
 {
     /// <summary>

@@ -13,6 +13,34 @@ namespace ZennoRa.Droid
 			}
 		}
 		
+		public partial class Drawable
+		{
+			
+			// aapt resource value: 0x7F080000
+			public const int RoundedEditor = 2131230720;
+			
+			// aapt resource value: 0x7F080001
+			public const int RoundedSwitch_checked = 2131230721;
+			
+			// aapt resource value: 0x7F080002
+			public const int RoundedSwitch_unchecked = 2131230722;
+			
+			// aapt resource value: 0x7F080003
+			public const int Switch_off = 2131230723;
+			
+			// aapt resource value: 0x7F080004
+			public const int Switch_on = 2131230724;
+			
+			static Drawable()
+			{
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Drawable()
+			{
+			}
+		}
+		
 		public partial class Xml
 		{
 			

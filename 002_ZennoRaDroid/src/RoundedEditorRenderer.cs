@@ -6,7 +6,7 @@ using Xamarin.Forms.Platform.Android;
 using ZennoRa.Control;
 using ZennoRa.Droid;
 
-[assembly: ExportRenderer(typeof(RoundedEditorControl), typeof(RoundedEditorRenderer))]
+[assembly: ExportRenderer(typeof(ZennoRa.DalrodexEditor), typeof(RoundedEditorRenderer))]
 namespace ZennoRa.Droid
 {
 	public class RoundedEditorRenderer : EditorRenderer

@@ -8,7 +8,7 @@ using ZennoRa.Control;
 using ZennoRa.Droid;
 using Xamarin.Forms;
 
-[assembly: ExportRenderer(typeof(RoundedSwitch), typeof(RoundedSwitchRenderer))]
+[assembly: ExportRenderer(typeof(ZennoRa.RoundedSwitch), typeof(RoundedSwitchRenderer))]
 namespace ZennoRa.Droid
 {
 	/// <summary>

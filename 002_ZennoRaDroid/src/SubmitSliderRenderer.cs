@@ -7,7 +7,7 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
-[assembly: ExportRenderer(typeof(SubmitSlider), typeof(SubmitSliderRenderer))]
+[assembly: ExportRenderer(typeof(ZennoRa.SubmitSlider), typeof(SubmitSliderRenderer))]
 namespace ZennoRa.Droid
 {
     /// <summary>

@@ -14,7 +14,7 @@ using Android.Views;
 using Xamarin.Forms.PlatformConfiguration;
 using Android.Graphics;
 
-[assembly: ExportRenderer(typeof(ThumpnailAttachment), typeof(ThumpnailImageRenderer))]
+[assembly: ExportRenderer(typeof(ZennoRa.ThumpnailAttachment), typeof(ThumpnailImageRenderer))]
 namespace ZennoRa.Droid
 {
     /// <summary>

@@ -21,6 +21,7 @@ using Environment = System.Environment;
 using Uri = System.Uri;
 using Plugin.Media;
 
+[assembly: Xamarin.Forms.Dependency(typeof(ZennoRa.Droid.WebServiceHelper))]
 namespace ZennoRa.Droid
 {
     class WebServiceHelper : IWebServiceHelper
