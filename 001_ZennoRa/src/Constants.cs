@@ -28,9 +28,9 @@ namespace ZennoRa
         public const string CreateRouteErrorString1 = "FROM-ADDRESS-NOT-FOUND";
         public const string CreateRouteErrorString2 = "TO-ADDRESS-NOT-FOUND";
 
-        // Field values as they are stored
-        public const string TrueString = "true";
-        public const string FalseString = "false";
+        // Field values as they are stored (bool.ToString())
+        public const string TrueString = "True";
+        public const string FalseString = "False";
         public const string ZeroString = "0";
 
         // Field names of the field setups

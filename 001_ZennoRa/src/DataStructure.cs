@@ -231,12 +231,12 @@ namespace ZennoRa
         public enum ExpenseStatusEnum
         {
             waiting_to_be_sent = 1,
-            waiting_to_be_sent_settlement = 9,
+            waiting_to_be_sent_settlement = 13,
             waiting_to_be_deleted = 10,
             waiting_to_be_deleted_pending_send = 12,
             waiting_to_be_reconciled = 17,
-            waiting_to_be_sent_with_parent = 22,
-            wrong_authentication = 23,
+            waiting_to_be_sent_with_parent = 5,
+            wrong_authentication = 6,
         }
 
         /// <summary>
@@ -613,12 +613,18 @@ namespace ZennoRa
         /// </summary>
         public static Action delayedAction;
 
+        private static bool PinCodeIsDue => DateTime.Now - LastLogoutTime >= TimeSpan.FromMinutes(PinCodeDelayMinutes);
+
         /// <summary>
-        /// The PIN is asked when the app was away longer than PinCodeDelayMinutes.
+        /// The PIN is asked when the app was away longer than PinCodeDelayMinutes; once asked, not
+        /// again until the app was away again.
         /// </summary>
         public static bool ShowPinCodeLogin()
         {
-            return DateTime.Now - LastLogoutTime >= TimeSpan.FromMinutes(PinCodeDelayMinutes);
+            if (!PinCodeIsDue)
+                return false;
+            LastLogoutTime = DateTime.Now;
+            return true;
         }
 
         /// <summary>
@@ -627,10 +633,9 @@ namespace ZennoRa
         public static Task<bool> DelayedLoginStartupActive(Action action)
         {
             bool validPin = !string.IsNullOrEmpty(AppUserPinCode) && AppUserPinCode.Length == PinCodeLength && AppUserPinCode.All(char.IsDigit);
-            if (RememberPassword && validPin && IsLoginToService(false) && ShowPinCodeLogin())
+            if (RememberPassword && validPin && IsLoginToService(false) && PinCodeIsDue)
             {
                 delayedAction = action;
-                LastLogoutTime = DateTime.Now;
                 return Task.FromResult(true);
             }
             return Task.FromResult(false);

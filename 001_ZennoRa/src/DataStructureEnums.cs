@@ -21,12 +21,12 @@ namespace ZennoRa
         Submitted = 1,
         Open = 3,
         Sent = 4,
+        NotReleased = 4,
         Error = 6,
         Approved = 7,
         Rejected = 8,
         Deleted = 10,
         Completed = 13,
-        NotReleased = 16,
     }
 
     public enum ExpenseReturnStatusTag

@@ -1003,16 +1003,16 @@ namespace ZennoRa
                 case (int)SubmitExpenseReturnStatus.Ok:
                     return string.Empty;
                 case (int)SubmitExpenseReturnStatus.AmountIsMissing:
-                    message = Text("SubmitExpense_AmountMissing_Err", DalrodexResources.SubmitExpense_NotPossibleToSubmit_Err);
+                    message = DalrodexResources.SubmitExpense_NotPossibleToSubmit_Err;
                     break;
                 case (int)SubmitExpenseReturnStatus.DescriptionIsMissing:
-                    message = Text("SubmitExpense_DescriptionMissing_Err", DalrodexResources.SubmitExpense_NotPossibleToSubmit_Err);
+                    message = DalrodexResources.SubmitExpense_NotPossibleToSubmit_Err;
                     break;
                 case (int)SubmitExpenseReturnStatus.NoAttachment:
-                    message = Text("SubmitExpense_AttachmentMissing_Err", DalrodexResources.NoImagesAttachedToExpense_Err);
+                    message = DalrodexResources.NoImagesAttachedToExpense_Err;
                     break;
                 case (int)SubmitExpenseReturnStatus.SubmitConfirmNoImageAttachment:
-                    message = Text("SubmitExpense_NoImageAttachment_Confirm", DalrodexResources.NoImagesAttachedToExpense_Err);
+                    message = DalrodexResources.NoImagesAttachedToExpense_Err;
                     break;
                 case (int)SubmitExpenseReturnStatus.AllocationLinesMustEqualTotalAmount:
                     message = DalrodexResources.AllocationSubmit_AmountsOnLinesNotMatchHeader_Err;
@@ -1021,7 +1021,7 @@ namespace ZennoRa
                     message = DalrodexResources.RouteDetail_DetailsMissing_Confirm;
                     break;
                 case (int)SubmitExpenseReturnStatus.SettlementHaveDifferentTotalAmount:
-                    message = Text("Settlement_DifferentTotalAmount_Confirm", DalrodexResources.SubmitExpense_NotPossibleToSubmit_Err);
+                    message = DalrodexResources.SubmitExpense_NotPossibleToSubmit_Err;
                     break;
                 case (int)SubmitExpenseReturnStatus.MissingApproverInformation:
                     message = DalrodexResources.Settlement_OneOrMoreDocumentsCannotSubmit;
@@ -1033,7 +1033,7 @@ namespace ZennoRa
                 case SubmitStatus.Document_NotAllMandatoryFieldsAreFieldOnAllocationLines:
                 case SubmitStatus.Document_AttendeeNameNotFilled:
                 case SubmitStatus.Document_NotAllDetailFieldsAreFieldOnPerDiemDetailLines:
-                    message = Text("SubmitExpense_MandatoryFieldsMissing_Err", DalrodexResources.SubmitExpense_NotPossibleToSubmit_Err);
+                    message = DalrodexResources.SubmitExpense_NotPossibleToSubmit_Err;
                     break;
                 case SubmitStatus.Document_AllocationLineHaveNegativeAmount:
                     message = DalrodexResources.AllocationSubmit_LineWithNegativeAmount_Err;
@@ -1053,14 +1053,6 @@ namespace ZennoRa
             {
                 return message;
             }
-        }
-
-        /// <summary>
-        /// The string of a resource key that the strings may not hold yet, else the fallback.
-        /// </summary>
-        static string Text(string key, string fallback)
-        {
-            return DalrodexResources.ResourceManager.GetString(key, DalrodexResources.Culture) ?? fallback;
         }
 
         /// <summary>

@@ -185,6 +185,8 @@ namespace AndroidStandIn
 		{
 			if (ui == null)
 				Boot();
+			if (!OnUiThread)
+				throw new InvalidOperationException("Pump runs on the phone's UI thread, the thread that called Phone.Boot.");
 			var quiet = settle ?? TimeSpan.FromMilliseconds(300);
 			var end = DateTime.UtcNow + (limit ?? TimeSpan.FromSeconds(30));
 			while (DateTime.UtcNow < end && ui.RunOne(quiet))
@@ -199,6 +201,8 @@ namespace AndroidStandIn
 		{
 			if (ui == null)
 				Boot();
+			if (!OnUiThread)
+				throw new InvalidOperationException("PumpUntil runs on the phone's UI thread, the thread that called Phone.Boot.");
 			var end = DateTime.UtcNow + timeout;
 			while (!condition())
 			{
@@ -345,6 +349,13 @@ namespace AndroidStandIn
 				return;
 			}
 			var previous = CurrentActivity;
+			if (previous != null && intent.Action == Intent.ActionMain && intent.Categories.Contains(Intent.CategoryLauncher))
+			{
+				// The app's task is already there: the launcher brings it back to the front.
+				previous.PerformRestart();
+				previous.PerformResume();
+				return;
+			}
 			var attr = type.GetCustomAttribute<ActivityAttribute>();
 			var existing = activities.FirstOrDefault(a => a.GetType() == type);
 			if (existing != null && attr != null && (attr.LaunchMode == Android.Content.PM.LaunchMode.SingleTask || attr.LaunchMode == Android.Content.PM.LaunchMode.SingleTop && existing == previous))

@@ -1,0 +1,389 @@
+// Stand-in for the Android OS's part in running the app: it points the app's settings at the server
+// stand-in, starts the app's activities with an intent on the phone stand-in (stubs/Android), shows the
+// current Xamarin.Forms page as text and plays the user's taps, typing and answers. Renders nothing.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Android.Content;
+using AndroidStandIn;
+using Microsoft.Identity.Client;
+using Microsoft.Identity.Client.Extensibility;
+using Xamarin.Forms;
+
+namespace ZennoRa.Device
+{
+	public class DeviceHost
+	{
+		/// <summary>One thing on the screen: its kind, its text, and what it stands for.</summary>
+		public class Item
+		{
+			public string Kind;
+			public string Text;
+			public object Target;
+			/// <summary>The number within its kind (entry N, row N), 0 for others.</summary>
+			public int KindIndex;
+			public override string ToString() => Kind + (KindIndex > 0 ? "#" + KindIndex : string.Empty) + " " + Text;
+		}
+
+		int toastsShown;
+		int errorsShown;
+
+		/// <summary>Points the app at the server stand-in; the calling thread becomes the phone's UI thread.</summary>
+		/// <param name="serverUrl">The expense and geo service, e.g. http://127.0.0.1:5080.</param>
+		/// <param name="signInUrl">The sign-in service (https), e.g. https://127.0.0.1:5081.</param>
+		/// <param name="deviceFolder">The phone's storage; the app's files go to its "files" folder.</param>
+		public DeviceHost(string serverUrl, string signInUrl, string deviceFolder)
+		{
+			if (Phone.UiThread == null || Phone.UiThread.ThreadId != Thread.CurrentThread.ManagedThreadId)
+				Phone.Boot();
+			// An app left running (by an earlier host in this process) closes before the phone is set anew.
+			if (Phone.CurrentActivity != null)
+				Stop();
+			if (!string.IsNullOrEmpty(deviceFolder))
+			{
+				Phone.FilesRoot = Path.Combine(deviceFolder, "files");
+				Xamarin.Essentials.SecureStorage.FolderPath = Path.Combine(deviceFolder, "SecureStorage");
+			}
+			DataStructure.WebDalrodexOnlineUrl = serverUrl.TrimEnd('/');
+			GeoStructure.GeoServiceUrl = serverUrl.TrimEnd('/');
+			if (!string.IsNullOrEmpty(signInUrl))
+				App.SignInAuthority = signInUrl.TrimEnd('/') + "/common/v2.0";
+			DependencyService.Register<ICustomWebUi, SignInBrowser>();
+			DependencyService.Register<IMsalHttpClientFactory, SignInBrowser>();
+			toastsShown = Phone.Toasts.Count;
+			errorsShown = Phone.Errors.Count;
+		}
+
+		public static Intent LauncherIntent() => Phone.LauncherIntent();
+		public static Intent ShareIntent(string file) => Phone.ShareIntent(file, MimeType(file));
+		public static Intent ViewIntent(string file) => Phone.ViewIntent(file, MimeType(file));
+		public static Intent NotificationIntent(IDictionary<string, string> data) => Phone.NotificationIntent(data);
+
+		static string MimeType(string file)
+		{
+			switch (Path.GetExtension(file).ToLowerInvariant())
+			{
+				case ".pdf": return "application/pdf";
+				case ".doc": return "application/msword";
+				case ".docx": return "application/vnd.openxmlformats-officedocument.wordprocessingml.document";
+				case ".xls": return "application/vnd.ms-excel";
+				case ".xlsx": return "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet";
+				case ".png": return "image/png";
+				default: return "image/jpg";
+			}
+		}
+
+		/// <summary>Hands the intent to Android (a running app takes it as its activities' launch modes say).</summary>
+		public void Start(Intent intent) => Phone.Launch(intent);
+
+		/// <summary>The app is closed: every activity finishes, as when the user swipes it away.</summary>
+		public void Stop()
+		{
+			Phone.Post(() =>
+			{
+				while (Phone.CurrentActivity != null)
+					Phone.CurrentActivity.Finish();
+			});
+			Phone.Pump();
+		}
+
+		public void Pump() => Phone.Pump();
+		public bool WaitFor(Func<bool> condition, int seconds = 20) => Phone.PumpUntil(condition, TimeSpan.FromSeconds(seconds));
+		public bool WaitForPage(string pageType, int seconds = 20) => WaitFor(() => PageName == pageType, seconds);
+		public void Pause() => Phone.Pause();
+		public void Resume() => Phone.Resume();
+		public void Back() => Phone.Back();
+
+		/// <summary>The page the user sees (the top modal page, else the main page's current page).</summary>
+		public static Page CurrentPage => Xamarin.Forms.Platform.Android.FormsPlatform.CurrentPage;
+
+		public string PageName => CurrentPage?.GetType().Name;
+		public IList<PhoneDialog> Dialogs => Phone.Dialogs;
+
+		/// <summary>What the screen shows, numbered, in the visual tree's order.</summary>
+		public List<Item> Items()
+		{
+			var items = new List<Item>();
+			Page page = CurrentPage;
+			if (page == null)
+				return items;
+			foreach (var tool in page.ToolbarItems)
+				items.Add(new Item { Kind = "toolbar", Text = tool.Text, Target = tool });
+			Walk(page, items, false);
+			foreach (var kind in items.GroupBy(i => i.Kind).Where(g => g.Key == "entry" || g.Key == "row"))
+			{
+				int n = 0;
+				foreach (var item in kind)
+					item.KindIndex = ++n;
+			}
+			return items;
+		}
+
+		void Walk(Element element, List<Item> items, bool inRow)
+		{
+			if (element is VisualElement visual && !visual.IsVisible)
+				return;
+			switch (element)
+			{
+				case Label label:
+					string text = label.FormattedText?.ToString() ?? label.Text;
+					if (!inRow && !string.IsNullOrWhiteSpace(text))
+						items.Add(new Item { Kind = "label", Text = text.Trim(), Target = label });
+					return;
+				case Button button:
+					items.Add(new Item { Kind = "button", Text = button.Text, Target = button });
+					return;
+				case InputView input:
+					string value = input is Entry entry && entry.IsPassword && !string.IsNullOrEmpty(entry.Text) ? new string('*', entry.Text.Length) : input.GetValue(TextProperty(input)) as string;
+					items.Add(new Item { Kind = "entry", Text = "[" + input.Placeholder + "] " + value, Target = input });
+					return;
+				case DatePicker date:
+					items.Add(new Item { Kind = "entry", Text = "[date] " + date.Date.ToString("yyyy-MM-dd"), Target = date });
+					return;
+				case TimePicker time:
+					items.Add(new Item { Kind = "entry", Text = "[time] " + time.Time.ToString(@"hh\:mm"), Target = time });
+					return;
+				case CheckBox check:
+					items.Add(new Item { Kind = "check", Text = check.IsChecked ? "[x]" : "[ ]", Target = check });
+					return;
+				case Switch toggle:
+					items.Add(new Item { Kind = "switch", Text = toggle.IsToggled ? "on" : "off", Target = toggle });
+					return;
+				case Image image when image.Source is FileImageSource file && TapTargets(image).Any():
+					items.Add(new Item { Kind = "image", Text = file.File, Target = image });
+					return;
+				case ListView list:
+					foreach (var (cell, group, index) in Rows(list))
+					{
+						var texts = new List<string>();
+						CellTexts(cell, texts);
+						items.Add(new Item { Kind = "row", Text = string.Join(" | ", texts), Target = (list, cell, group, index) });
+						if (cell is ViewCell viewCell && viewCell.View != null)
+							Walk(viewCell.View, items, true);
+					}
+					return;
+			}
+			foreach (var child in ((IElementController)element).LogicalChildren)
+				Walk(child, items, inRow);
+		}
+
+		static BindableProperty TextProperty(InputView input) => input is Entry ? Entry.TextProperty : input is Editor ? Editor.TextProperty : SearchBar.TextProperty;
+
+		static IEnumerable<(Cell cell, int group, int index)> Rows(ListView list)
+		{
+			var templated = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
+			if (!list.IsGroupingEnabled)
+			{
+				for (int i = 0; i < templated.Count; i++)
+					yield return (templated[i], -1, i);
+				yield break;
+			}
+			for (int g = 0; g < templated.Count; g++)
+			{
+				var group = templated.GetGroup(g);
+				for (int i = 0; i < group.Count; i++)
+					yield return (group[i], g, i);
+			}
+		}
+
+		static void CellTexts(Element element, List<string> texts)
+		{
+			if (element is VisualElement visual && !visual.IsVisible)
+				return;
+			if (element is TextCell textCell)
+				texts.AddRange(new[] { textCell.Text, textCell.Detail }.Where(t => !string.IsNullOrWhiteSpace(t)));
+			else if (element is ViewCell viewCell && viewCell.View != null)
+				CellTexts(viewCell.View, texts);
+			else if (element is Label label && !string.IsNullOrWhiteSpace(label.FormattedText?.ToString() ?? label.Text))
+				texts.Add((label.FormattedText?.ToString() ?? label.Text).Trim());
+			else
+				foreach (var child in ((IElementController)element).LogicalChildren)
+					CellTexts(child, texts);
+		}
+
+		/// <summary>The page as text: title, numbered items, open dialogs, and toasts and errors since the last time.</summary>
+		public string Show()
+		{
+			var text = new StringBuilder();
+			Page page = CurrentPage;
+			text.AppendLine("== " + (page == null ? "(no page)" : (string.IsNullOrEmpty(page.Title) ? string.Empty : page.Title + " ") + "(" + page.GetType().Name + ")") + " ==");
+			int n = 0;
+			foreach (var item in Items())
+				text.AppendLine((++n).ToString().PadLeft(3) + " " + item);
+			foreach (var dialog in Phone.Dialogs)
+				text.AppendLine("  ! " + dialog + "   (answer TEXT)");
+			for (; toastsShown < Phone.Toasts.Count; toastsShown++)
+				text.AppendLine("  toast: " + Phone.Toasts[toastsShown]);
+			for (; errorsShown < Phone.Errors.Count; errorsShown++)
+				text.AppendLine("  error: " + Phone.Errors[errorsShown].GetType().Name + ": " + Phone.Errors[errorsShown].Message);
+			return text.ToString();
+		}
+
+		/// <summary>The item numbered so in Show(), else the first whose text is the caption, else the first that holds it.</summary>
+		Item Find(string caption, string kind = null)
+		{
+			var items = Items().Where(i => kind == null || i.Kind == kind).ToList();
+			if (int.TryParse(caption, out int number))
+			{
+				if (kind != null)
+					return items.FirstOrDefault(i => i.KindIndex == number);
+				return number >= 1 && number <= items.Count ? items[number - 1] : null;
+			}
+			return items.FirstOrDefault(i => string.Equals(i.Text, caption, StringComparison.OrdinalIgnoreCase))
+				?? items.FirstOrDefault(i => i.Text != null && i.Text.IndexOf(caption, StringComparison.OrdinalIgnoreCase) >= 0);
+		}
+
+		/// <summary>Taps what shows the caption (or the item of that number): a button, toolbar item, switch, row, or the
+		/// tap gesture of the element or of the nearest container (or overlay box) that has one.</summary>
+		public void Tap(string caption)
+		{
+			Item item = Find(caption) ?? throw new ArgumentException("Nothing on the page shows \"" + caption + "\"");
+			switch (item.Target)
+			{
+				case Button button:
+					((IButtonController)button).SendClicked();
+					break;
+				case ToolbarItem tool:
+					((IMenuItemController)tool).Activate();
+					break;
+				case CheckBox check:
+					check.IsChecked = !check.IsChecked;
+					break;
+				case Switch toggle:
+					toggle.IsToggled = !toggle.IsToggled;
+					break;
+				case ValueTuple<ListView, Cell, int, int> row:
+					TapRow(row);
+					break;
+				case View view:
+					var targets = TapTargets(view).FirstOrDefault() ?? throw new InvalidOperationException("\"" + caption + "\" does not react to a tap");
+					foreach (var (owner, recognizer) in targets)
+						recognizer.SendTapped(owner);
+					break;
+			}
+			Pump();
+		}
+
+		/// <summary>For each level from the view up to the page: the tap recognizers of that level (its own, or those of a
+		/// box laid over it in an absolute layout or grid).</summary>
+		static IEnumerable<List<(View, TapGestureRecognizer)>> TapTargets(View view)
+		{
+			for (Element e = view; e is View v; e = e.Parent)
+			{
+				var own = Taps(v);
+				if (own.Count > 0)
+					yield return own;
+				if ((v.Parent is AbsoluteLayout || v.Parent is Grid) && v.Parent is Layout<View> parent)
+				{
+					var over = parent.Children.Skip(parent.Children.IndexOf(v) + 1).Where(o => o.IsVisible && !HasText(o)).Select(Taps).FirstOrDefault(t => t.Count > 0);
+					if (over != null)
+						yield return over;
+				}
+			}
+		}
+
+		static List<(View, TapGestureRecognizer)> Taps(View v) => v.GestureRecognizers.OfType<TapGestureRecognizer>().Select(t => (v, t)).ToList();
+
+		static bool HasText(Element e) => e is Label || e is Button || e is InputView || ((IElementController)e).LogicalChildren.Any(HasText);
+
+		static void TapRow((ListView list, Cell cell, int group, int index) row)
+		{
+			if (row.group >= 0)
+				row.list.NotifyRowTapped(row.group, row.index, row.cell);
+			else
+				row.list.NotifyRowTapped(row.index, row.cell);
+		}
+
+		/// <summary>Taps the Nth list row.</summary>
+		public void Pick(int n)
+		{
+			Item item = Find(n.ToString(), "row") ?? throw new ArgumentException("No row " + n);
+			TapRow(((ListView, Cell, int, int))item.Target);
+			Pump();
+		}
+
+		/// <summary>Types into the Nth entry as a user does: focus, the text, done (Completed), focus leaves.</summary>
+		public void Type(int n, string text)
+		{
+			Item item = Find(n.ToString(), "entry") ?? throw new ArgumentException("No entry " + n);
+			var element = (VisualElement)item.Target;
+			Focus(element, true);
+			switch (element)
+			{
+				case Entry entry:
+					entry.Text = text;
+					entry.SendCompleted();
+					break;
+				case SearchBar search:
+					search.Text = text;
+					((ISearchBarController)search).OnSearchButtonPressed();
+					break;
+				case Editor editor:
+					editor.Text = text;
+					editor.SendCompleted();
+					break;
+				case DatePicker date:
+					date.Date = DateTime.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+					break;
+				case TimePicker time:
+					time.Time = TimeSpan.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+					break;
+			}
+			Focus(element, false);
+			Pump();
+		}
+
+		/// <summary>What the platform does when the keyboard focus comes or goes (the Focused/Unfocused events).</summary>
+		static void Focus(VisualElement element, bool focused) => ((IVisualElementController)element).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, focused);
+
+		/// <summary>Answers the oldest open dialog: a button's caption (or number), or a prompt's text (its cancel caption cancels).</summary>
+		public void Answer(string text)
+		{
+			PhoneDialog dialog = Phone.Dialogs.FirstOrDefault() ?? throw new InvalidOperationException("No dialog is open");
+			if (dialog.Kind.IndexOf("prompt", StringComparison.OrdinalIgnoreCase) >= 0)
+				dialog.Answer(text == dialog.Cancel ? null : text);
+			else if (int.TryParse(text, out int n) && n >= 1 && n <= dialog.Buttons.Count)
+				dialog.Answer(dialog.Buttons[n - 1]);
+			else
+				dialog.Answer(dialog.Buttons.FirstOrDefault(b => string.Equals(b, text, StringComparison.OrdinalIgnoreCase)) ?? text);
+			Pump();
+		}
+
+		/// <summary>Runs one typed command and returns what to print: the page after it, or help.</summary>
+		public string Run(string line)
+		{
+			string[] parts = (line ?? string.Empty).Trim().Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+			string arg = parts.Length > 1 ? parts[1].Trim() : string.Empty;
+			try
+			{
+				switch (parts.Length == 0 ? "show" : parts[0].ToLowerInvariant())
+				{
+					case "show": Pump(); break;
+					case "tap": Tap(arg); break;
+					case "type":
+						string[] typed = arg.Split(new[] { ' ' }, 2);
+						Type(int.Parse(typed[0]), typed.Length > 1 ? typed[1] : string.Empty);
+						break;
+					case "pick": Pick(int.Parse(arg)); break;
+					case "back": Back(); break;
+					case "pause": Pause(); break;
+					case "resume": Resume(); break;
+					case "share": Start(ShareIntent(arg)); break;
+					case "view": Start(ViewIntent(arg)); break;
+					case "answer": Answer(arg); break;
+					default:
+						return "commands: show | tap CAPTION-or-N | type N TEXT | pick N | back | pause | resume | share FILE | view FILE | answer TEXT | quit";
+				}
+			}
+			catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException || ex is FormatException || ex is IOException)
+			{
+				return ex.Message + Environment.NewLine + Show();
+			}
+			return Show();
+		}
+	}
+}
