@@ -104,14 +104,22 @@ namespace Android.App
 			if (IsFinishing)
 				return;
 			IsFinishing = true;
-			if (State == ActivityState.Resumed)
-				PerformPause();
-			if (State != ActivityState.Stopped)
-				PerformStop();
-			State = ActivityState.Destroyed;
-			OnDestroy();
-			Plugin.CurrentActivity.CrossCurrentActivity.Notify(this, Plugin.CurrentActivity.ActivityEvent.Destroyed);
-			Phone.Finished(this);
+			try
+			{
+				if (State == ActivityState.Resumed)
+					PerformPause();
+				if (State != ActivityState.Stopped)
+					PerformStop();
+				State = ActivityState.Destroyed;
+				OnDestroy();
+				Plugin.CurrentActivity.CrossCurrentActivity.Notify(this, Plugin.CurrentActivity.ActivityEvent.Destroyed);
+			}
+			finally
+			{
+				// Whatever its callbacks threw, a finished activity leaves the stack.
+				State = ActivityState.Destroyed;
+				Phone.Finished(this);
+			}
 		}
 
 		public Permission CheckSelfPermission(string permission) => Phone.DeniedPermissions.Contains(permission) ? Permission.Denied : Permission.Granted;

@@ -286,13 +286,6 @@ namespace Xamarin.Forms.Platform.Android
 							if (flyout.IsPresented)
 								return page;
 							continue;
-#pragma warning disable CS0618
-						case MasterDetailPage masterDetail when masterDetail.Detail != null:
-							page = masterDetail.IsPresented ? masterDetail.Master : masterDetail.Detail;
-							if (masterDetail.IsPresented)
-								return page;
-							continue;
-#pragma warning restore CS0618
 						case TabbedPage tabbed when tabbed.CurrentPage != null:
 							page = tabbed.CurrentPage;
 							continue;
@@ -302,11 +295,92 @@ namespace Xamarin.Forms.Platform.Android
 			}
 		}
 
+		/// <summary>The pages on screen now, from the top modal page (else the main page) down through
+		/// navigation stacks, flyouts and tabs to the page the user sees.</summary>
+		static List<Page> VisibleChain()
+		{
+			var chain = new List<Page>();
+			var main = Application.Current?.MainPage;
+			var page = main == null ? null : main.Navigation.ModalStack.LastOrDefault() ?? main;
+			while (page != null)
+			{
+				chain.Add(page);
+				switch (page)
+				{
+					case NavigationPage navigation:
+						page = navigation.CurrentPage;
+						break;
+					case FlyoutPage flyout:
+						if (flyout.Flyout != null)
+							chain.Add(flyout.Flyout);
+						page = flyout.Detail;
+						break;
+					case TabbedPage tabbed:
+						page = tabbed.CurrentPage;
+						break;
+					default:
+						page = null;
+						break;
+				}
+			}
+			return chain;
+		}
+
+		static List<Page> visible = new List<Page>();
+		static Application visibleOf;
+
+		/// <summary>What the renderers do as pages come and go: every page shown gets IsPlatformEnabled,
+		/// a page that leaves the screen gets Disappearing and one that comes on it Appearing. Runs after
+		/// each piece of UI-thread work.</summary>
 		public static void ShowPages()
 		{
 			foreach (var page in ShownPages().ToList())
 				if (!page.IsPlatformEnabled)
 					page.IsPlatformEnabled = true;
+			if (visibleOf != Application.Current)
+			{
+				// A new application (a new activity) starts with nothing on screen.
+				visibleOf = Application.Current;
+				visible = new List<Page>();
+			}
+			for (int round = 0; round < 10; round++)
+			{
+				var now = VisibleChain();
+				if (now.SequenceEqual(visible))
+					return;
+				var gone = visible.Where(p => !now.Contains(p)).Reverse().ToList();
+				var come = now.Where(p => !visible.Contains(p)).ToList();
+				visible = now;
+				foreach (var page in gone)
+					page.SendDisappearing();
+				foreach (var page in come)
+				{
+					if (!page.IsPlatformEnabled)
+						page.IsPlatformEnabled = true;
+					page.SendAppearing();
+				}
+			}
+		}
+
+		static readonly System.Runtime.CompilerServices.ConditionalWeakTable<VisualElement, object> renderers = new System.Runtime.CompilerServices.ConditionalWeakTable<VisualElement, object>();
+
+		/// <summary>The renderer that an [assembly: ExportRenderer] names for the element's type, made
+		/// and given the element as the platform does when it draws the element (one per element);
+		/// null when none is exported for it. Its native Control takes the user's touches.</summary>
+		public static object GetRenderer(VisualElement element)
+		{
+			if (renderers.TryGetValue(element, out object existing))
+				return existing;
+			Type type = Registrar.Registered.GetHandlerType(element.GetType());
+			if (type == null)
+				return null;
+#pragma warning disable CS0618
+			var context = Forms.Context ?? global::Android.App.Application.Context;
+#pragma warning restore CS0618
+			object renderer = type.GetConstructor(new[] { typeof(Context) }) != null ? Activator.CreateInstance(type, context) : Activator.CreateInstance(type);
+			renderers.Add(element, renderer);
+			type.GetMethod("SetElement")?.Invoke(renderer, new object[] { element });
+			return renderer;
 		}
 
 		/// <summary>The back button as the Android platform handles it: the top modal page (else the
@@ -339,7 +413,6 @@ namespace Xamarin.Forms.Platform.Android
 		{
 			this.application = application ?? throw new ArgumentNullException(nameof(application));
 			Application.SetCurrentApplication(application);
-			FormsPlatform.ShowPages();
 		}
 
 		protected override void OnCreate(Bundle savedInstanceState)

@@ -312,8 +312,43 @@ namespace AndroidStandIn
 			DialogShown?.Invoke(dialog);
 		}
 
+		static bool packageLoaded;
+
+		/// <summary>Loads the app's own assemblies (those beside the program that build on this
+		/// stand-in), as the phone has everything its package holds.</summary>
+		internal static void LoadPackage()
+		{
+			if (packageLoaded)
+				return;
+			packageLoaded = true;
+			string self = typeof(Phone).Assembly.GetName().Name;
+			var loaded = new HashSet<string>(AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetName().Name));
+			foreach (var path in Directory.EnumerateFiles(AppContext.BaseDirectory, "*.dll"))
+			{
+				try
+				{
+					using (var stream = File.OpenRead(path))
+					using (var pe = new System.Reflection.PortableExecutable.PEReader(stream))
+					{
+						if (!pe.HasMetadata)
+							continue;
+						var md = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
+						string name = md.GetString(md.GetAssemblyDefinition().Name);
+						if (loaded.Contains(name) || !md.AssemblyReferences.Any(r => md.GetString(md.GetAssemblyReference(r).Name) == self))
+							continue;
+						Assembly.Load(new AssemblyName(name));
+					}
+				}
+				catch (Exception)
+				{
+					// Not a .NET assembly, or not loadable here: not part of the app.
+				}
+			}
+		}
+
 		internal static IEnumerable<Type> ActivityTypes()
 		{
+			LoadPackage();
 			foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
 			{
 				if (asm.IsDynamic)

@@ -4,8 +4,10 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Text;
 using System.Threading;
 using Android.Content;
@@ -13,6 +15,7 @@ using AndroidStandIn;
 using Microsoft.Identity.Client;
 using Microsoft.Identity.Client.Extensibility;
 using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
 
 namespace ZennoRa.Device
 {
@@ -36,10 +39,13 @@ namespace ZennoRa.Device
 		/// <param name="serverUrl">The expense and geo service, e.g. http://127.0.0.1:5080.</param>
 		/// <param name="signInUrl">The sign-in service (https), e.g. https://127.0.0.1:5081.</param>
 		/// <param name="deviceFolder">The phone's storage; the app's files go to its "files" folder.</param>
-		public DeviceHost(string serverUrl, string signInUrl, string deviceFolder)
+		/// <param name="location">The phone's GPS position "lat,lng"; by default the one the server stand-in's map holds.</param>
+		public DeviceHost(string serverUrl, string signInUrl, string deviceFolder, string location = null)
 		{
 			if (Phone.UiThread == null || Phone.UiThread.ThreadId != Thread.CurrentThread.ManagedThreadId)
 				Phone.Boot();
+			// The installed app: the phone finds its activities (the manifest) among the loaded assemblies.
+			_ = typeof(ZennoRa.Droid.SplashActivity).Assembly;
 			// An app left running (by an earlier host in this process) closes before the phone is set anew.
 			if (Phone.CurrentActivity != null)
 				Stop();
@@ -52,6 +58,16 @@ namespace ZennoRa.Device
 			GeoStructure.GeoServiceUrl = serverUrl.TrimEnd('/');
 			if (!string.IsNullOrEmpty(signInUrl))
 				App.SignInAuthority = signInUrl.TrimEnd('/') + "/common/v2.0";
+			try
+			{
+				location = location ?? SignInBrowser.Client.GetStringAsync(serverUrl.TrimEnd('/') + "/geo/currentlocation").GetAwaiter().GetResult();
+				string[] latLng = location.Split(',');
+				Phone.Location = (double.Parse(latLng[0], CultureInfo.InvariantCulture), double.Parse(latLng[1], CultureInfo.InvariantCulture));
+			}
+			catch (Exception ex) when (ex is HttpRequestException || ex is FormatException || ex is IndexOutOfRangeException)
+			{
+				// No fix: the phone's GPS has no position.
+			}
 			DependencyService.Register<ICustomWebUi, SignInBrowser>();
 			DependencyService.Register<IMsalHttpClientFactory, SignInBrowser>();
 			toastsShown = Phone.Toasts.Count;
@@ -88,10 +104,10 @@ namespace ZennoRa.Device
 				while (Phone.CurrentActivity != null)
 					Phone.CurrentActivity.Finish();
 			});
-			Phone.Pump();
+			Pump();
 		}
 
-		public void Pump() => Phone.Pump();
+		public void Pump() => Phone.Pump(null, TimeSpan.FromSeconds(3));
 		public bool WaitFor(Func<bool> condition, int seconds = 20) => Phone.PumpUntil(condition, TimeSpan.FromSeconds(seconds));
 		public bool WaitForPage(string pageType, int seconds = 20) => WaitFor(() => PageName == pageType, seconds);
 		public void Pause() => Phone.Pause();
@@ -99,7 +115,7 @@ namespace ZennoRa.Device
 		public void Back() => Phone.Back();
 
 		/// <summary>The page the user sees (the top modal page, else the main page's current page).</summary>
-		public static Page CurrentPage => Xamarin.Forms.Platform.Android.FormsPlatform.CurrentPage;
+		public static Page CurrentPage => FormsPlatform.CurrentPage;
 
 		public string PageName => CurrentPage?.GetType().Name;
 		public IList<PhoneDialog> Dialogs => Phone.Dialogs;
@@ -153,7 +169,10 @@ namespace ZennoRa.Device
 				case Switch toggle:
 					items.Add(new Item { Kind = "switch", Text = toggle.IsToggled ? "on" : "off", Target = toggle });
 					return;
-				case Image image when image.Source is FileImageSource file && TapTargets(image).Any():
+				case Slider slider:
+					items.Add(new Item { Kind = "slider", Text = slider.Value.ToString(CultureInfo.InvariantCulture), Target = slider });
+					return;
+				case Image image when image.Source is FileImageSource file && (TapTargets(image).Any() || FormsPlatform.GetRenderer(image) != null):
 					items.Add(new Item { Kind = "image", Text = file.File, Target = image });
 					return;
 				case ListView list:
@@ -223,8 +242,16 @@ namespace ZennoRa.Device
 			return text.ToString();
 		}
 
-		/// <summary>The item numbered so in Show(), else the first whose text is the caption, else the first that holds it.</summary>
+		/// <summary>The item numbered so in Show(), else the first whose text is the caption, else the first that holds it;
+		/// waits (pumping) up to 10 s for it to show, as a user waits for the page.</summary>
 		Item Find(string caption, string kind = null)
+		{
+			Item found = null;
+			WaitFor(() => (found = FindNow(caption, kind)) != null, 10);
+			return found ?? throw new ArgumentException("Nothing on the page shows " + (kind ?? string.Empty) + " \"" + caption + "\"\n" + Show());
+		}
+
+		Item FindNow(string caption, string kind)
 		{
 			var items = Items().Where(i => kind == null || i.Kind == kind).ToList();
 			if (int.TryParse(caption, out int number))
@@ -241,7 +268,7 @@ namespace ZennoRa.Device
 		/// tap gesture of the element or of the nearest container (or overlay box) that has one.</summary>
 		public void Tap(string caption)
 		{
-			Item item = Find(caption) ?? throw new ArgumentException("Nothing on the page shows \"" + caption + "\"");
+			Item item = Find(caption);
 			switch (item.Target)
 			{
 				case Button button:
@@ -253,8 +280,20 @@ namespace ZennoRa.Device
 				case CheckBox check:
 					check.IsChecked = !check.IsChecked;
 					break;
+				case Switch toggle when FormsPlatform.GetRenderer(toggle) is SwitchRenderer renderer:
+					renderer.Control.Checked = !renderer.Control.Checked;
+					break;
 				case Switch toggle:
 					toggle.IsToggled = !toggle.IsToggled;
+					break;
+				case Slider slider when FormsPlatform.GetRenderer(slider) is SliderRenderer renderer:
+					renderer.Control.Drag(1000);
+					break;
+				case Slider slider:
+					slider.Value = slider.Maximum;
+					break;
+				case Image image when FormsPlatform.GetRenderer(image) is ImageRenderer renderer:
+					renderer.Control.PerformClick();
 					break;
 				case ValueTuple<ListView, Cell, int, int> row:
 					TapRow(row);
@@ -265,6 +304,16 @@ namespace ZennoRa.Device
 						recognizer.SendTapped(owner);
 					break;
 			}
+			Pump();
+		}
+
+		/// <summary>A long press on an image whose renderer takes it (an attachment's thumbnail).</summary>
+		public void Hold(string caption)
+		{
+			Item item = Find(caption);
+			if (!(item.Target is Image image && FormsPlatform.GetRenderer(image) is ImageRenderer renderer))
+				throw new InvalidOperationException("\"" + caption + "\" does not react to a long press");
+			renderer.Control.PerformLongClick();
 			Pump();
 		}
 
@@ -301,7 +350,7 @@ namespace ZennoRa.Device
 		/// <summary>Taps the Nth list row.</summary>
 		public void Pick(int n)
 		{
-			Item item = Find(n.ToString(), "row") ?? throw new ArgumentException("No row " + n);
+			Item item = Find(n.ToString(), "row");
 			TapRow(((ListView, Cell, int, int))item.Target);
 			Pump();
 		}
@@ -309,7 +358,7 @@ namespace ZennoRa.Device
 		/// <summary>Types into the Nth entry as a user does: focus, the text, done (Completed), focus leaves.</summary>
 		public void Type(int n, string text)
 		{
-			Item item = Find(n.ToString(), "entry") ?? throw new ArgumentException("No entry " + n);
+			Item item = Find(n.ToString(), "entry");
 			var element = (VisualElement)item.Target;
 			Focus(element, true);
 			switch (element)
@@ -368,6 +417,7 @@ namespace ZennoRa.Device
 						string[] typed = arg.Split(new[] { ' ' }, 2);
 						Type(int.Parse(typed[0]), typed.Length > 1 ? typed[1] : string.Empty);
 						break;
+					case "hold": Hold(arg); break;
 					case "pick": Pick(int.Parse(arg)); break;
 					case "back": Back(); break;
 					case "pause": Pause(); break;
@@ -376,12 +426,12 @@ namespace ZennoRa.Device
 					case "view": Start(ViewIntent(arg)); break;
 					case "answer": Answer(arg); break;
 					default:
-						return "commands: show | tap CAPTION-or-N | type N TEXT | pick N | back | pause | resume | share FILE | view FILE | answer TEXT | quit";
+						return "commands: show | tap CAPTION-or-N | hold CAPTION-or-N | type N TEXT | pick N | back | pause | resume | share FILE | view FILE | answer TEXT | quit";
 				}
 			}
 			catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException || ex is FormatException || ex is IOException)
 			{
-				return ex.Message + Environment.NewLine + Show();
+				return ex.Message.Contains("== ") ? ex.Message : ex.Message + Environment.NewLine + Show();
 			}
 			return Show();
 		}

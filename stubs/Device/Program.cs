@@ -1,11 +1,13 @@
 // Stand-in for the Android phone's start of the app: the device program. It starts the app with the launcher's
 // intent (or a shared/opened file, or a tapped notification) and then takes typed commands; see DeviceHost.
 // Start: dotnet run --project stubs/Device -- --server http://127.0.0.1:5080 [--signin https://127.0.0.1:5081]
-//        [--folder DIR] [--share FILE | --view FILE | --notification key=value,key=value]
+//        [--folder DIR] [--location LAT,LNG] [--share FILE | --view FILE | --notification key=value,key=value]
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using AndroidStandIn;
 
 namespace ZennoRa.Device
@@ -21,7 +23,7 @@ namespace ZennoRa.Device
 
 			var server = new Uri(Option("server", "http://127.0.0.1:5080"));
 			string signIn = Option("signin", "https://" + server.Host + ":" + (server.Port + 1));
-			var host = new DeviceHost(server.ToString(), signIn, Option("folder", Path.Combine(Path.GetTempPath(), "ZennoRaDevice")));
+			var host = new DeviceHost(server.ToString(), signIn, Option("folder", Path.Combine(Path.GetTempPath(), "ZennoRaDevice")), Option("location", null));
 
 			if (options.ContainsKey("share"))
 				host.Start(DeviceHost.ShareIntent(options["share"]));
@@ -31,11 +33,26 @@ namespace ZennoRa.Device
 				host.Start(DeviceHost.NotificationIntent(options["notification"].Split(',').Select(p => p.Split(new[] { '=' }, 2)).ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : string.Empty)));
 			else
 				host.Start(DeviceHost.LauncherIntent());
+			// The start page checks the login 2 s after it is built; the user looks once that has happened.
+			host.WaitFor(() => false, 3);
 			Console.Write(host.Show());
 
-			string line;
-			while (!Phone.AppClosed && (line = Console.ReadLine()) != null && line.Trim() != "quit")
+			// Typed lines come in on their own thread, while the phone's UI thread (this one) runs the app.
+			var lines = new BlockingCollection<string>();
+			new Thread(() =>
+			{
+				string typed;
+				while ((typed = Console.ReadLine()) != null)
+					lines.Add(typed);
+				lines.CompleteAdding();
+			}) { IsBackground = true }.Start();
+			while (!Phone.AppClosed)
+			{
+				host.WaitFor(() => lines.Count > 0 || lines.IsCompleted || Phone.AppClosed, int.MaxValue / 1000);
+				if (!lines.TryTake(out string line) || line.Trim() == "quit")
+					break;
 				Console.Write(host.Run(line));
+			}
 			host.Stop();
 		}
 	}

@@ -13,18 +13,19 @@ namespace ZennoRa.Device
 {
 	public class SignInBrowser : ICustomWebUi, IMsalHttpClientFactory
 	{
-		static readonly HttpClient client = new HttpClient(new HttpClientHandler
+		/// <summary>The phone's one network client; it trusts the stand-ins' self-signed certificate on this machine.</summary>
+		internal static readonly HttpClient Client = new HttpClient(new HttpClientHandler
 		{
 			AllowAutoRedirect = false,
 			ServerCertificateCustomValidationCallback = (request, certificate, chain, errors) =>
 				errors == SslPolicyErrors.None || request.RequestUri.IsLoopback,
 		});
 
-		public HttpClient GetHttpClient() => client;
+		public HttpClient GetHttpClient() => Client;
 
 		public async Task<Uri> AcquireAuthorizationCodeAsync(Uri authorizationUri, Uri redirectUri, CancellationToken cancellationToken)
 		{
-			using (var answer = await client.GetAsync(authorizationUri, cancellationToken).ConfigureAwait(false))
+			using (var answer = await Client.GetAsync(authorizationUri, cancellationToken).ConfigureAwait(false))
 			{
 				if (answer.Headers.Location == null)
 					throw new InvalidOperationException("The sign-in page answered " + (int)answer.StatusCode + " without a redirect");

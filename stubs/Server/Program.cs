@@ -43,6 +43,35 @@ namespace ZennoRa.Server
 			return await reader.ReadToEndAsync();
 		}
 
+		/// <summary>
+		/// The named parts of a multipart body as the app's WebServiceHelper writes it (form-data parts with name and file
+		/// name); read section by section, so a body without parts or with an odd part gives what it holds.
+		/// </summary>
+		static async Task<List<(string Name, string FileName, byte[] Data)>> Parts(HttpRequest r)
+		{
+			var parts = new List<(string Name, string FileName, byte[] Data)>();
+			if (!Microsoft.Net.Http.Headers.MediaTypeHeaderValue.TryParse(r.ContentType, out var type)) return parts;
+			var boundary = Microsoft.Net.Http.Headers.HeaderUtilities.RemoveQuotes(type.Boundary).Value;
+			if (string.IsNullOrEmpty(boundary)) return parts;
+			var reader = new Microsoft.AspNetCore.WebUtilities.MultipartReader(boundary, r.Body);
+			try
+			{
+				Microsoft.AspNetCore.WebUtilities.MultipartSection section;
+				while ((section = await reader.ReadNextSectionAsync()) != null)
+				{
+					using var ms = new MemoryStream();
+					await section.Body.CopyToAsync(ms);
+					if (!Microsoft.Net.Http.Headers.ContentDispositionHeaderValue.TryParse(section.ContentDisposition, out var disposition)) continue;
+					var name = Microsoft.Net.Http.Headers.HeaderUtilities.RemoveQuotes(disposition.Name).Value ?? "";
+					var file = Microsoft.Net.Http.Headers.HeaderUtilities.RemoveQuotes(disposition.FileNameStar.HasValue ? disposition.FileNameStar : disposition.FileName).Value ?? "";
+					if (name != "" || file != "") parts.Add((name, file, ms.ToArray()));
+				}
+			}
+			catch (InvalidDataException) { }
+			catch (IOException) { }
+			return parts;
+		}
+
 		static XElement ParseOrNull(string text)
 		{
 			try { return XElement.Parse(text); } catch { return null; }
@@ -182,18 +211,14 @@ namespace ZennoRa.Server
 				"Settlement/AppReceiveSettlementEntirely", "PerDiem/AppReceivePerDiemEntirely" })
 				Put(path, async (ctx, u, o, c) =>
 				{
-					if (!ctx.Request.HasFormContentType) return Error("EXP-NO-DOCUMENT", 400);
-					var form = await ctx.Request.ReadFormAsync();
 					XElement package = null;
 					var attachments = new List<Attachment>();
-					foreach (var file in form.Files)
+					foreach (var part in await Parts(ctx.Request))
 					{
-						using var ms = new MemoryStream();
-						await file.CopyToAsync(ms);
-						if (file.Name.EndsWith("Data", StringComparison.OrdinalIgnoreCase) && package == null)
-							package = ParseOrNull(System.Text.Encoding.UTF8.GetString(ms.ToArray()).TrimStart('\uFEFF'));
+						if (part.Name.EndsWith("Data", StringComparison.OrdinalIgnoreCase) && package == null)
+							package = ParseOrNull(System.Text.Encoding.UTF8.GetString(part.Data).TrimStart('\uFEFF'));
 						else
-							attachments.Add(new Attachment { Name = Store.OriginalFilename(file.FileName ?? file.Name), Type = file.Name, Data = ms.ToArray() });
+							attachments.Add(new Attachment { Name = Store.OriginalFilename(part.FileName != "" ? part.FileName : part.Name), Type = part.Name, Data = part.Data });
 					}
 					return package == null ? Error("EXP-NO-DOCUMENT", 400) : ReceiveAnswer(store, c, o, package, attachments);
 				});
@@ -207,14 +232,10 @@ namespace ZennoRa.Server
 			{
 				var doc = store.Find(c, o, Q(ctx, "documentId"));
 				if (doc == null) return Error("EXP-NOT-FOUND", 404);
-				var form = await ctx.Request.ReadFormAsync();
-				var attachments = new List<Attachment>();
-				foreach (var file in form.Files)
+				var attachments = (await Parts(ctx.Request)).Select(part => new Attachment
 				{
-					using var ms = new MemoryStream();
-					await file.CopyToAsync(ms);
-					attachments.Add(new Attachment { Name = Store.OriginalFilename(file.FileName ?? file.Name), Type = doc.Kind == "Mileage" ? "MapAttachment" : "OtherAttachment", Data = ms.ToArray() });
-				}
+					Name = Store.OriginalFilename(part.FileName != "" ? part.FileName : part.Name), Type = doc.Kind == "Mileage" ? "MapAttachment" : "OtherAttachment", Data = part.Data,
+				}).ToList();
 				lock (store.Lock) { doc.Attachments = attachments; store.Touch(doc); }
 				return Ok(doc.Id.ToString());
 			});

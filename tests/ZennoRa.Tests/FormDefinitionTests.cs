@@ -9,6 +9,7 @@ namespace ZennoRa.Tests
 		[Fact]
 		public void NewExpenseFormHasServiceFieldsAndLookupValues()
 		{
+			if (InFreshApp()) return;
 			Launch("LoginPage");
 			Login("bob", "bob123");
 			AssertPage("StartPage");

@@ -10,6 +10,7 @@ namespace ZennoRa.Tests
 		[Fact]
 		public void SharedPdfReachesIncomingFileStart()
 		{
+			if (InFreshApp()) return;
 			Launch("LoginPage");
 			Login("bob", "bob123");
 			AssertPage("StartPage");

@@ -8,6 +8,7 @@ namespace ZennoRa.Tests
 		[Fact]
 		public void LauncherShowsLoginPageAndLoginReachesStartPage()
 		{
+			if (InFreshApp()) return;
 			Launch("LoginPage");
 			Login("bob", "bob123");
 			AssertPage("StartPage");

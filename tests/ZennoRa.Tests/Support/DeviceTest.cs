@@ -1,10 +1,14 @@
 // Test harness: each test gets the server stand-in on free 127.0.0.1 ports (in this process, fresh data) and a
-// device (stubs/Device's DeviceHost on the phone stand-in) with its own device folder. The app keeps its state in
-// statics and the phone has one UI thread, so the tests run one at a time, each on its test method's thread.
+// device (stubs/Device's DeviceHost on the phone stand-in) with its own device folder. The app, Xamarin.Forms and
+// the phone keep their state in statics, so each test body runs as a fresh app process (InFreshApp), one test at
+// a time, on its test method's thread, which is the phone's UI thread.
 using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using AndroidStandIn;
 using Microsoft.AspNetCore.Builder;
@@ -21,16 +25,27 @@ namespace ZennoRa.Tests
 	[Collection("Device")]
 	public abstract class DeviceTest : IDisposable
 	{
+		/// <summary>Set in the fresh app's copy of this class: the server and folder it is handed.</summary>
+		static string[] handedOver;
+
 		protected readonly WebApplication Server;
 		protected readonly string ServerUrl;
 		protected readonly string SignInUrl;
-		protected readonly string DeviceFolder = Path.Combine(Path.GetTempPath(), "ZennoRaTests", Guid.NewGuid().ToString("N"));
+		protected readonly string DeviceFolder;
 		DeviceHost device;
 
 		protected DeviceTest()
 		{
+			if (handedOver != null)
+			{
+				ServerUrl = handedOver[0];
+				SignInUrl = handedOver[1];
+				DeviceFolder = handedOver[2];
+				return;
+			}
 			ServerUrl = "http://127.0.0.1:" + FreePort();
 			SignInUrl = "https://127.0.0.1:" + FreePort();
+			DeviceFolder = Path.Combine(Path.GetTempPath(), "ZennoRaTests", Guid.NewGuid().ToString("N"));
 			Server = ZennoRa.Server.Program.Build(new[] { "--urls", ServerUrl + ";" + SignInUrl });
 			Server.StartAsync().GetAwaiter().GetResult();
 		}
@@ -45,6 +60,47 @@ namespace ZennoRa.Tests
 			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
 			listener.Stop();
 			return port;
+		}
+
+		/// <summary>Each test body starts with `if (InFreshApp()) return;`: the method then runs again in a fresh copy of
+		/// the app, Xamarin.Forms and the phone (its own AssemblyLoadContext), as a new app process on a phone would.</summary>
+		protected bool InFreshApp([CallerMemberName] string test = null)
+		{
+			if (handedOver != null)
+				return false;
+			var previous = SynchronizationContext.Current;
+			Assembly tests = new FreshApp().LoadFromAssemblyPath(typeof(DeviceTest).Assembly.Location);
+			tests.GetType(typeof(DeviceTest).FullName).GetField(nameof(handedOver), BindingFlags.NonPublic | BindingFlags.Static)
+				.SetValue(null, new[] { ServerUrl, SignInUrl, DeviceFolder });
+			var instance = (IDisposable)Activator.CreateInstance(tests.GetType(GetType().FullName));
+			try
+			{
+				instance.GetType().GetMethod(test).Invoke(instance, null);
+			}
+			catch (TargetInvocationException ex)
+			{
+				ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+			}
+			finally
+			{
+				instance.Dispose();
+				SynchronizationContext.SetSynchronizationContext(previous);
+			}
+			return true;
+		}
+
+		/// <summary>Loads the app's assemblies (everything beside the tests but xunit and the test platform) anew.</summary>
+		sealed class FreshApp : System.Runtime.Loader.AssemblyLoadContext
+		{
+			public FreshApp() : base("fresh app") { }
+
+			protected override Assembly Load(AssemblyName name)
+			{
+				string path = Path.Combine(AppContext.BaseDirectory, name.Name + ".dll");
+				if (name.Name.StartsWith("xunit", StringComparison.OrdinalIgnoreCase) || name.Name.StartsWith("Microsoft.TestPlatform", StringComparison.OrdinalIgnoreCase) || !File.Exists(path))
+					return null;
+				return LoadFromAssemblyPath(path);
+			}
 		}
 
 		/// <summary>Taps the app's icon and waits for the first page.</summary>
@@ -78,6 +134,8 @@ namespace ZennoRa.Tests
 		{
 			if (device != null && Phone.UiThread.ThreadId == Thread.CurrentThread.ManagedThreadId)
 				device.Stop();
+			if (Server == null)
+				return;
 			Server.StopAsync().GetAwaiter().GetResult();
 			try { Directory.Delete(DeviceFolder, true); } catch (Exception) { }
 		}
