@@ -95,7 +95,6 @@ namespace ZennoRa
                     // As after a company is chosen: the start page shows the signed-in company and user.
                     ExpensesFolder.startPageInfoPart.CompanyNameSelected = DataStructure.CurrentCompanyName;
                     ExpensesFolder.startPageInfoPart.UserNameSelected = DataStructure.AppUserId;
-                    ExpensesFolder.expenseInfoPart.UpdateHomepageGrid = true;
                     await ExpensesFolder.LoadExpensePageDefinition(false, true, true);
                     await RegisterPushNotificationAsync();
                 }

@@ -631,6 +631,8 @@ namespace ZennoRa
                 catch
                 {
                 }
+                // The start page's tiles follow the document kinds that the loaded setups enable.
+                expenseInfoPart.UpdateHomepageGrid = true;
                 if (loadDocuments || companyChanged)
                     await LoadExpensesFromDeviceAsync();
                 if (synchronize && DataStructure.IsConnected && DataStructure.IsLoginToService(true))
