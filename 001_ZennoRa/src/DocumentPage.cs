@@ -160,7 +160,7 @@ namespace ZennoRa
 			NavigationPage.SetHasNavigationBar(this, false);
 
 			// Set AllowEdit ///
-			AllowEdit = expense.ExpenseStatus == (int)ExpenseStatusEnum.ReOpen || expense.ExpenseStatus == (int)ExpenseStatusEnum.Error ||
+			AllowEdit = expense.ExpenseStatus == (int)ExpenseStatusEnum.ReOpen || expense.ExpenseStatus == (int)ExpenseStatusEnum.Open || expense.ExpenseStatus == (int)ExpenseStatusEnum.Error ||
 						expense.ExpenseStatus == (int)ExpenseStatusEnum.Deleted || (expense.ExpenseStatus == (int)ExpenseStatusEnum.Submitted && expense.NumberOfSendAttempt > 20);
 			AllowEdit = (AllowEdit && expense.PreApprovalStatus == Expense.PreApprovalStatusEnum.Pending &&
 						(bool)expense.IsSettlement) ? false : AllowEdit;

@@ -173,6 +173,9 @@ namespace ZennoRa
             {
                 View = elementLayout;
                 Height = HelperConstants.DocumentElementHeight;
+                // Allocation lines are in no document list, so their row values are filled here.
+                if (expense.IsAllocation)
+                    expense.SetListLineValues();
                 if (!NoListActions)
                     AddListActions(expense);
             }

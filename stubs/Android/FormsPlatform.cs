@@ -334,6 +334,9 @@ namespace Xamarin.Forms.Platform.Android
 		/// each piece of UI-thread work.</summary>
 		public static void ShowPages()
 		{
+			var current = CurrentPage;
+			if (current != null)
+				HookPickers(current);
 			foreach (var page in ShownPages().ToList())
 				if (!page.IsPlatformEnabled)
 					page.IsPlatformEnabled = true;
@@ -360,6 +363,55 @@ namespace Xamarin.Forms.Platform.Android
 					page.SendAppearing();
 				}
 			}
+		}
+
+		static readonly System.Runtime.CompilerServices.ConditionalWeakTable<VisualElement, object> pickers = new System.Runtime.CompilerServices.ConditionalWeakTable<VisualElement, object>();
+
+		/// <summary>The date and time pickers of the page: as the platform's picker renderers do, a picker
+		/// that is asked for focus (also a hidden one) opens the picker dialog; OK sets its date or time,
+		/// and either button takes the focus away again.</summary>
+		static void HookPickers(Element element)
+		{
+			if (element is DatePicker || element is TimePicker)
+			{
+				var picker = (VisualElement)element;
+				if (!pickers.TryGetValue(picker, out _))
+				{
+					pickers.Add(picker, null);
+					picker.FocusChangeRequested += PickerFocusChangeRequested;
+				}
+				return;
+			}
+			foreach (var child in ((IElementController)element).LogicalChildren)
+				HookPickers(child);
+		}
+
+		static void PickerFocusChangeRequested(object sender, VisualElement.FocusRequestArgs e)
+		{
+			var picker = (VisualElement)sender;
+			var controller = (IVisualElementController)picker;
+			e.Result = true;
+			if (!e.Focus)
+			{
+				controller.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
+				return;
+			}
+			controller.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
+			var date = picker as DatePicker;
+			Phone.ShowDialog(new PhoneDialog
+			{
+				Kind = date != null ? "Date prompt" : "Time prompt", Title = date != null ? "yyyy-MM-dd" : "HH:mm", Message = string.Empty,
+				Buttons = new List<string> { "OK", "Cancel" }, Cancel = "Cancel",
+				InitialValue = date != null ? date.Date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : ((TimePicker)picker).Time.ToString(@"hh\:mm"),
+				answer = text =>
+				{
+					if (text != null && date != null)
+						date.Date = DateTime.Parse(text, System.Globalization.CultureInfo.InvariantCulture).Date;
+					else if (text != null)
+						((TimePicker)picker).Time = TimeSpan.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+					controller.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
+				}
+			});
 		}
 
 		static readonly System.Runtime.CompilerServices.ConditionalWeakTable<VisualElement, object> renderers = new System.Runtime.CompilerServices.ConditionalWeakTable<VisualElement, object>();
@@ -536,6 +588,21 @@ namespace Xamarin.Forms.Platform.Android
 	{
 		public SwitchRenderer(Context context) : base(context) { }
 		protected override global::Android.Widget.Switch CreateNativeControl() => new global::Android.Widget.Switch(Context);
+
+		/// <summary>The native switch shows the element's state, as the platform's renderer keeps it.</summary>
+		protected override void OnElementChanged(ElementChangedEventArgs<Switch> e)
+		{
+			base.OnElementChanged(e);
+			if (e.NewElement != null)
+				Control.Checked = e.NewElement.IsToggled;
+		}
+
+		protected override void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e)
+		{
+			base.OnElementPropertyChanged(sender, e);
+			if (e.PropertyName == Switch.IsToggledProperty.PropertyName)
+				Control.Checked = Element.IsToggled;
+		}
 	}
 
 	public class SliderRenderer : ViewRenderer<Slider, global::Android.Widget.SeekBar>

@@ -115,6 +115,7 @@ namespace AndroidStandIn
 				Directory.CreateDirectory(filesRoot);
 				System.Environment.SetEnvironmentVariable("HOME", filesRoot);
 				System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", filesRoot);
+				System.Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", filesRoot);
 			}
 		}
 

@@ -149,6 +149,9 @@ namespace ZennoRa.Device
 					string text = label.FormattedText?.ToString() ?? label.Text;
 					if (!inRow && !string.IsNullOrWhiteSpace(text))
 						items.Add(new Item { Kind = "label", Text = text.Trim(), Target = label });
+					// A blank slot the user can still tap (the amount's currency before one is chosen).
+					else if (!inRow && !string.IsNullOrEmpty(text) && label.Parent is View box && Taps(box).Count > 0)
+						items.Add(new Item { Kind = "label", Text = "(blank)", Target = label });
 					return;
 				case Button button:
 					items.Add(new Item { Kind = "button", Text = button.Text, Target = button });

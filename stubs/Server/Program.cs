@@ -349,7 +349,8 @@ namespace ZennoRa.Server
 			{
 				var text = await Body(ctx.Request);
 				lock (store.Lock) store.Logs.Add((DateTime.Now, u.Id, c, text));
-				return Ok();
+				// The app deletes its log only after an answer holding "Accepted" or "Ok" (UserActions).
+				return Xml(new XElement("Result", "Accepted"));
 			});
 
 			app.MapGet("/attachments/{id:guid}/{n:int}", (Guid id, int n) =>
