@@ -2280,7 +2280,7 @@ namespace ZennoRa
                     destinationTime = documentPage.ValidatePerDiemDetailDestinationTime(destinationTime);
 
                     var postSel = new TimeSpan(destinationTime.Hour, destinationTime.Minute, 0);
-                    await Navigation.PushModalAsync(new LocationAndTimePicker(DocumentExpense, documentPage, postSel, string.Empty, false), true);
+                    await Navigation.PushModalAsync(new NavigationPage(new LocationAndTimePicker(DocumentExpense, documentPage, postSel, string.Empty, false)), true);
                     await Task.Delay(3000);
                     AllowActionClick = true;
                 }

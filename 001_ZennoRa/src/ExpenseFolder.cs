@@ -140,6 +140,7 @@ namespace ZennoRa
 
         const string DocumentFilePrefix = "Exp_";
         const string DocumentFileExtension = ".expense";
+        const string TemplateFileExtension = "template";
 
         public ExpenseInfoPart expenseInfoPart = new ExpenseInfoPart();
         public StartPageInfoPart startPageInfoPart = new StartPageInfoPart();
@@ -551,7 +552,8 @@ namespace ZennoRa
             foreach (var file in files ?? Enumerable.Empty<string>())
             {
                 string filename = Path.GetFileName(file);
-                if (!filename.StartsWith(DocumentFilePrefix) || !filename.EndsWith(DocumentFileExtension))
+                // Templates are kept as Template_<time>.expensetemplate / .routetemplate / .perdiemtemplate.
+                if ((!filename.StartsWith(DocumentFilePrefix) || !filename.EndsWith(DocumentFileExtension)) && !filename.EndsWith(TemplateFileExtension))
                     continue;
                 var expense = new Expense(filename);
                 await expense.LoadLocalAsync();
@@ -1367,7 +1369,7 @@ namespace ZennoRa
 
         /// <summary>
         /// Writes the file that came in (App.IncomingFileArray) to the app's folder and returns
-        /// its name, or "" when there is none.
+        /// its path, or "" when there is none.
         /// </summary>
         public async Task<string> SetIncomingFile()
         {
@@ -1375,12 +1377,13 @@ namespace ZennoRa
                 return string.Empty;
             string extension = "." + (string.IsNullOrEmpty(App.IncomingFileType) ? "pdf" : App.IncomingFileType.ToLower());
             string filename = "IncomingFile" + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff") + extension;
+            string path;
             if (DataStructure.IsImageFile(filename))
-                await FileHelper.WriteImagefileAsync(filename, App.IncomingFileArray);
+                path = await FileHelper.WriteImagefileAsync(filename, App.IncomingFileArray);
             else
-                await FileHelper.WriteDocumentfileAsync(filename, App.IncomingFileArray);
+                path = await FileHelper.WriteDocumentfileAsync(filename, App.IncomingFileArray);
             App.IncomingFileArray = null;
-            return filename;
+            return path;
         }
     }
 }

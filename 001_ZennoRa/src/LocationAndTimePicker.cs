@@ -32,6 +32,7 @@ namespace ZennoRa
 
         public LocationAndTimePicker(Expense perDiemDetailExpense, DocumentPage mainDocumentPage, TimeSpan initTime, string locationCodeValue, bool modifyMode = false)
         {
+            NavigationPage.SetHasNavigationBar(this, false);
             DocumentExpense = perDiemDetailExpense;
             documentPage = mainDocumentPage;
             initLocationCode = locationCodeValue;

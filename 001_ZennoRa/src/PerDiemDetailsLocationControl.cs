@@ -171,7 +171,7 @@ namespace ZennoRa
 							// The picker receives the entry's time and destination. The old entry
 							// is removed once the picker has been pushed, and the rows are then
 							// rebuilt.
-							await Navigation.PushModalAsync(new LocationAndTimePicker(DocumentExpense, perDiemDetailDocumentPage, destinationTime, destination, true), true);
+							await Navigation.PushModalAsync(new NavigationPage(new LocationAndTimePicker(DocumentExpense, perDiemDetailDocumentPage, destinationTime, destination, true)), true);
 
 							DocumentExpense.perDiemDetailLocationList.Remove(destinationTime);
 							detailControlHeight = detailControlHeight - 40;

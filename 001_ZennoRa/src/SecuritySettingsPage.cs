@@ -290,9 +290,7 @@ namespace ZennoRa
                     
                     if (AuthenticationErrorCode != 0 && thisSwitch.IsToggled)
                     {                        
-                        // The biometry type, not the error code, is passed to the parser, so the
-                        // text chosen comes from that value.
-                        DisplayAlert(Resx.DalrodexResources.AppSikkerhedLabel, TouchIdErrorParser(AuthenticationBiometryType), Resx.DalrodexResources.Message_OK);
+                        DisplayAlert(Resx.DalrodexResources.AppSikkerhedLabel, TouchIdErrorParser(AuthenticationErrorCode), Resx.DalrodexResources.Message_OK);
                         thisSwitch.IsToggled = false;
                     }
                     else if (string.IsNullOrEmpty(DataStructure.AppUserPinCode))

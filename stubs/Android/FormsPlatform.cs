@@ -72,7 +72,11 @@ namespace Xamarin.Forms.Platform.Android
 
 		public Ticker CreateTicker() => new StandInTicker();
 
-		public Assembly[] GetAssemblies() => AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).ToArray();
+		public Assembly[] GetAssemblies()
+		{
+			Phone.LoadPackage();
+			return AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).ToArray();
+		}
 
 		public string GetHash(string input) => GetMD5Hash(input);
 

@@ -189,7 +189,7 @@ namespace AndroidStandIn
 			if (!OnUiThread)
 				throw new InvalidOperationException("Pump runs on the phone's UI thread, the thread that called Phone.Boot.");
 			var quiet = settle ?? TimeSpan.FromMilliseconds(300);
-			var end = DateTime.UtcNow + (limit ?? TimeSpan.FromSeconds(30));
+			var end = DateTime.UtcNow + (limit ?? TimeSpan.FromSeconds(3));
 			while (DateTime.UtcNow < end && ui.RunOne(quiet))
 			{
 				Xamarin.Forms.Platform.Android.FormsPlatform.ShowPages();
@@ -280,7 +280,7 @@ namespace AndroidStandIn
 			var top = CurrentActivity;
 			if (top != null)
 				Post(() => { top.PerformPause(); top.PerformStop(); });
-			Pump();
+			Pump(null, TimeSpan.FromSeconds(3));
 		}
 
 		/// <summary>The user comes back to the app.</summary>
@@ -289,7 +289,7 @@ namespace AndroidStandIn
 			var top = CurrentActivity;
 			if (top != null)
 				Post(() => { top.PerformRestart(); top.PerformResume(); });
-			Pump();
+			Pump(null, TimeSpan.FromSeconds(3));
 		}
 
 		/// <summary>The hardware back button.</summary>

@@ -34,6 +34,9 @@ namespace ZennoRa.Device
 
 		int toastsShown;
 		int errorsShown;
+		/// <summary>The context actions of the list row held last (Android shows them in the action bar), and its page.</summary>
+		IList<MenuItem> contextMenu;
+		Page contextPage;
 
 		/// <summary>Points the app at the server stand-in; the calling thread becomes the phone's UI thread.</summary>
 		/// <param name="serverUrl">The expense and geo service, e.g. http://127.0.0.1:5080.</param>
@@ -129,6 +132,9 @@ namespace ZennoRa.Device
 				return items;
 			foreach (var tool in page.ToolbarItems)
 				items.Add(new Item { Kind = "toolbar", Text = tool.Text, Target = tool });
+			if (contextMenu != null && contextPage == page)
+				foreach (var action in contextMenu)
+					items.Add(new Item { Kind = "menu", Text = action.Text, Target = action });
 			Walk(page, items, false);
 			foreach (var kind in items.GroupBy(i => i.Kind).Where(g => g.Key == "entry" || g.Key == "row"))
 			{
@@ -150,7 +156,7 @@ namespace ZennoRa.Device
 					if (!inRow && !string.IsNullOrWhiteSpace(text))
 						items.Add(new Item { Kind = "label", Text = text.Trim(), Target = label });
 					// A blank slot the user can still tap (the amount's currency before one is chosen).
-					else if (!inRow && !string.IsNullOrEmpty(text) && label.Parent is View box && Taps(box).Count > 0)
+					else if (!inRow && label.WidthRequest > 0 && label.Parent is View box && Taps(box).Count > 0 && !HasImage(box))
 						items.Add(new Item { Kind = "label", Text = "(blank)", Target = label });
 					return;
 				case Button button:
@@ -272,12 +278,13 @@ namespace ZennoRa.Device
 		public void Tap(string caption)
 		{
 			Item item = Find(caption);
+			contextMenu = null;
 			switch (item.Target)
 			{
 				case Button button:
 					((IButtonController)button).SendClicked();
 					break;
-				case ToolbarItem tool:
+				case MenuItem tool:
 					((IMenuItemController)tool).Activate();
 					break;
 				case CheckBox check:
@@ -310,10 +317,18 @@ namespace ZennoRa.Device
 			Pump();
 		}
 
-		/// <summary>A long press on an image whose renderer takes it (an attachment's thumbnail).</summary>
+		/// <summary>A long press on an image whose renderer takes it (an attachment's thumbnail), or on a list row with
+		/// context actions, which then show as "menu" items until the next tap.</summary>
 		public void Hold(string caption)
 		{
 			Item item = Find(caption);
+			if (item.Target is ValueTuple<ListView, Cell, int, int> row && row.Item2.ContextActions.Count > 0)
+			{
+				contextMenu = row.Item2.ContextActions;
+				contextPage = CurrentPage;
+				Pump();
+				return;
+			}
 			if (!(item.Target is Image image && FormsPlatform.GetRenderer(image) is ImageRenderer renderer))
 				throw new InvalidOperationException("\"" + caption + "\" does not react to a long press");
 			renderer.Control.PerformLongClick();
@@ -340,6 +355,8 @@ namespace ZennoRa.Device
 
 		static List<(View, TapGestureRecognizer)> Taps(View v) => v.GestureRecognizers.OfType<TapGestureRecognizer>().Select(t => (v, t)).ToList();
 
+		static bool HasImage(Element e) => (!(e is VisualElement v) || v.IsVisible) && (e is Image || ((IElementController)e).LogicalChildren.Any(HasImage));
+
 		static bool HasText(Element e) => e is Label || e is Button || e is InputView || ((IElementController)e).LogicalChildren.Any(HasText);
 
 		static void TapRow((ListView list, Cell cell, int group, int index) row)
@@ -357,6 +374,20 @@ namespace ZennoRa.Device
 			TapRow(((ListView, Cell, int, int))item.Target);
 			Pump();
 		}
+
+		/// <summary>Pulls the page's (first shown) list down, as a user does to refresh it.</summary>
+		public void Pull()
+		{
+			ListView list = null;
+			WaitFor(() => (list = Items().Where(i => i.Kind == "row").Select(i => ((ValueTuple<ListView, Cell, int, int>)i.Target).Item1).FirstOrDefault() ?? Lists(CurrentPage).FirstOrDefault()) != null, 10);
+			if (list == null || !list.IsPullToRefreshEnabled)
+				throw new InvalidOperationException("Nothing on the page can be pulled to refresh\n" + Show());
+			((IListViewController)list).SendRefreshing();
+			Pump();
+		}
+
+		static IEnumerable<ListView> Lists(Element element) => element == null ? Enumerable.Empty<ListView>() : element is ListView list ? new[] { list }
+			: element is VisualElement visual && !visual.IsVisible ? Enumerable.Empty<ListView>() : ((IElementController)element).LogicalChildren.SelectMany(Lists);
 
 		/// <summary>Types into the Nth entry as a user does: focus, the text, done (Completed), focus leaves.</summary>
 		public void Type(int n, string text)
@@ -422,6 +453,7 @@ namespace ZennoRa.Device
 						break;
 					case "hold": Hold(arg); break;
 					case "pick": Pick(int.Parse(arg)); break;
+					case "pull": Pull(); break;
 					case "back": Back(); break;
 					case "pause": Pause(); break;
 					case "resume": Resume(); break;
@@ -429,7 +461,7 @@ namespace ZennoRa.Device
 					case "view": Start(ViewIntent(arg)); break;
 					case "answer": Answer(arg); break;
 					default:
-						return "commands: show | tap CAPTION-or-N | hold CAPTION-or-N | type N TEXT | pick N | back | pause | resume | share FILE | view FILE | answer TEXT | quit";
+						return "commands: show | tap CAPTION-or-N | hold CAPTION-or-N | type N TEXT | pick N | pull | back | pause | resume | share FILE | view FILE | answer TEXT | quit";
 				}
 			}
 			catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException || ex is FormatException || ex is IOException)

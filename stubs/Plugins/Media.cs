@@ -25,12 +25,14 @@ namespace Plugin.Media
 
         public Task<bool> Initialize() => Task.FromResult(true);
 
-        public Task<MediaFile> TakePhotoAsync(StoreCameraMediaOptions options) => Task.FromResult(NextPhoto());
+        public Task<MediaFile> TakePhotoAsync(StoreCameraMediaOptions options) => NextPhoto();
 
-        public Task<MediaFile> PickPhotoAsync(PickMediaOptions options = null) => Task.FromResult(NextPhoto());
+        public Task<MediaFile> PickPhotoAsync(PickMediaOptions options = null) => NextPhoto();
 
-        static MediaFile NextPhoto()
+        /// <summary>The camera or gallery screen is open for the time a user takes (a second and a half) before it hands back.</summary>
+        static async Task<MediaFile> NextPhoto()
         {
+            await Task.Delay(1500);
             lock (CrossMedia.NextPhotoPaths)
             {
                 if (CrossMedia.NextPhotoPaths.Count == 0)

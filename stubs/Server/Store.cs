@@ -301,12 +301,13 @@ namespace ZennoRa.Server
 		}
 
 		/// <summary>
-		/// A day's rate comes from the destination country; each meal that is not claimed (its flag false) takes its
+		/// A day's rate comes from its destination, else the document's destination (else departure) country; each meal that is not claimed (its flag false) takes its
 		/// share off. Without detail lines every started day counts in full.
 		/// </summary>
 		void ComputePerDiem(XElement p, CompanyData company)
 		{
 			var country = Attr(p, "DestinationCountryRegion");
+			if (country == "") country = Attr(p, "DepartureCountryRegion");
 			if (!Data.PerDiemRates.TryGetValue(country, out var headerRate) && !Data.PerDiemRates.TryGetValue("", out headerRate)) return;
 			double total = 0;
 			var details = p.Descendants("PerDiemDetail").ToList();

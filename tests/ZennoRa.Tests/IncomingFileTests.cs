@@ -1,75 +1,76 @@
 using System.IO;
+using System.Linq;
+using System.Net.Http;
+using SkiaSharp;
 using Xunit;
 using ZennoRa.Device;
+using ZennoRa.Resx;
 
 namespace ZennoRa.Tests
 {
-	/// <summary>Job 20 (issue 8's start with a file): a PDF that another app shares reaches IncomingFileStart.</summary>
+	/// <summary>Job 20: a file that another app shares goes into a new expense, and into an existing one.</summary>
 	public class IncomingFileTests : DeviceTest
 	{
-		static void Log(string s) => File.AppendAllText("/tmp/attachments-log.txt", s + "\n");
-
 		[Fact]
-		public void SharedPdfReachesIncomingFileStart()
+		public void SharedFileLandsInNewAndInExistingExpense()
 		{
 			if (InFreshApp()) return;
 			Launch("LoginPage");
 			Login("bob", "bob123");
 			AssertPage("StartPage");
 
-			Directory.CreateDirectory(DeviceFolder);
-			string pdf = Path.Combine(DeviceFolder, "receipt.pdf");
-			File.WriteAllText(pdf, "%PDF-1.4\n1 0 obj <<>> endobj\ntrailer <<>>\n%%EOF\n");
-			Device.Start(DeviceHost.ShareIntent(pdf));
+			// A PDF into a new expense: the saved expense reaches the service with the PDF.
+			Device.Start(DeviceHost.ShareIntent(WriteFile("receipt.pdf", System.Text.Encoding.ASCII.GetBytes("%PDF-1.4\n%%EOF\n"))));
 			AssertPage("IncomingFileStart");
-			Log(Device.Show());
-			Device.Tap(ZennoRa.Resx.DalrodexResources.IncomingFile_AddToNewExpense_Caption);
-			Log(Device.Show());
-			Device.Tap(ZennoRa.Resx.DalrodexResources.HeaderAction_Next_Title);
-			Device.WaitForPage("DocumentPage");
-			Log(Device.Show());
+			Device.Tap(DalrodexResources.IncomingFile_AddToNewExpense_Caption);
+			Device.Tap(DalrodexResources.HeaderAction_Next_Title);
+			AssertPage("DocumentPage");
+			Assert.Contains("Attachments (1)", Device.Show());
 			Answer("Cash/Private Card");
 			Device.Type(1, "12.50");
 			Device.Tap("Expense Type");
-			Log(Device.Show());
 			Device.Pick(2);
-			Log(Device.Show());
 			Device.Tap("Department");
-			Log(Device.Show());
 			Device.Pick(2);
-			Log(Device.Show());
-			Device.Tap("Save");
-			Log(Device.Show());
-			Device.WaitForPage("StartPage");
-			Device.WaitFor(() => false, 5);
-			Log(Device.Show());
-			foreach (var l in new[] { App.ExpensesFolder.draftList, App.ExpensesFolder.reminderList, App.ExpensesFolder.submittedList, App.ExpensesFolder.sentList })
-				foreach (var e in l) Log("doc " + e.Filename + " st=" + e.ExpenseStatus + " exp=" + e.IsExpense + " id=" + e.ExpenseId);
-			Log("api1=" + DataStructure.IsApiVersion1);
-			foreach (var err in AndroidStandIn.Phone.Errors) Log("ERR " + err);
-			Log("conn=" + DataStructure.IsConnected);
-			Log(new System.Net.Http.HttpClient().GetStringAsync(ServerUrl + "/admin/documents").Result);
-			Device.Start(DeviceHost.ShareIntent(pdf));
+			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
+			AssertPage("StartPage");
+			AssertAttachments(".pdf");
+
+			// A photo into that expense, picked in the list of open documents.
+			Device.Start(DeviceHost.ShareIntent(WriteFile("photo.png", SKImage.FromBitmap(new SKBitmap(40, 30)).Encode(SKEncodedImageFormat.Png, 100).ToArray())));
 			AssertPage("IncomingFileStart");
-			Device.Tap(ZennoRa.Resx.DalrodexResources.IncomingFile_AddToExistingExpense_Caption);
-			Device.Tap(ZennoRa.Resx.DalrodexResources.HeaderAction_Next_Title);
-			Log(Device.Show());
-			Device.WaitForPage("IncomingFileSelectExistingExpense");
-			Log(Device.Show());
+			Device.Tap(DalrodexResources.IncomingFile_AddToExistingExpense_Caption);
+			Device.Tap(DalrodexResources.HeaderAction_Next_Title);
+			AssertPage("IncomingFileSelectExistingExpense");
 			Device.WaitFor(() => false, 2);
 			Device.Pick(1);
-			Log(Device.Show());
-			Device.Tap("Done");
-			Device.WaitForPage("DocumentPage");
-			Log(Device.Show());
-			var dp = (DocumentPage)DeviceHost.CurrentPage;
-			Log("st=" + dp.DocumentExpense.ExpenseStatus + " pre=" + dp.DocumentExpense.PreApprovalStatus + " edit=" + dp.AllowEdit + " send=" + dp.DocumentExpense.NumberOfSendAttempt);
-			Device.Tap("Save");
-			Device.WaitForPage("StartPage");
-			Device.WaitFor(() => false, 5);
-			Log(Device.Show());
-			foreach (var err in AndroidStandIn.Phone.Errors) Log("ERR " + err);
-			Log(new System.Net.Http.HttpClient().GetStringAsync(ServerUrl + "/admin/documents").Result);
+			Device.Tap(DalrodexResources.HeaderAction_Done_Title);
+			AssertPage("DocumentPage");
+			Assert.Contains("Attachments (2)", Device.Show());
+			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
+			AssertPage("StartPage");
+			AssertAttachments(".pdf", ".png");
+		}
+
+		string WriteFile(string name, byte[] content)
+		{
+			Directory.CreateDirectory(DeviceFolder);
+			string path = Path.Combine(DeviceFolder, name);
+			File.WriteAllBytes(path, content);
+			return path;
+		}
+
+		/// <summary>Waits until the service holds one document with attachments of these extensions.</summary>
+		void AssertAttachments(params string[] extensions)
+		{
+			string documents = null;
+			bool found = Device.WaitFor(() =>
+			{
+				documents = new HttpClient().GetStringAsync(ServerUrl + "/admin/documents").GetAwaiter().GetResult();
+				var list = Newtonsoft.Json.Linq.JArray.Parse(documents);
+				return list.Count == 1 && list[0]["attachments"].Select(a => Path.GetExtension((string)a)).SequenceEqual(extensions);
+			});
+			Assert.True(found, "The service holds: " + documents);
 		}
 	}
 }

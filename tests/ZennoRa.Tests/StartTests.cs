@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ZennoRa.Tests
@@ -12,6 +13,30 @@ namespace ZennoRa.Tests
 			Launch("LoginPage");
 			Login("bob", "bob123");
 			AssertPage("StartPage");
+		}
+
+		/// <summary>Job 1: started again on the same device, a signed-in user with a PIN gets the PIN page; the PIN opens StartPage.</summary>
+		[Fact]
+		public void RestartOfASignedInUserAsksThePin()
+		{
+			InFreshApp(nameof(LogInWithPinAndClose));
+			if (InFreshApp()) return;
+			Launch("PinCodePage");
+			foreach (char digit in "2580")
+				Device.Tap((Device.Items().FindIndex(i => i.Text == digit.ToString()) + 1).ToString());
+			AssertPage("StartPage");
+			Assert.Contains("Nordlys Consulting", Device.Show());
+		}
+
+		/// <summary>The first app process of the restart: bob logs in and keeps a PIN (as SecuritySettingsPage stores it).</summary>
+		public void LogInWithPinAndClose()
+		{
+			Launch("LoginPage");
+			Login("bob", "bob123");
+			AssertPage("StartPage");
+			DataStructure.AppUserPinCode = "2580";
+			Task save = DataStructure.SaveDalrodexRegSettings();
+			Device.WaitFor(() => save.IsCompleted);
 		}
 	}
 }

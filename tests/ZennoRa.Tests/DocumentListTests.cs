@@ -1,0 +1,89 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Text.Json;
+using Xunit;
+using ZennoRa.Resx;
+
+namespace ZennoRa.Tests
+{
+	/// <summary>What the document tests share: bob's login and a saved expense.</summary>
+	public abstract class DocumentTest : DeviceTest
+	{
+		/// <summary>Logs bob in and waits for the service's field setup.</summary>
+		protected void LoginBob()
+		{
+			Launch("LoginPage");
+			Login("bob", "bob123");
+			AssertPage("StartPage");
+			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()), "No field setup was read from the service");
+		}
+
+		/// <summary>Creates an expense from the start page's Expense tile and saves it.</summary>
+		protected void SaveNewExpense(string payment, string amount, string expenseType)
+		{
+			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
+			AssertPage("DocumentPage");
+			Answer(payment);
+			Device.Type(1, amount);
+			Device.Tap("Expense Type");
+			AssertPage("LookupSearchPage");
+			Device.Tap(expenseType);
+			AssertPage("DocumentPage");
+			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
+			AssertPage("StartPage");
+		}
+
+		protected string[] Rows() => Device.Items().Where(i => i.Kind == "row").Select(i => i.Text).ToArray();
+	}
+
+	/// <summary>Job 9: the start screen's open and history lists, filtered, searched and refreshed from the service.</summary>
+	public class DocumentListTests : DocumentTest
+	{
+		/// <summary>The server stand-in's id of the user's document with that amount.</summary>
+		string ServerDocumentId(HttpClient client, double amount)
+		{
+			using var documents = JsonDocument.Parse(client.GetStringAsync(ServerUrl + "/admin/documents").GetAwaiter().GetResult());
+			return documents.RootElement.EnumerateArray()
+				.Where(d => double.TryParse(d.GetProperty("amountLCY").GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double a) && a == amount)
+				.Select(d => d.GetProperty("id").GetString()).FirstOrDefault();
+		}
+
+		[Fact]
+		public void OpenListIsFilteredSearchedAndRefreshedFromTheService()
+		{
+			if (InFreshApp()) return;
+			LoginBob();
+			SaveNewExpense(DalrodexResources.PaymentType_CashPrivate_Cap, "40", "TAXI | Taxi");
+			SaveNewExpense(DalrodexResources.PaymentType_CorporateCard_Cap, "250", "HOTEL | Hotel");
+
+			Device.Tap(DalrodexResources.StartPage_OpenLabel.ToUpper());
+			Assert.True(Device.WaitFor(() => Rows().Length == 2), "Expected both drafts in the open list:\n" + Device.Show());
+
+			// The filter hides the company-card expenses, and shows them again.
+			Device.Tap("FilterIcon_White.png");
+			string companyCard = DalrodexResources.FilterCaption_Expenses + " - " + DalrodexResources.PaymentType_CorporateCard_Cap;
+			Device.Tap(companyCard);
+			Assert.Equal(new[] { "40.00" }, Rows().Select(r => r.Split(" | ").Last()).ToArray());
+			Device.Tap(companyCard);
+			Assert.Equal(2, Rows().Length);
+			Device.Tap("FilterIcon_White.png");
+
+			// The search keeps the documents whose amount holds the typed text.
+			Device.Tap("search_white.png");
+			Device.Type(1, "250");
+			Assert.Equal(new[] { "250.00" }, Rows().Select(r => r.Split(" | ").Last()).ToArray());
+			Device.Tap("search_white.png");
+
+			// Both were uploaded; the service approves one, and a pull on the list brings that change.
+			using var client = new HttpClient();
+			string id = null;
+			Assert.True(Device.WaitFor(() => ServerDocumentId(client, 250) != null && (id = ServerDocumentId(client, 40)) != null), "The saved documents did not reach the service");
+			Assert.True(client.PostAsync(ServerUrl + "/admin/documents/" + id + "/status?value=approved", null).GetAwaiter().GetResult().IsSuccessStatusCode);
+			Device.Pull();
+			Assert.True(Device.WaitFor(() => Rows().Length == 1 && Rows()[0].EndsWith("250.00")), "The approved document is still open:\n" + Device.Show());
+			Device.Tap(DalrodexResources.StartPage_HistoryLabel.ToUpper());
+			Assert.True(Device.WaitFor(() => Rows().Length == 1 && Rows()[0].EndsWith("40.00")), "The approved document is not in the history:\n" + Device.Show());
+		}
+	}
+}
