@@ -97,6 +97,8 @@ namespace ZennoRa
                     ExpensesFolder.startPageInfoPart.UserNameSelected = DataStructure.AppUserId;
                     await ExpensesFolder.LoadExpensePageDefinition(false, true, true);
                     await RegisterPushNotificationAsync();
+                    // The activity's first OnResume came before the settings were read, so its login line is written now.
+                    await WriteLogin(false);
                 }
             }
             catch
@@ -201,9 +203,9 @@ namespace ZennoRa
 
         /// <summary>
         /// Registers this device for push notifications once per run, when signed in and the
-        /// platform has a push token.
+        /// platform has a push token (at start, on resume, and after a login's first load).
         /// </summary>
-        static async Task RegisterPushNotificationAsync()
+        internal static async Task RegisterPushNotificationAsync()
         {
             try
             {

@@ -564,11 +564,9 @@ namespace ZennoRa
                                                     this.dynFieldValues.Add(fieldname, fieldvalue);
                                                 }
                                                 break;
-                                            // Web booleans are skipped entirely, so such fields
-                                            // get no value from web data.
                                             case (int)DataStructure.DimLookupType.Boolean:
                                                 // Local data must be stored as true/false, not as 1/0
-                                                if (!fromWeb) this.dynFieldValues.Add(fieldname, fieldvalue);
+                                                this.dynFieldValues.Add(fieldname, fromWeb ? GetBooleanValue(fieldvalue).ToString() : fieldvalue);
                                                 break;
                                             default:
                                                 this.dynFieldValues.Add(fieldname, fieldvalue);
@@ -825,6 +823,7 @@ namespace ZennoRa
             string tmpExpenseXml = await FileHelper.ReadTextAsync(this.Filename);
             if (!string.IsNullOrEmpty(tmpExpenseXml))
                 await this.ParseExpenseXml(tmpExpenseXml, false, false);
+            SetListLineValues();
         }
     }//class Expense
 }//namespace

@@ -427,6 +427,8 @@ namespace ZennoRa
                 ExpenseLineDescription = string.IsNullOrEmpty(PerDiemDescription) ? Description : PerDiemDescription;
             else
                 ExpenseLineDescription = string.IsNullOrEmpty(Description) ? ExpenseType : Description;
+            // A completed document can be marked as reconciled, and back, from its row's menu.
+            ReconcileLineActionDescription = !IsHistoryDocument ? string.Empty : IsReconciled ? Resx.DalrodexResources.ReconcileDocument_Undo_Action : Resx.DalrodexResources.ReconcileDocument_Action;
             if (IsSettlement)
             {
                 ValueUnitCaption = string.Empty;

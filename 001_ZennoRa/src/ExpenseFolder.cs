@@ -45,7 +45,8 @@ namespace ZennoRa
         public bool IncomingFileRecieved { get => Get<bool>(nameof(IncomingFileRecieved)); set => Set(nameof(IncomingFileRecieved), value); }
         public bool MetadataIsLoading { get => Get<bool>(nameof(MetadataIsLoading)); set => Set(nameof(MetadataIsLoading), value); }
         public string NoOfExpensesDownloaded { get => Get<string>(nameof(NoOfExpensesDownloaded), string.Empty); set => Set(nameof(NoOfExpensesDownloaded), value); }
-        public int OpenPinCodeLoginPage { get => Get<int>(nameof(OpenPinCodeLoginPage)); set => Set(nameof(OpenPinCodeLoginPage), value); }
+        // Raised on a change only: StartPage's handler sets it back to 0 itself.
+        public int OpenPinCodeLoginPage { get => Get<int>(nameof(OpenPinCodeLoginPage)); set { if (value != OpenPinCodeLoginPage) Set(nameof(OpenPinCodeLoginPage), value); } }
         public bool PushNotificationReceived { get => Get<bool>(nameof(PushNotificationReceived)); set => Set(nameof(PushNotificationReceived), value); }
         public bool PushNotificationReceivedWhenAppIsActive { get => Get<bool>(nameof(PushNotificationReceivedWhenAppIsActive)); set => Set(nameof(PushNotificationReceivedWhenAppIsActive), value); }
         public string PushNotificationRegistationSuccessMsg { get => Get<string>(nameof(PushNotificationRegistationSuccessMsg), string.Empty); set => Set(nameof(PushNotificationRegistationSuccessMsg), value); }
@@ -648,6 +649,8 @@ namespace ZennoRa
                         await GetHistoryDataFromOnline();
                     }
                     UploadExpensesAsync();
+                    // Signed in: the device registers for the user's push notifications (once per run).
+                    await App.RegisterPushNotificationAsync();
                 }
                 await RefreshDocumentList(ActiveGroupDefinition, false);
             }

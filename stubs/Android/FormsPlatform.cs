@@ -340,7 +340,10 @@ namespace Xamarin.Forms.Platform.Android
 		{
 			var current = CurrentPage;
 			if (current != null)
+			{
 				HookPickers(current);
+				ShowCells(current);
+			}
 			foreach (var page in ShownPages().ToList())
 				if (!page.IsPlatformEnabled)
 					page.IsPlatformEnabled = true;
@@ -388,6 +391,30 @@ namespace Xamarin.Forms.Platform.Android
 			}
 			foreach (var child in ((IElementController)element).LogicalChildren)
 				HookPickers(child);
+		}
+
+		static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Cell, object> shownCells = new System.Runtime.CompilerServices.ConditionalWeakTable<Cell, object>();
+
+		/// <summary>As the list renderers do for the rows they put on screen: each row's cell gets Appearing
+		/// (Cell.SendAppearing) once.</summary>
+		static void ShowCells(Element element)
+		{
+			if (element is VisualElement visual && !visual.IsVisible)
+				return;
+			if (element is ListView list)
+			{
+				var rows = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
+				var cells = list.IsGroupingEnabled ? Enumerable.Range(0, rows.Count).SelectMany(g => rows.GetGroup(g).Cast<Cell>()) : rows.Cast<Cell>();
+				foreach (var cell in cells.ToList())
+					if (!shownCells.TryGetValue(cell, out _))
+					{
+						shownCells.Add(cell, null);
+						cell.SendAppearing();
+					}
+				return;
+			}
+			foreach (var child in ((IElementController)element).LogicalChildren)
+				ShowCells(child);
 		}
 
 		static void PickerFocusChangeRequested(object sender, VisualElement.FocusRequestArgs e)

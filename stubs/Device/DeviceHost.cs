@@ -82,6 +82,10 @@ namespace ZennoRa.Device
 		public static Intent ViewIntent(string file) => Phone.ViewIntent(file, MimeType(file));
 		public static Intent NotificationIntent(IDictionary<string, string> data) => Phone.NotificationIntent(data);
 
+		/// <summary>A notification's data as typed: "documentid=...,companyGuid=...,notificationStatus=1".</summary>
+		public static IDictionary<string, string> NotificationData(string typed) =>
+			typed.Split(',').Select(p => p.Split(new[] { '=' }, 2)).ToDictionary(p => p[0].Trim(), p => p.Length > 1 ? p[1].Trim() : string.Empty);
+
 		static string MimeType(string file)
 		{
 			switch (Path.GetExtension(file).ToLowerInvariant())
@@ -336,7 +340,7 @@ namespace ZennoRa.Device
 		}
 
 		/// <summary>For each level from the view up to the page: the tap recognizers of that level (its own, or those of a
-		/// box laid over it in an absolute layout or grid).</summary>
+		/// box laid over it in an absolute layout or grid; an icon laid beside it is tapped by its own image).</summary>
 		static IEnumerable<List<(View, TapGestureRecognizer)>> TapTargets(View view)
 		{
 			for (Element e = view; e is View v; e = e.Parent)
@@ -346,7 +350,7 @@ namespace ZennoRa.Device
 					yield return own;
 				if ((v.Parent is AbsoluteLayout || v.Parent is Grid) && v.Parent is Layout<View> parent)
 				{
-					var over = parent.Children.Skip(parent.Children.IndexOf(v) + 1).Where(o => o.IsVisible && !HasText(o)).Select(Taps).FirstOrDefault(t => t.Count > 0);
+					var over = parent.Children.Skip(parent.Children.IndexOf(v) + 1).Where(o => o.IsVisible && !HasText(o) && !HasImage(o)).Select(Taps).FirstOrDefault(t => t.Count > 0);
 					if (over != null)
 						yield return over;
 				}
@@ -383,7 +387,8 @@ namespace ZennoRa.Device
 			if (list == null || !list.IsPullToRefreshEnabled)
 				throw new InvalidOperationException("Nothing on the page can be pulled to refresh\n" + Show());
 			((IListViewController)list).SendRefreshing();
-			Pump();
+			// The user waits for the spinner to go.
+			WaitFor(() => !list.IsRefreshing);
 		}
 
 		static IEnumerable<ListView> Lists(Element element) => element == null ? Enumerable.Empty<ListView>() : element is ListView list ? new[] { list }
@@ -459,9 +464,10 @@ namespace ZennoRa.Device
 					case "resume": Resume(); break;
 					case "share": Start(ShareIntent(arg)); break;
 					case "view": Start(ViewIntent(arg)); break;
+					case "notify": Start(NotificationIntent(NotificationData(arg))); break;
 					case "answer": Answer(arg); break;
 					default:
-						return "commands: show | tap CAPTION-or-N | hold CAPTION-or-N | type N TEXT | pick N | pull | back | pause | resume | share FILE | view FILE | answer TEXT | quit";
+						return "commands: show | tap CAPTION-or-N | hold CAPTION-or-N | type N TEXT | pick N | pull | back | pause | resume | share FILE | view FILE | notify KEY=VALUE,KEY=VALUE | answer TEXT | quit";
 				}
 			}
 			catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException || ex is FormatException || ex is IOException)

@@ -30,7 +30,7 @@ namespace ZennoRa.Device
 			else if (options.ContainsKey("view"))
 				host.Start(DeviceHost.ViewIntent(options["view"]));
 			else if (options.ContainsKey("notification"))
-				host.Start(DeviceHost.NotificationIntent(options["notification"].Split(',').Select(p => p.Split(new[] { '=' }, 2)).ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : string.Empty)));
+				host.Start(DeviceHost.NotificationIntent(DeviceHost.NotificationData(options["notification"])));
 			else
 				host.Start(DeviceHost.LauncherIntent());
 			// The start page checks the login 2 s after it is built; the user looks once that has happened.

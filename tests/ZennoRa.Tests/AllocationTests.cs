@@ -53,6 +53,43 @@ namespace ZennoRa.Tests
 			Assert.Equal(new[] { 120d, 80d }, amounts);
 		}
 
+		[Fact]
+		public void LineAboveHeaderIsRefusedAndNewHeaderAmountDropsLines()
+		{
+			if (InFreshApp()) return;
+			Launch("LoginPage");
+			Login("bob", "bob123");
+			AssertPage("StartPage");
+			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()), "No field setup was read from the service");
+
+			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
+			AssertPage("DocumentPage");
+			Answer("Cash/Private Card");
+			Device.Type(1, "200");
+			Device.Tap(DalrodexResources.Allocation_AddAllocationCaption);
+			AssertPage("AllocationsPage");
+			Device.Tap("plus_white.png");
+			AssertPage("DocumentPage");
+
+			// A line larger than the expense is refused.
+			Device.Type(1, "250");
+			Assert.True(Device.WaitFor(() => Device.Dialogs.Count > 0), "No message for a line above the expense:\n" + Device.Show());
+			Assert.Equal(string.Format(DalrodexResources.Allocation_AmountToBig_Err, "200.00"), Device.Dialogs[0].Message);
+			Device.Answer(DalrodexResources.Message_OK);
+			Device.Type(1, "80");
+			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
+			AssertPage("AllocationsPage");
+			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
+			AssertPage("DocumentPage");
+			Assert.Contains(string.Format(DalrodexResources.Allocation_NumberOfAllocationLines, 2), Device.Show());
+
+			// A new expense amount, once confirmed, drops the lines.
+			Device.Type(1, "300");
+			Answer(DalrodexResources.MessageConfirm_Yes);
+			Assert.True(Device.WaitFor(() => Device.Show().Contains(DalrodexResources.Allocation_AddAllocationCaption)), "The lines stayed:\n" + Device.Show());
+			Assert.DoesNotContain(string.Format(DalrodexResources.Allocation_NumberOfAllocationLines, 2), Device.Show());
+		}
+
 		/// <summary>The first document of that kind as the service answers GetDocument for bob, or null.</summary>
 		internal static XElement ServiceDocument(string serverUrl, string kind)
 		{

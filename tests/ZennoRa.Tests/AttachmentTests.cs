@@ -1,97 +1,160 @@
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using SkiaSharp;
 using Xunit;
-using ZennoRa.Device;
 using ZennoRa.Resx;
 
 namespace ZennoRa.Tests
 {
+	/// <summary>Jobs 12, 13 and 19: what goes onto an expense from the device (photos, files, quick images, contacts).</summary>
 	public class AttachmentTests : DeviceTest
 	{
-		static System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
-		static void Log(string s) => File.AppendAllText("/tmp/attachments-log.txt", sw.ElapsedMilliseconds + " " + s + "\n");
-
-		string Jpeg(string name, int w, int h)
-		{
-			Directory.CreateDirectory(DeviceFolder);
-			string path = Path.Combine(DeviceFolder, name);
-			File.WriteAllBytes(path, SKImage.FromBitmap(new SKBitmap(w, h)).Encode(SKEncodedImageFormat.Jpeg, 90).ToArray());
-			return path;
-		}
-
+		/// <summary>Job 12: attachments from the camera, the gallery and the file picker; thumbnails, view and delete.</summary>
 		[Fact]
-		public void Explore()
+		public void PhotoGalleryAndFileAttachViewDeleteAndUpload()
 		{
 			if (InFreshApp()) return;
 			Launch("LoginPage");
-			Log("step: Launch('LoginPage');");
 			Login("bob", "bob123");
-			Log("step: Login('bob', 'bob123');");
 			AssertPage("StartPage");
-			Log("step: AssertPage('StartPage');");
-			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()));
+			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()), "No field setup was read from the service");
 			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
-			Log("step: Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);");
 			AssertPage("DocumentPage");
-			Log("step: AssertPage('DocumentPage');");
 			Answer("Cash/Private Card");
-			Log("step: Answer('Cash/Private Card');");
-			Plugin.Media.CrossMedia.NextPhotoPaths.Add(Jpeg("cam.jpg", 60, 80));
+
+			Plugin.Media.CrossMedia.NextPhotoPaths.Add(WriteFile("camera.jpg", Jpeg(60, 80)));
 			Device.Tap("camera_lightblue.png");
-			Log("step: Device.Tap('camera_lightblue.png');");
 			Answer(DalrodexResources.MessageConfirm_No);
-			Log("step: Answer(DalrodexResources.MessageConfirm_No);");
-			Device.WaitFor(() => Device.Show().Contains("Attachments (1)"));
-			Log("step: Device.WaitFor(() => Device.Show().Contains('Attachments (1)'));");
-			Plugin.Media.CrossMedia.NextPhotoPaths.Add(Jpeg("gal.jpg", 80, 60));
-			{
-				var ui = AndroidStandIn.Phone.UiThread;
-				var q = (System.Collections.Concurrent.BlockingCollection<System.Action>)ui.GetType().GetField("queue", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(ui);
-				for (int k = 0; k < 15; k++)
-				{
-					System.Threading.Thread.Sleep(100);
-					foreach (var a in q.ToArray())
-					{
-						var tgt = a.Target;
-						string desc = a.Method.Name;
-						if (tgt != null) foreach (var f in tgt.GetType().GetFields()) { var v = f.GetValue(tgt); desc += " " + f.Name + "=" + (v is System.Delegate dd ? dd.Method.DeclaringType + "." + dd.Method.Name + "/" + dd.Target?.GetType() + string.Concat((dd.Target?.GetType().GetFields() ?? new System.Reflection.FieldInfo[0]).Select(ff => { var vv = ff.GetValue(dd.Target); return " " + ff.Name + "=" + (vv is System.Delegate d3 ? d3.Method.DeclaringType + "." + d3.Method.Name + "/" + d3.Target?.GetType() + string.Concat((d3.Target?.GetType().GetFields() ?? new System.Reflection.FieldInfo[0]).Select(f4 => " " + f4.Name + "=" + ((f4.GetValue(d3.Target) as System.ComponentModel.PropertyChangedEventArgs)?.PropertyName))) : "" + vv); })) : v?.GetType().ToString() + ":" + v); }
-						Log("Q " + desc);
-					}
-					Device.Pump(); 
-				}
-			}
+			AssertShows("Attachments (1)");
+			Plugin.Media.CrossMedia.NextPhotoPaths.Add(WriteFile("gallery.jpg", Jpeg(80, 60)));
 			Device.Tap("attachment_lightblue.png");
-			Log("step: Device.Tap('attachment_lightblue.png');");
 			Answer(DalrodexResources.ToolbarButton_BrowseCameraRoll);
-			Log("step: Answer(DalrodexResources.ToolbarButton_BrowseCameraRoll);");
-			Device.WaitFor(() => Device.Show().Contains("Attachments (2)"));
-			Log("step: Device.WaitFor(() => Device.Show().Contains('Attachments (2)'));");
-			File.WriteAllText(Path.Combine(DeviceFolder, "doc.pdf"), "%PDF-1.4\n%%EOF\n");
-			Xamarin.Essentials.FilePicker.NextPickedFilePaths.Add(Path.Combine(DeviceFolder, "doc.pdf"));
+			AssertShows("Attachments (2)");
+			Xamarin.Essentials.FilePicker.NextPickedFilePaths.Add(WriteFile("invoice.pdf", System.Text.Encoding.ASCII.GetBytes("%PDF-1.4\n%%EOF\n")));
 			Device.Tap("attachment_lightblue.png");
-			Log("step: Device.Tap('attachment_lightblue.png');");
 			Answer(DalrodexResources.ToolbarButton_BrowseFiles);
-			Log("step: Answer(DalrodexResources.ToolbarButton_BrowseFiles);");
-			Device.WaitFor(() => Device.Show().Contains("Attachments (3)"));
-			Log("step: Device.WaitFor(() => Device.Show().Contains('Attachments (3)'));");
-			Log(Device.Show());
+			AssertShows("Attachments (3)");
+
+			// The thumbnails: a tap on the camera photo's opens it, where it is deleted; a long press on the PDF's deletes it.
 			Device.Tap("Attachments (");
-			Log("step: Device.Tap('Attachments (');");
-			Log(Device.Show());
+			Assert.Equal(2, Device.Items().Count(i => i.Text.EndsWith(".thm")));
 			Device.Tap(".thm");
-			Log("step: Device.Tap('.thm');");
-			Log(Device.Show());
+			AssertPage("ImagePage");
 			Device.Tap(DalrodexResources.HeaderAction_Delete_Title);
-			Log("step: Device.Tap(DalrodexResources.HeaderAction_Delete_Title);");
-			Log(Device.Show());
+			AssertPage("DocumentPage");
+			AssertShows("Attachments (2)");
 			Device.Hold("PDFDoc.png");
-			Log("step: Device.Hold('PDFDoc.png');");
-			Log(Device.Show());
 			Answer(DalrodexResources.Attachment_DeleteAttachment_Title);
-			Log("step: Answer(DalrodexResources.Attachment_DeleteAttachment_Title);");
-			Log(Device.Show());
-			foreach (var err in AndroidStandIn.Phone.Errors) Log("ERR " + err);
+			AssertShows("Attachments (1)");
+
+			// Saved, the expense reaches the service with the one photo left.
+			Device.Type(1, "42.00");
+			Device.Tap("Expense Type");
+			Device.Pick(2);
+			Device.Tap("Department");
+			Device.Pick(2);
+			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
+			AssertPage("StartPage");
+			string documents = null;
+			Assert.True(Device.WaitFor(() => (documents = new HttpClient().GetStringAsync(ServerUrl + "/admin/documents").GetAwaiter().GetResult()).Contains(".jpg")), "The service holds: " + documents);
+			var attachments = Newtonsoft.Json.Linq.JArray.Parse(documents)[0]["attachments"];
+			Assert.Single(attachments);
 		}
+
+		/// <summary>Job 19: a receipt snapped from the start page without a document is browsed and attached to a new expense.</summary>
+		[Fact]
+		public void QuickImageFromStartPageAttachesToNewExpense()
+		{
+			if (InFreshApp()) return;
+			Launch("LoginPage");
+			Login("bob", "bob123");
+			AssertPage("StartPage");
+			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()), "No field setup was read from the service");
+
+			Plugin.Media.CrossMedia.NextPhotoPaths.Add(WriteFile("receipt.jpg", Jpeg(60, 80)));
+			Device.Tap(DalrodexResources.StartPage_CreatLabel);
+			Device.Tap("camera_darkblue.png");
+			Device.Tap(DalrodexResources.Message_OK);
+			Assert.True(Device.WaitFor(() => Plugin.Media.CrossMedia.NextPhotoPaths.Count == 0), "The camera was not opened");
+
+			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
+			AssertPage("DocumentPage");
+			Answer("Cash/Private Card");
+			Device.Tap("quickimagelist_white.png");
+			AssertPage("BrowseQuickImagePage");
+			Device.Pick(1);
+			Device.Tap(DalrodexResources.HeaderAction_Done_Title);
+			AssertPage("DocumentPage");
+			AssertShows("Attachments (1)");
+			Device.Tap("Attachments (");
+			Assert.Contains(Device.Items(), i => i.Kind == "image" && i.Text.Contains("QuickImage") && i.Text.EndsWith(".thm"));
+
+			// Saved with the expense, the quick image leaves the quick images: the next expense offers none.
+			Device.Type(1, "9.50");
+			Device.Tap("Expense Type");
+			Device.Pick(4);
+			Device.Tap("Department");
+			Device.Pick(2);
+			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
+			AssertPage("StartPage");
+			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
+			AssertPage("DocumentPage");
+			Answer("Cash/Private Card");
+			Assert.DoesNotContain("quickimagelist_white.png", Device.Show());
+		}
+
+		/// <summary>Job 13: an attendee searched among the device's contacts goes onto the expense and is saved with it.</summary>
+		[Fact]
+		public void AttendeeFromContactsIsSavedWithExpense()
+		{
+			if (InFreshApp()) return;
+			AndroidStandIn.Phone.Contacts.Add(new AndroidStandIn.PhoneContact { Id = "1", FirstName = "Karen", LastName = "Blixen", Company = "Rungsted AS" });
+			AndroidStandIn.Phone.Contacts.Add(new AndroidStandIn.PhoneContact { Id = "2", FirstName = "Niels", LastName = "Bohr", Company = "Institute" });
+			Launch("LoginPage");
+			Login("bob", "bob123");
+			AssertPage("StartPage");
+			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()), "No field setup was read from the service");
+			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
+			AssertPage("DocumentPage");
+			Answer("Cash/Private Card");
+
+			Device.Tap("Attendees");
+			AssertPage("AttendeesAddedPage");
+			Device.Tap(DalrodexResources.HeaderAction_Add_Title);
+			Answer(DalrodexResources.ActionMenu_ListOfContacts);
+			AssertPage("ContactSearchPage");
+			Assert.Equal(2, Device.Items().Count(i => i.Kind == "row"));
+			Device.Type(1, "Bli");
+			Assert.Single(Device.Items(), i => i.Kind == "row");
+			Device.Pick(1);
+			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
+			AssertPage("AttendeesAddedPage");
+			Assert.Contains("Karen Blixen | Rungsted AS", Device.Show());
+			Device.Tap(DalrodexResources.HeaderAction_Back_Title);
+			AssertPage("DocumentPage");
+
+			Device.Type(1, "80.00");
+			Device.Tap("Expense Type");
+			Device.Pick(3);
+			Device.Tap("Department");
+			Device.Pick(2);
+			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
+			AssertPage("StartPage");
+			var saved = App.ExpensesFolder.draftList.Concat(App.ExpensesFolder.submittedList).Concat(App.ExpensesFolder.reminderList).Single();
+			Assert.Equal(new[] { "Karen Blixen/Rungsted AS" }, saved.attendeeList.Select(a => a.Name + "/" + a.Company));
+		}
+
+		static byte[] Jpeg(int width, int height) => SKImage.FromBitmap(new SKBitmap(width, height)).Encode(SKEncodedImageFormat.Jpeg, 90).ToArray();
+
+		string WriteFile(string name, byte[] content)
+		{
+			Directory.CreateDirectory(DeviceFolder);
+			string path = Path.Combine(DeviceFolder, name);
+			File.WriteAllBytes(path, content);
+			return path;
+		}
+
+		void AssertShows(string text) => Assert.True(Device.WaitFor(() => Device.Show().Contains(text)), "Expected \"" + text + "\", the device shows:\n" + Device.Show());
 	}
 }

@@ -8,7 +8,7 @@ using ZennoRa.Resx;
 namespace ZennoRa.Tests
 {
 	/// <summary>What the document tests share: bob's login and a saved expense.</summary>
-	public abstract class DocumentTest : DeviceTest
+	public abstract class SavedExpenseTest : DeviceTest
 	{
 		/// <summary>Logs bob in and waits for the service's field setup.</summary>
 		protected void LoginBob()
@@ -20,12 +20,17 @@ namespace ZennoRa.Tests
 		}
 
 		/// <summary>Creates an expense from the start page's Expense tile and saves it.</summary>
-		protected void SaveNewExpense(string payment, string amount, string expenseType)
+		protected void SaveNewExpense(string payment, string amount, string expenseType, DateTime? date = null)
 		{
 			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
 			AssertPage("DocumentPage");
 			Answer(payment);
 			Device.Type(1, amount);
+			if (date != null)
+			{
+				Device.Tap("Document Date");
+				Answer(date.Value.ToString("yyyy-MM-dd"));
+			}
 			Device.Tap("Expense Type");
 			AssertPage("LookupSearchPage");
 			Device.Tap(expenseType);
@@ -38,8 +43,10 @@ namespace ZennoRa.Tests
 	}
 
 	/// <summary>Job 9: the start screen's open and history lists, filtered, searched and refreshed from the service.</summary>
-	public class DocumentListTests : DocumentTest
+	public class DocumentListTests : SavedExpenseTest
 	{
+		string[] Amounts() => Rows().Select(r => r.Split(" | ").Last()).ToArray();
+
 		/// <summary>The server stand-in's id of the user's document with that amount.</summary>
 		string ServerDocumentId(HttpClient client, double amount)
 		{
@@ -54,7 +61,7 @@ namespace ZennoRa.Tests
 		{
 			if (InFreshApp()) return;
 			LoginBob();
-			SaveNewExpense(DalrodexResources.PaymentType_CashPrivate_Cap, "40", "TAXI | Taxi");
+			SaveNewExpense(DalrodexResources.PaymentType_CashPrivate_Cap, "40", "TAXI | Taxi", DateTime.Today.AddDays(-10));
 			SaveNewExpense(DalrodexResources.PaymentType_CorporateCard_Cap, "250", "HOTEL | Hotel");
 
 			Device.Tap(DalrodexResources.StartPage_OpenLabel.ToUpper());
@@ -64,15 +71,18 @@ namespace ZennoRa.Tests
 			Device.Tap("FilterIcon_White.png");
 			string companyCard = DalrodexResources.FilterCaption_Expenses + " - " + DalrodexResources.PaymentType_CorporateCard_Cap;
 			Device.Tap(companyCard);
-			Assert.Equal(new[] { "40.00" }, Rows().Select(r => r.Split(" | ").Last()).ToArray());
+			Assert.Equal(new[] { "40.00" }, Amounts());
 			Device.Tap(companyCard);
-			Assert.Equal(2, Rows().Length);
+			Assert.Equal(new[] { "250.00", "40.00" }, Amounts());
+			// Sorted by document date, newest first, and on the user's choice oldest first.
+			Device.Tap(DalrodexResources.FilterCaption_SortAscending);
+			Assert.Equal(new[] { "40.00", "250.00" }, Amounts());
 			Device.Tap("FilterIcon_White.png");
 
 			// The search keeps the documents whose amount holds the typed text.
 			Device.Tap("search_white.png");
 			Device.Type(1, "250");
-			Assert.Equal(new[] { "250.00" }, Rows().Select(r => r.Split(" | ").Last()).ToArray());
+			Assert.Equal(new[] { "250.00" }, Amounts());
 			Device.Tap("search_white.png");
 
 			// Both were uploaded; the service approves one, and a pull on the list brings that change.
@@ -84,6 +94,34 @@ namespace ZennoRa.Tests
 			Assert.True(Device.WaitFor(() => Rows().Length == 1 && Rows()[0].EndsWith("250.00")), "The approved document is still open:\n" + Device.Show());
 			Device.Tap(DalrodexResources.StartPage_HistoryLabel.ToUpper());
 			Assert.True(Device.WaitFor(() => Rows().Length == 1 && Rows()[0].EndsWith("40.00")), "The approved document is not in the history:\n" + Device.Show());
+		}
+
+		/// <summary>The history's filter on documents read back from the service: its status section (shown once the history holds
+		/// two statuses) hides the rejected ones, and its type section tells cash from company-card expenses.</summary>
+		[Fact]
+		public void HistoryFilterSortsOutStatusesAndPaymentTypes()
+		{
+			if (InFreshApp()) return;
+			LoginBob();
+			SaveNewExpense(DalrodexResources.PaymentType_CashPrivate_Cap, "40", "TAXI | Taxi");
+			SaveNewExpense(DalrodexResources.PaymentType_CorporateCard_Cap, "250", "HOTEL | Hotel");
+			using var client = new HttpClient();
+			string rejected = null, submitted = null;
+			Assert.True(Device.WaitFor(() => (rejected = ServerDocumentId(client, 40)) != null && (submitted = ServerDocumentId(client, 250)) != null), "The saved documents did not reach the service");
+			client.PostAsync(ServerUrl + "/admin/documents/" + rejected + "/status?value=rejected", null).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+			client.PostAsync(ServerUrl + "/admin/documents/" + submitted + "/status?value=notreleased", null).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+
+			Device.Tap(DalrodexResources.StartPage_OpenLabel.ToUpper());
+			Device.Pull();
+			Assert.True(Device.WaitFor(() => Rows().Length == 0), "The completed documents are still open:\n" + Device.Show());
+			Device.Tap(DalrodexResources.StartPage_HistoryLabel.ToUpper());
+			Assert.True(Device.WaitFor(() => Rows().Length == 2), "Expected both documents in the history:\n" + Device.Show());
+			Device.Tap("FilterIcon_White.png");
+			Device.Tap(DalrodexResources.ExpenseState_Rejected);
+			Assert.Equal(new[] { "250.00" }, Amounts());
+			Device.Tap(DalrodexResources.ExpenseState_Rejected);
+			Device.Tap(DalrodexResources.FilterCaption_Expenses + " - " + DalrodexResources.PaymentType_CorporateCard_Cap);
+			Assert.Equal(new[] { "40.00" }, Amounts());
 		}
 	}
 }

@@ -52,6 +52,39 @@ namespace ZennoRa.Tests
 			AssertAttachments(".pdf", ".png");
 		}
 
+		/// <summary>An Office file opened with the app (ACTION_VIEW): it asks where the file goes, refuses Next without a choice
+		/// and an existing document while none is open, and puts it into a new expense.</summary>
+		[Fact]
+		public void ViewedOfficeFileNeedsAChoiceAndAnOpenDocument()
+		{
+			if (InFreshApp()) return;
+			Launch("LoginPage");
+			Login("bob", "bob123");
+			AssertPage("StartPage");
+			Device.Start(DeviceHost.ViewIntent(WriteFile("budget.xlsx", new byte[] { 0x50, 0x4B, 3, 4, 20, 0 })));
+			AssertPage("IncomingFileStart");
+			Device.Tap(DalrodexResources.HeaderAction_Next_Title);
+			AssertAlert(DalrodexResources.IncomingFile_ChooseWhereToAddAttachment_Err);
+			Device.Tap(DalrodexResources.IncomingFile_AddToExistingExpense_Caption);
+			Device.Tap(DalrodexResources.HeaderAction_Next_Title);
+			AssertAlert(DalrodexResources.IncomingFile_NoExistingFileDocument_Err);
+			AssertPage("IncomingFileStart");
+
+			Device.Tap(DalrodexResources.IncomingFile_AddToNewExpense_Caption);
+			Device.Tap(DalrodexResources.HeaderAction_Next_Title);
+			AssertPage("DocumentPage");
+			AssertShows("Attachments (1)");
+		}
+
+		void AssertAlert(string message)
+		{
+			Assert.True(Device.WaitFor(() => Device.Dialogs.Count > 0), "Expected an alert, the device shows:\n" + Device.Show());
+			Assert.Equal(message, Device.Dialogs[0].Message);
+			Device.Answer(DalrodexResources.Message_OK);
+		}
+
+		void AssertShows(string text) => Assert.True(Device.WaitFor(() => Device.Show().Contains(text)), "Expected \"" + text + "\", the device shows:\n" + Device.Show());
+
 		string WriteFile(string name, byte[] content)
 		{
 			Directory.CreateDirectory(DeviceFolder);

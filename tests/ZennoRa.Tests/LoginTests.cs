@@ -146,6 +146,10 @@ namespace ZennoRa.Tests
 			Assert.False(DataStructure.IsLoginToService(false));
 			Assert.Contains(DalrodexResources.Button_Login, Device.Show());
 			Assert.Contains("IsLoggedIn=\"false\"", Settings());
+			// Login is required to continue: the back button stays on LoginPage.
+			Device.Back();
+			Assert.Equal("LoginPage", Device.PageName);
+			Assert.Contains(DalrodexResources.LoginIsRequiredToContinue_Msg, AndroidStandIn.Phone.Toasts);
 		}
 
 		/// <summary>Job 25: a pause writes the logout and saves the settings, a resume writes the login; the PIN is
@@ -164,7 +168,7 @@ namespace ZennoRa.Tests
 			Assert.Contains(";LOGOUT;", ActivityLog());
 			Device.Resume();
 			Assert.Contains(";LOGIN;", ActivityLog());
-			Assert.False(Device.WaitForPage("PinCodePage", 3), Device.Show());
+			Assert.Equal("StartPage", Device.PageName);
 
 			Device.Pause();
 			// The phone lies unused for longer than the delay.

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using AndroidStandIn;
 using Xunit;
@@ -11,8 +10,6 @@ namespace ZennoRa.Tests
 	/// <summary>Jobs 6 and 7: the PIN code and fingerprint unlock, changing and requesting a password.</summary>
 	public class SecurityTests : DeviceTest
 	{
-		static void Log(string s) => File.AppendAllText("/tmp/security-log.txt", System.DateTime.Now.ToString("mm:ss ") + s + "\n");
-
 		/// <summary>Taps the nth item of that kind (and text, when given).</summary>
 		void TapItem(string kind, string text, int nth = 1)
 		{
@@ -62,6 +59,7 @@ namespace ZennoRa.Tests
 			// Fingerprint on: refused while none is enrolled, then on after one scan.
 			Phone.FingerprintEnrolled = false;
 			TapItem("switch", null, 2);
+			Assert.Contains(DalrodexResources.Touch_NoFingerprintAnrolled, Device.Dialogs.FirstOrDefault()?.Message);
 			Answer(DalrodexResources.Message_OK);
 			Assert.False(DataStructure.TouchIdEnabled);
 			Phone.FingerprintEnrolled = true;
@@ -75,36 +73,35 @@ namespace ZennoRa.Tests
 			AssertPage("SecuritySettingsPage");
 			Assert.Equal("5678", DataStructure.AppUserPinCode);
 
-			// Unlock after a restart: a finger that does not match leaves the PIN to type.
+			// Unlock after a pause: a finger that does not match leaves the PIN to type.
 			Phone.FingerprintMatches = false;
 			ComeBackLater();
 			AssertPage("PinCodePage");
-			Log("stack " + string.Join(",", Xamarin.Forms.Application.Current.MainPage.Navigation.NavigationStack.Select(p => p.GetType().Name)) + " modal " + string.Join(",", Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.Select(p => p.GetType().Name)) + " pin=" + DataStructure.AppUserPinCode);
 			Pin("5678");
-			Device.WaitFor(() => false, 2);
-			Log(Device.Show());
-			Log("stack " + string.Join(",", Xamarin.Forms.Application.Current.MainPage.Navigation.NavigationStack.Select(p => p.GetType().Name)) + " modal " + string.Join(",", Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.Select(p => p.GetType().Name)));
-			AssertPage("StartPage");
-			// A matching finger unlocks by itself.
+			AssertPage("SecuritySettingsPage");
+			// A matching finger unlocks by itself: the PIN page is asked for and closes.
 			Phone.FingerprintMatches = true;
 			ComeBackLater();
-			Log(Device.Show());
-			AssertPage("StartPage");
-			Log(Device.Show());
+			Assert.True(Device.WaitFor(() => DataStructure.LastLogoutTime > DateTime.Now.AddMinutes(-1)), "The PIN was not asked after the pause");
+			Assert.True(Device.WaitFor(() => Xamarin.Forms.Application.Current.MainPage.Navigation.NavigationStack.Last() is SecuritySettingsPage), Device.Show());
 
 			// PIN off: the PIN confirms it, and the fingerprint goes off with it.
-			OpenSecuritySettings();
 			TapItem("switch", null, 1);
 			AssertPage("PinCodePage");
 			Pin("5678");
 			AssertPage("SecuritySettingsPage");
 			Assert.Equal(string.Empty, DataStructure.AppUserPinCode);
 			Assert.False(DataStructure.TouchIdEnabled);
-			Log(Device.Show());
+		}
+
+		string ServerPassword(string user)
+		{
+			string users = new System.Net.Http.HttpClient().GetStringAsync(ServerUrl + "/admin/users").GetAwaiter().GetResult();
+			return Newtonsoft.Json.Linq.JArray.Parse(users).First(u => (string)u["id"] == user)["password"].ToString();
 		}
 
 		[Fact]
-		public void ExplorePassword()
+		public void PasswordIsChangedThenANewOneRequested()
 		{
 			if (InFreshApp()) return;
 			Launch("LoginPage");
@@ -112,21 +109,69 @@ namespace ZennoRa.Tests
 			AssertPage("StartPage");
 			OpenSecuritySettings();
 			Device.Tap(DalrodexResources.PasswordLabel);
-			Log(Device.Show());
+			AssertPage("ChangePasswordPage");
 			Device.Type(1, "bob123");
 			Device.Type(2, "Secret123");
 			Device.Type(3, "Secret123");
-			Log(Device.Show());
-			Device.Tap("Change");
-			Device.WaitFor(() => Device.Dialogs.Count > 0, 10);
-			Log(Device.Show());
-			Log(new System.Net.Http.HttpClient().GetStringAsync(ServerUrl + "/admin/users").Result);
-			Device.Answer("OK");
-			Log(Device.Show());
+			Device.Tap(DalrodexResources.ChangePassword_Change_Caption);
+			Answer(DalrodexResources.Message_OK);
+			AssertPage("SecuritySettingsPage");
+			Assert.Equal("Secret123", ServerPassword("bob"));
+			Assert.Equal("Secret123", DataStructure.AppUserPassword);
+
+			// Forgot password: the service makes a new one, the app signs out to LoginPage.
 			Device.Tap(DalrodexResources.PasswordLabel);
 			Device.Tap(DalrodexResources.ResetPassword_Button);
-			Log(Device.Show());
-			foreach (var err in AndroidStandIn.Phone.Errors) Log("ERR " + err);
+			AssertPage("NewPasswordRequestPage");
+			Device.Tap("Send");
+			Answer(DalrodexResources.MessageConfirm_Yes);
+			Answer(DalrodexResources.Message_OK);
+			AssertPage("LoginPage");
+			string newPassword = ServerPassword("bob");
+			Assert.NotEqual("Secret123", newPassword);
+			Login("bob", newPassword);
+			AssertPage("StartPage");
+		}
+
+		[Fact]
+		public void WrongPinsSignOutAndWrongOldPasswordIsRefused()
+		{
+			if (InFreshApp()) return;
+			Launch("LoginPage");
+			Login("bob", "bob123");
+			AssertPage("StartPage");
+			OpenSecuritySettings();
+			// The service refuses a wrong old password: its message shows, nothing changes.
+			Device.Tap(DalrodexResources.PasswordLabel);
+			Device.Type(1, "wrong1");
+			Device.Type(2, "Secret123");
+			Device.Type(3, "Secret123");
+			Device.Tap(DalrodexResources.ChangePassword_Change_Caption);
+			Assert.True(Device.WaitFor(() => Device.Dialogs.Count > 0), Device.Show());
+			Assert.Contains("Old password is wrong", Device.Dialogs[0].Message);
+			Answer(DalrodexResources.Message_OK);
+			Assert.Equal("bob123", ServerPassword("bob"));
+			Assert.Equal("bob123", DataStructure.AppUserPassword);
+			Device.Tap(DalrodexResources.HeaderAction_Back_Title);
+			AssertPage("SecuritySettingsPage");
+
+			TapItem("switch", null, 1);
+			Pin("1234");
+			Pin("1234");
+			AssertPage("SecuritySettingsPage");
+			ComeBackLater();
+			AssertPage("PinCodePage");
+			for (int i = 1; i < DataStructure.PinCodeAttemptMax; i++)
+			{
+				Pin("9999");
+				Assert.Equal(i, DataStructure.PinCodeAttemptCount);
+			}
+			// The last wrong PIN signs the user out, back on the start page, with the PIN gone.
+			Pin("9999");
+			Answer(DalrodexResources.Message_OK);
+			AssertPage("StartPage");
+			Assert.Equal(string.Empty, DataStructure.AppUserPinCode);
+			Assert.False(DataStructure.IsLoginToService(false));
 		}
 	}
 }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -15,7 +16,8 @@ namespace ZennoRa.Tests
 			AssertPage("StartPage");
 		}
 
-		/// <summary>Job 1: started again on the same device, a signed-in user with a PIN gets the PIN page; the PIN opens StartPage.</summary>
+		/// <summary>Job 1: started again on the same device, a signed-in user with a PIN gets the PIN page; the PIN opens StartPage.
+		/// The start writes the login line (job 25).</summary>
 		[Fact]
 		public void RestartOfASignedInUserAsksThePin()
 		{
@@ -26,6 +28,8 @@ namespace ZennoRa.Tests
 				Device.Tap((Device.Items().FindIndex(i => i.Text == digit.ToString()) + 1).ToString());
 			AssertPage("StartPage");
 			Assert.Contains("Nordlys Consulting", Device.Show());
+			string log = Path.Combine(DeviceFolder, "files", "UserActivities.txt" + DataStructure.WebCompanyGuid + ".xml");
+			Assert.True(Device.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains(";LOGIN;"), 5), "No login line at the start");
 		}
 
 		/// <summary>The first app process of the restart: bob logs in and keeps a PIN (as SecuritySettingsPage stores it).</summary>

@@ -281,6 +281,8 @@ namespace ZennoRa.Resx
         public static string ReOpenDocument_ConfirmMessage => ResourceManager.GetString("ReOpenDocument_ConfirmMessage", Culture);
         public static string ReOpenDocument_NotEditable_Err => ResourceManager.GetString("ReOpenDocument_NotEditable_Err", Culture);
         public static string ReOpenDocument_Title_Confirm => ResourceManager.GetString("ReOpenDocument_Title_Confirm", Culture);
+        public static string ReconcileDocument_Action => ResourceManager.GetString("ReconcileDocument_Action", Culture);
+        public static string ReconcileDocument_Undo_Action => ResourceManager.GetString("ReconcileDocument_Undo_Action", Culture);
         public static string RequestNewPassword_Confirm => ResourceManager.GetString("RequestNewPassword_Confirm", Culture);
         public static string RequestNewPassword_Msg => ResourceManager.GetString("RequestNewPassword_Msg", Culture);
         public static string ResetPassword_Button => ResourceManager.GetString("ResetPassword_Button", Culture);

@@ -1,0 +1,112 @@
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using Xunit;
+using ZennoRa.Resx;
+
+namespace ZennoRa.Tests
+{
+	/// <summary>Jobs 11 and 23: a document is submitted with its images through the slider, and the service's later status
+	/// shows in the history; a document is reconciled, reopened and deleted on the service from the lists' row menus.</summary>
+	public class DocumentTests : DeviceTest
+	{
+		readonly HttpClient server = new HttpClient();
+
+		string Documents() => server.GetStringAsync(ServerUrl + "/admin/documents").Result;
+
+		void SetStatus(string value)
+		{
+			string id = Regex.Match(Documents(), "\"id\":\"([^\"]+)").Groups[1].Value;
+			server.PostAsync(ServerUrl + "/admin/documents/" + id + "/status?value=" + value, null).Result.EnsureSuccessStatusCode();
+		}
+
+		/// <summary>Logs in as bob, fills a new expense (with a camera photo when given) and drags the Submit slider.</summary>
+		void SubmitNewExpense(string expenseType, string description, string photo)
+		{
+			Launch("LoginPage");
+			Login("bob", "bob123");
+			AssertPage("StartPage");
+			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
+			AssertPage("DocumentPage");
+			Answer("Cash/Private Card");
+			Device.Type(1, "120.50");
+			Device.Tap("(blank)");
+			Device.Tap("EUR");
+			Device.Tap("Expense Type");
+			Device.Tap(expenseType);
+			Device.Tap("Description");
+			Device.Type(2, description);
+			Device.Tap("Department");
+			Device.Tap("Sales");
+			if (photo != null)
+			{
+				Plugin.Media.CrossMedia.NextPhotoPaths.Add(photo);
+				Device.Tap("camera_lightblue.png");
+				Answer(DalrodexResources.MessageConfirm_No);
+				string attached = string.Format(DalrodexResources.AttahmentDetails_Attachments_FieldCaption, 1);
+				Assert.True(Device.WaitFor(() => Device.Items().Any(i => i.Text == attached)), "No attachment:\n" + Device.Show());
+			}
+			Device.Tap((Device.Items().FindIndex(i => i.Kind == "slider") + 1).ToString());
+			if (photo == null)
+				Answer(DalrodexResources.MessageConfirm_Yes);
+			Assert.True(Device.WaitFor(() => Documents().Contains("\"completed\":true")), "The service has no completed document:\n" + Documents());
+		}
+
+		/// <summary>The document's Status field on its page in the history list, after a pull of the list.</summary>
+		string HistoryStatus(string description)
+		{
+			Device.Tap("HISTORY");
+			Device.Pull();
+			// The list lets one tap through each 1.5 s: the user taps again until the document opens.
+			Assert.True(Device.WaitFor(() => { Device.Tap(description); return Device.PageName == "DocumentPage"; }), Device.Show());
+			var items = Device.Items();
+			string status = items[items.FindIndex(i => i.Text == "Status") + 1].Text;
+			Device.Back();
+			AssertPage("StartPage");
+			return status;
+		}
+
+		[Fact]
+		public void SubmittedExpenseReachesServiceWithImageAndShowsServiceStatus()
+		{
+			if (InFreshApp()) return;
+			string photo = Path.Combine(DeviceFolder, "receipt.jpg");
+			Directory.CreateDirectory(DeviceFolder);
+			File.WriteAllBytes(photo, server.GetByteArrayAsync(ServerUrl + "/maps/api/staticmap?size=200x200&zoom=15&center=55.67,12.56").Result);
+
+			SubmitNewExpense("Hotel", "Hotel in Oslo", photo);
+			Assert.Matches("\"description\":\"Hotel in Oslo\".*\"attachments\":\\[\"[^\"]+\\.jpg\"\\]", Documents());
+			Assert.EndsWith(DalrodexResources.ExpenseState_Sent, HistoryStatus("Hotel in Oslo"));
+
+			SetStatus("rejected");
+			Assert.EndsWith(DalrodexResources.ExpenseState_Rejected, HistoryStatus("Hotel in Oslo"));
+		}
+
+		[Fact]
+		public void HistoryDocumentIsReconciledReopenedAndDeletedOnService()
+		{
+			if (InFreshApp()) return;
+			SubmitNewExpense("Taxi", "Taxi in Oslo", null);
+			Device.Tap("HISTORY");
+			Device.Pull();
+			Device.Hold("Taxi in Oslo");
+			Device.Tap(DalrodexResources.ReconcileDocument_Action);
+			Assert.True(Device.WaitFor(() => Documents().Contains("\"reconciled\":true")), "Not reconciled on the service:\n" + Documents());
+
+			Device.Hold("Taxi in Oslo");
+			Device.Tap(DalrodexResources.ReOpenDocument_Title_Confirm);
+			Answer(DalrodexResources.MessageConfirm_Continue);
+			AssertPage("DocumentPage");
+			Assert.Contains(DalrodexResources.HeaderAction_Save_Title, Device.Show());
+			Assert.Contains("\"status\":\"open\",\"completed\":false", Documents());
+			Device.Back();
+
+			Device.Tap(DalrodexResources.StartPage_OpenLabel);
+			Device.Hold("Taxi in Oslo");
+			Device.Tap(DalrodexResources.ActionMenu_Delete);
+			Answer(DalrodexResources.MessageConfirm_Yes);
+			Assert.True(Device.WaitFor(() => Documents().Contains("\"deprecated\":true")), "Not deleted on the service:\n" + Documents());
+		}
+	}
+}

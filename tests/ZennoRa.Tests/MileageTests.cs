@@ -1,0 +1,95 @@
+using System.Net.Http;
+using AndroidStandIn;
+using Plugin.Connectivity;
+using Xunit;
+using ZennoRa.Resx;
+
+namespace ZennoRa.Tests
+{
+	/// <summary>Job 15: a mileage from the GPS position to a searched address, its alternative routes and map, a via stop
+	/// that the route and distance follow, saved and sent to the service.</summary>
+	public class MileageTests : DeviceTest
+	{
+		/// <summary>Logs bob in and starts a mileage; with no home address yet the app asks for one first. The From address
+		/// is the phone's GPS position, named by the geo service.</summary>
+		void NewMileageWithHomeAddress()
+		{
+			Launch("LoginPage");
+			Login("bob", "bob123");
+			AssertPage("StartPage");
+			Device.Tap(DalrodexResources.StartPage_NewMileageLabel);
+			AssertPage("DocumentPage");
+			Answer(DalrodexResources.MessageConfirm_Yes);
+			AssertPage("AddressSearchPage");
+			Device.Type(1, "Strandvejen");
+			Device.Pick(1);
+			AssertPage("DocumentPage");
+			Assert.True(Device.WaitFor(() => Device.Show().Contains("Rådhuspladsen 1")), Device.Show());
+		}
+
+		[Fact]
+		public void MileageFromGpsToSearchedAddressViaAStopIsRoutedAndSaved()
+		{
+			if (InFreshApp()) return;
+			string Documents() => new HttpClient().GetStringAsync(ServerUrl + "/admin/documents").GetAwaiter().GetResult();
+			NewMileageWithHomeAddress();
+
+			Device.Tap("To address");
+			AssertPage("AddressSearchPage");
+			Device.Type(1, "Algade");
+			Device.Pick(1);
+			AssertPage("DocumentPage");
+			Assert.True(Device.WaitFor(() => Device.Show().Contains("] 30.8")), "No distance:\n" + Device.Show());
+
+			Device.Tap("3 routes");
+			Device.Tap(".thm");
+			AssertPage("AddressDistanceDetails");
+			Device.Tap("ArrowRight.png");
+			Assert.Contains("Route 2 of 3", Device.Show());
+			Device.Tap(".jpg");
+			AssertPage("MapPage");
+			Device.Back();
+			AssertPage("AddressDistanceDetails");
+			Device.Tap("Add stop");
+			AssertPage("AddressSearchPage");
+			Device.Type(1, "Vestergade");
+			Device.Pick(1);
+			AssertPage("AddressDistanceDetails");
+			Assert.True(Device.WaitFor(() => Device.Show().Contains("251.1")), "The stop did not change the route:\n" + Device.Show());
+			Device.Tap(DalrodexResources.HeaderAction_Done_Title);
+			AssertPage("DocumentPage");
+			Assert.Contains("] 251.1", Device.Show());
+
+			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
+			Answer(DalrodexResources.MileageSaveAction_Submit);
+			AssertPage("StartPage");
+			// 251.1 km at the company's rate, with the route map attached.
+			Assert.True(Device.WaitFor(() => Documents().Contains("\"kind\":\"Mileage\"") && Documents().Contains("\"amountLCY\":\"951.67\",\"attachments\":[\"RouImage")), "The mileage did not reach the service:\n" + Documents());
+		}
+	
+		/// <summary>The To address from the current position: offline only the GPS position is kept (if the user wants),
+		/// with location services off the app says so, online the position is named and the distance computed.</summary>
+		[Fact]
+		public void ToAddressFromCurrentPositionOfflineGpsOffAndOnline()
+		{
+			if (InFreshApp()) return;
+			NewMileageWithHomeAddress();
+			CrossConnectivity.Current.IsConnected = false;
+			Device.Tap("GpsLocation.png");
+			Answer(DalrodexResources.MessageConfirm_Yes);
+			Assert.Contains("[" + DalrodexResources.Mileage_GpsLocationSaved_Msg + "]", Device.Show());
+
+			CrossConnectivity.Current.IsConnected = true;
+			Phone.GpsEnabled = false;
+			Device.Tap("GpsLocation.png");
+			Assert.Contains(DalrodexResources.GPSLocationServiceNotEnabled_Err, Device.Show());
+			Answer(DalrodexResources.Message_OK);
+
+			Phone.GpsEnabled = true;
+			Phone.Location = (55.6419, 12.0803);
+			Device.Tap("GpsLocation.png");
+			Assert.True(Device.WaitFor(() => Device.Show().Contains("] 30.8")), "No distance:\n" + Device.Show());
+			Assert.Contains("Algade 1", Device.Show());
+		}
+	}
+}

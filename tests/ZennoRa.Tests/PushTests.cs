@@ -1,0 +1,66 @@
+using System.Net.Http;
+using System.Text.Json;
+using Xunit;
+using ZennoRa.Device;
+using ZennoRa.Resx;
+
+namespace ZennoRa.Tests
+{
+	/// <summary>Job 21: the device registers for push with the service after the login; a tapped notification starts the
+	/// app on its document, and one for another user's document only names its company.</summary>
+	public class PushTests : DeviceTest
+	{
+		const string Nordlys = "6f1c2a4e-8b3d-4e5f-9a70-1c2d3e4f5a61";
+
+		string Admin(string what) => new HttpClient().GetStringAsync(ServerUrl + "/admin/" + what).GetAwaiter().GetResult();
+
+		string DocumentId() => JsonDocument.Parse(Admin("documents")).RootElement[0].GetProperty("id").GetString();
+
+		[Fact]
+		public void TappedNotificationStartsTheAppOnItsDocument()
+		{
+			InFreshApp(nameof(LogInSaveAnExpenseAndClose));
+			if (InFreshApp()) return;
+			Device.Start(DeviceHost.NotificationIntent(DeviceHost.NotificationData("documentid=" + DocumentId() + ",companyGuid=" + Nordlys + ",notificationStatus=1,notificationDocumentType=Expense")));
+			AssertPage("DocumentPage");
+			Assert.Contains("] 77.00", Device.Show());
+		}
+
+		/// <summary>The first app process: bob logs in (the device registers), saves an expense and closes the app.</summary>
+		public void LogInSaveAnExpenseAndClose()
+		{
+			Launch("LoginPage");
+			Login("bob", "bob123");
+			AssertPage("StartPage");
+			Assert.True(Device.WaitFor(() => Admin("installations").Contains("\"tags\":[\"bob\"]")), "The device did not register after the login: " + Admin("installations"));
+			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
+			AssertPage("DocumentPage");
+			Answer("Cash/Private Card");
+			Device.Type(1, "77");
+			Device.Tap("Expense Type");
+			Device.Tap("Taxi");
+			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
+			AssertPage("StartPage");
+			Assert.True(Device.WaitFor(() => Admin("documents").Contains("\"amountLCY\":\"77\"")), "The expense did not reach the service: " + Admin("documents"));
+		}
+
+		/// <summary>While the app runs: a notification for another owner's document is not opened, the app names its company;
+		/// the user's own then opens.</summary>
+		[Fact]
+		public void NotificationForAnotherUsersDocumentIsNotOpened()
+		{
+			if (InFreshApp()) return;
+			LogInSaveAnExpenseAndClose();
+			Device.Pause();
+			string data = "documentid=" + DocumentId() + ",companyGuid=" + Nordlys + ",notificationStatus=1,notificationDocumentType=1";
+			Device.Start(DeviceHost.NotificationIntent(DeviceHost.NotificationData(data + ",documentOwnerUserId=anna")));
+			Assert.True(Device.WaitFor(() => Device.Dialogs.Count > 0), Device.Show());
+			Assert.Contains(string.Format(DalrodexResources.PushNotification_UpdateInCompany_Msg, "Nordlys Consulting"), Device.Show());
+			Answer(DalrodexResources.Message_OK);
+			Assert.Equal("StartPage", Device.PageName);
+			Device.Pause();
+			Device.Start(DeviceHost.NotificationIntent(DeviceHost.NotificationData(data)));
+			AssertPage("DocumentPage");
+		}
+	}
+}

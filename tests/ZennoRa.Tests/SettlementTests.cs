@@ -1,0 +1,118 @@
+using System.Linq;
+using System.Net.Http;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using ZennoRa.Resx;
+
+namespace ZennoRa.Tests
+{
+	/// <summary>Job 17: a settlement is created, an open document is put into it (SettlementSelectionPopup,
+	/// SelectDocumentPage), listed (SettlementListPage) and the settlement is submitted to the service.</summary>
+	public class SettlementTests : DeviceTest
+	{
+		[Fact]
+		public void SettlementWithOpenDocumentIsListedAndSubmitted()
+		{
+			if (InFreshApp()) return;
+			Launch("LoginPage");
+			Login("bob", "bob123");
+			AssertPage("StartPage");
+			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()), "No field setup was read from the service");
+
+			// An open per diem to put into the settlement.
+			Device.Tap(DalrodexResources.StartPage_NewPerDiemLabel);
+			AssertPage("DocumentPage");
+			Device.Tap("Departure Date Time");
+			Answer("2026-12-07");
+			Answer("08:00");
+			Device.Tap("Return Date Time");
+			Answer("2026-12-08");
+			Answer("17:00");
+			Device.Tap("Departure Country/Region");
+			Device.Pick(2);
+			Device.Tap("Description");
+			Device.Type(1, "Trip");
+			Device.Tap("Department");
+			Device.Pick(2);
+			Device.Tap("Project");
+			Device.Pick(2);
+			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
+			AssertPage("StartPage");
+			Assert.True(Device.WaitFor(() => Document("PerDiem") != null), "The service holds no per diem");
+
+			Device.Tap(DalrodexResources.StartPage_NewSettlementLabel);
+			AssertPage("DocumentPage");
+			Device.Type(1, "Copenhagen week");
+			Device.Tap(DalrodexResources.StartPage_CreatLabel);
+			Assert.True(Device.WaitFor(() => Document("Settlement") != null), "The service holds no settlement");
+
+			Device.Tap("AssistMoreOptions_white.png");
+			Device.Tap("plus_white.png");
+			AssertPage("SelectDocumentPage");
+			Device.Pick(1);
+			Device.Tap(DalrodexResources.HeaderAction_Done_Title);
+			AssertPage("DocumentPage");
+			Assert.True(Device.WaitFor(() => (string)Document("PerDiem")["settlementId"] == (string)Document("Settlement")["id"]), "The per diem did not go into the settlement");
+
+			Device.Tap("(1)");
+			AssertPage("SettlementListPage");
+			Assert.Contains("Trip", Device.Show());
+			Device.Tap(DalrodexResources.HeaderAction_Back_Title);
+			AssertPage("DocumentPage");
+
+			int slider = Device.Items().FindIndex(i => i.Kind == "slider") + 1;
+			Device.Tap(slider.ToString());
+			Answer(DalrodexResources.MessageConfirm_Yes);
+			Assert.True(Device.WaitFor(() => (bool)Document("Settlement")["completed"]), "The settlement was not completed on the service");
+		}
+
+		[Fact]
+		public void SettlementWithIncompleteDocumentIsNotSubmitted()
+		{
+			if (InFreshApp()) return;
+			Launch("LoginPage");
+			Login("bob", "bob123");
+			AssertPage("StartPage");
+			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()), "No field setup was read from the service");
+
+			// An open expense that lacks its mandatory department.
+			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
+			AssertPage("DocumentPage");
+			Answer("Cash/Private Card");
+			Device.Type(1, "50");
+			Device.Tap("Expense Type");
+			Device.Pick(2);
+			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
+			AssertPage("StartPage");
+			Assert.True(Device.WaitFor(() => Document("Receipt") != null), "The service holds no expense");
+
+			Device.Tap(DalrodexResources.StartPage_NewSettlementLabel);
+			AssertPage("DocumentPage");
+			Device.Type(1, "Oslo week");
+			Device.Tap(DalrodexResources.StartPage_CreatLabel);
+			Assert.True(Device.WaitFor(() => Document("Settlement") != null), "The service holds no settlement");
+			Device.Tap("AssistMoreOptions_white.png");
+			Device.Tap("plus_white.png");
+			AssertPage("SelectDocumentPage");
+			Device.Pick(1);
+			Device.Tap(DalrodexResources.HeaderAction_Done_Title);
+			AssertPage("DocumentPage");
+			Assert.True(Device.WaitFor(() => (string)Document("Receipt")["settlementId"] == (string)Document("Settlement")["id"]), "The expense did not go into the settlement");
+
+			int slider = Device.Items().FindIndex(i => i.Kind == "slider") + 1;
+			Device.Tap(slider.ToString());
+			Answer(DalrodexResources.MessageConfirm_Yes);
+			Assert.True(Device.WaitFor(() => Device.Dialogs.Count > 0), "No message for the incomplete expense:\n" + Device.Show());
+			Assert.Equal(DalrodexResources.Settlement_OneOrMoreDocumentsCannotSubmit, Device.Dialogs[0].Message);
+			Device.Answer(DalrodexResources.Message_OK);
+			Device.WaitFor(() => false, 2);
+			Assert.False((bool)Document("Settlement")["completed"], "The settlement was completed on the service");
+		}
+
+		JToken Document(string kind)
+		{
+			var documents = JArray.Parse(new HttpClient().GetStringAsync(ServerUrl + "/admin/documents").GetAwaiter().GetResult());
+			return documents.FirstOrDefault(d => (string)d["kind"] == kind);
+		}
+	}
+}
