@@ -389,6 +389,7 @@ namespace ZennoRa.Device
 			((IListViewController)list).SendRefreshing();
 			// The user waits for the spinner to go.
 			WaitFor(() => !list.IsRefreshing);
+			Pump();
 		}
 
 		static IEnumerable<ListView> Lists(Element element) => element == null ? Enumerable.Empty<ListView>() : element is ListView list ? new[] { list }

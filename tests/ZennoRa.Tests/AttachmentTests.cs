@@ -36,7 +36,8 @@ namespace ZennoRa.Tests
 			Answer(DalrodexResources.ToolbarButton_BrowseFiles);
 			AssertShows("Attachments (3)");
 
-			// The thumbnails: a tap on the camera photo's opens it, where it is deleted; a long press on the PDF's deletes it.
+			// The thumbnails: a tap on the camera photo's opens it, where it is deleted; a tap on the PDF's hands it to a viewer,
+			// a long press deletes it.
 			Device.Tap("Attachments (");
 			Assert.Equal(2, Device.Items().Count(i => i.Text.EndsWith(".thm")));
 			Device.Tap(".thm");
@@ -44,6 +45,8 @@ namespace ZennoRa.Tests
 			Device.Tap(DalrodexResources.HeaderAction_Delete_Title);
 			AssertPage("DocumentPage");
 			AssertShows("Attachments (2)");
+			Device.Tap("PDFDoc.png");
+			Assert.True(Device.WaitFor(() => AndroidStandIn.Phone.SentIntents.Any(x => x.Action == Android.Content.Intent.ActionView && x.Type == "application/pdf")), "The PDF was not handed to a viewer");
 			Device.Hold("PDFDoc.png");
 			Answer(DalrodexResources.Attachment_DeleteAttachment_Title);
 			AssertShows("Attachments (1)");

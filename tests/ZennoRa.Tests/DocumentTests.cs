@@ -21,6 +21,8 @@ namespace ZennoRa.Tests
 			server.PostAsync(ServerUrl + "/admin/documents/" + id + "/status?value=" + value, null).Result.EnsureSuccessStatusCode();
 		}
 
+		void DragSubmitSlider() => Device.Tap((Device.Items().FindIndex(i => i.Kind == "slider") + 1).ToString());
+
 		/// <summary>Logs in as bob, fills a new expense (with a camera photo when given) and drags the Submit slider.</summary>
 		void SubmitNewExpense(string expenseType, string description, string photo)
 		{
@@ -47,7 +49,7 @@ namespace ZennoRa.Tests
 				string attached = string.Format(DalrodexResources.AttahmentDetails_Attachments_FieldCaption, 1);
 				Assert.True(Device.WaitFor(() => Device.Items().Any(i => i.Text == attached)), "No attachment:\n" + Device.Show());
 			}
-			Device.Tap((Device.Items().FindIndex(i => i.Kind == "slider") + 1).ToString());
+			DragSubmitSlider();
 			if (photo == null)
 				Answer(DalrodexResources.MessageConfirm_Yes);
 			Assert.True(Device.WaitFor(() => Documents().Contains("\"completed\":true")), "The service has no completed document:\n" + Documents());
@@ -81,6 +83,45 @@ namespace ZennoRa.Tests
 
 			SetStatus("rejected");
 			Assert.EndsWith(DalrodexResources.ExpenseState_Rejected, HistoryStatus("Hotel in Oslo"));
+		}
+
+		/// <summary>The submit checks: the field setup's mandatory currency, the expense type's attachment expectation
+		/// (Hotel: mandatory, Taxi: a warning the user may decline); nothing refused reaches the service.</summary>
+		[Fact]
+		public void SubmitKeepsMandatoryFieldsAndAttachmentExpectation()
+		{
+			if (InFreshApp()) return;
+			Launch("LoginPage");
+			Login("bob", "bob123");
+			AssertPage("StartPage");
+			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
+			AssertPage("DocumentPage");
+			Answer("Cash/Private Card");
+			Device.Type(1, "80");
+			Device.Tap("Expense Type");
+			Device.Tap("Hotel");
+			Device.Tap("Department");
+			Device.Tap("Sales");
+
+			DragSubmitSlider();
+			Assert.True(Device.WaitFor(() => Device.Dialogs.Count > 0), Device.Show());
+			Assert.Contains(DalrodexResources.SubmitExpense_NotPossibleToSubmit_Err, Device.Dialogs[0].ToString());
+			Device.Answer(DalrodexResources.Message_OK);
+
+			Device.Tap("(blank)");
+			Device.Tap("EUR");
+			DragSubmitSlider();
+			Assert.True(Device.WaitFor(() => Device.Dialogs.Count > 0), Device.Show());
+			Assert.Equal(new[] { DalrodexResources.Message_OK }, Device.Dialogs[0].Buttons);
+			Assert.Contains(DalrodexResources.NoImagesAttachedToExpense_Err, Device.Dialogs[0].ToString());
+			Device.Answer(DalrodexResources.Message_OK);
+
+			Device.Tap("HOTEL");
+			Device.Tap("Taxi");
+			DragSubmitSlider();
+			Answer(DalrodexResources.MessageConfirm_No);
+			AssertPage("DocumentPage");
+			Assert.DoesNotContain("\"completed\":true", Documents());
 		}
 
 		[Fact]

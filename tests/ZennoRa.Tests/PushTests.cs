@@ -44,23 +44,33 @@ namespace ZennoRa.Tests
 			Assert.True(Device.WaitFor(() => Admin("documents").Contains("\"amountLCY\":\"77\"")), "The expense did not reach the service: " + Admin("documents"));
 		}
 
-		/// <summary>While the app runs: a notification for another owner's document is not opened, the app names its company;
-		/// the user's own then opens.</summary>
+		/// <summary>While the app runs (the tap reaches the running activity): a notification for another owner's document is
+		/// not opened, the app names its company; one for the user's document that the service has approved since
+		/// (notificationStatus 0) fetches it again and opens it read-only from the history.</summary>
 		[Fact]
-		public void NotificationForAnotherUsersDocumentIsNotOpened()
+		public void NotificationWhileRunningChecksTheOwnerAndRefreshesAHistoryDocument()
 		{
 			if (InFreshApp()) return;
 			LogInSaveAnExpenseAndClose();
+			string id = DocumentId();
+			string data = "documentid=" + id + ",companyGuid=" + Nordlys + ",notificationDocumentType=1";
 			Device.Pause();
-			string data = "documentid=" + DocumentId() + ",companyGuid=" + Nordlys + ",notificationStatus=1,notificationDocumentType=1";
-			Device.Start(DeviceHost.NotificationIntent(DeviceHost.NotificationData(data + ",documentOwnerUserId=anna")));
+			Device.Start(DeviceHost.NotificationIntent(DeviceHost.NotificationData(data + ",notificationStatus=1,documentOwnerUserId=anna")));
 			Assert.True(Device.WaitFor(() => Device.Dialogs.Count > 0), Device.Show());
 			Assert.Contains(string.Format(DalrodexResources.PushNotification_UpdateInCompany_Msg, "Nordlys Consulting"), Device.Show());
 			Answer(DalrodexResources.Message_OK);
 			Assert.Equal("StartPage", Device.PageName);
+
+			Assert.True(new HttpClient().PostAsync(ServerUrl + "/admin/documents/" + id + "/status?value=approved", null).GetAwaiter().GetResult().IsSuccessStatusCode);
 			Device.Pause();
-			Device.Start(DeviceHost.NotificationIntent(DeviceHost.NotificationData(data)));
+			Device.Start(DeviceHost.NotificationIntent(DeviceHost.NotificationData(data + ",notificationStatus=0,historyStatusEnum=1")));
 			AssertPage("DocumentPage");
+			string shown = Device.Show();
+			Assert.Contains("EXP0001", shown);
+			Assert.DoesNotContain(DalrodexResources.HeaderAction_Save_Title, shown);
+			Device.Back();
+			AssertPage("StartPage");
+			Assert.True(Device.WaitFor(() => Device.Show().Contains("History") && Device.Show().Contains("TAXI")), Device.Show());
 		}
 	}
 }
