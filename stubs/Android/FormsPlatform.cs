@@ -404,8 +404,16 @@ namespace Xamarin.Forms.Platform.Android
 			if (element is ListView list)
 			{
 				var rows = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
-				var cells = list.IsGroupingEnabled ? Enumerable.Range(0, rows.Count).SelectMany(g => rows.GetGroup(g).Cast<Cell>()) : rows.Cast<Cell>();
-				foreach (var cell in cells.ToList())
+				var cells = new List<Cell>();
+				for (int i = 0; i < rows.Count; i++)
+				{
+					if (!list.IsGroupingEnabled)
+						cells.Add(rows[i]);
+					else
+						for (int j = 0, n = rows.GetGroup(i).Count; j < n; j++)
+							cells.Add(rows.GetGroup(i)[j]);
+				}
+				foreach (var cell in cells)
 					if (!shownCells.TryGetValue(cell, out _))
 					{
 						shownCells.Add(cell, null);

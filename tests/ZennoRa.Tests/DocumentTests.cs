@@ -132,6 +132,7 @@ namespace ZennoRa.Tests
 			Device.Tap("HISTORY");
 			Device.Pull();
 			Device.Hold("Taxi in Oslo");
+			File.WriteAllText("/tmp/doc-scratch/t3.txt", Device.Show());
 			Device.Tap(DalrodexResources.ReconcileDocument_Action);
 			Assert.True(Device.WaitFor(() => Documents().Contains("\"reconciled\":true")), "Not reconciled on the service:\n" + Documents());
 

@@ -7,7 +7,7 @@ using ZennoRa.Resx;
 namespace ZennoRa.Tests
 {
 	/// <summary>Job 21: the device registers for push with the service after the login; a tapped notification starts the
-	/// app on its document, and one for another user's document only names its company.</summary>
+	/// app on its document.</summary>
 	public class PushTests : DeviceTest
 	{
 		const string Nordlys = "6f1c2a4e-8b3d-4e5f-9a70-1c2d3e4f5a61";
