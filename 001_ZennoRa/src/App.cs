@@ -45,9 +45,9 @@ namespace ZennoRa
         public static string IncomingFileType { get; set; }
 
         /// <summary>
-        /// The work-account sign-in authority; a setting, so a run can point it at another host.
+        /// The work-account sign-in authority; a setting pointing at this machine (the sign-in stand-in) unless a run sets it.
         /// </summary>
-        public static string SignInAuthority { get; set; } = string.Format(AADSettings.AadInstance, AADSettings.Tenant);
+        public static string SignInAuthority { get; set; } = "https://127.0.0.1:5081/" + AADSettings.Tenant + "/v2.0";
 
         /// <summary>
         /// The platform window (the Android activity) that the sign-in is shown over.

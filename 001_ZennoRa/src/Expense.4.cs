@@ -493,7 +493,7 @@ namespace ZennoRa
             // Exclude settlement.pre-approval amount when feature is not enable in BC
             if (IsSettlement && field.FieldName == "S-PREAPPROVAL AMOUNT" && PreApprovalStatus == PreApprovalStatusEnum.Unknown)
             {
-                // Only a settlement whose pre-approval status is NotSet skips this check, and only
+                // Only a settlement whose pre-approval status is Unknown skips this check, and only
                 // when the feature is Disabled or Optional.
                 if ((int)DataStructure.PreApprovalEnabled == (byte)DataStructure.PreApprovalEnabledEnum.Disabled 
                     || DataStructure.PreApprovalEnabled == DataStructure.PreApprovalEnabledEnum.Optional)

@@ -427,8 +427,23 @@ namespace ZennoRa
         public async Task RefreshDocumentList(int group, bool loadMore = false)
         {
             ActiveGroupDefinition = group;
-            if (group == listGroups.historySyncHistory && loadMore && DataStructureBase.HistoryInOnlineEnabled)
-                await GetHistoryDataFromOnline(true);
+            if (group == listGroups.historySyncHistory && loadMore)
+            {
+                // Older history goes below the rows shown, which stay (so their rows do not appear
+                // anew and ask for more again); nothing is added when the user left the history meanwhile.
+                if (DataStructureBase.HistoryInOnlineEnabled)
+                    await GetHistoryDataFromOnline(true);
+                if (ActiveGroupDefinition == group)
+                    foreach (var expense in DocumentsOfGroup(group).Where(x => !Expenses.Any(e => e.ExpenseId == x.ExpenseId)).ToList())
+                    {
+                        expense.SetListLineValues();
+                        Expenses.Add(expense);
+                        HistoryDocumentsToPickFrom.Add(expense);
+                        LastLoadedHistoryDocument = expense;
+                    }
+                UpdatingHistoryList = false;
+                return;
+            }
             var documents = DocumentsOfGroup(group).ToList();
             Expenses.Clear();
             foreach (var expense in documents)

@@ -183,8 +183,6 @@ namespace Android.App
 		}
 
 		internal void PerformNewIntent(Intent intent) => OnNewIntent(intent);
-
-		internal void PerformActivityResult(int requestCode, Result resultCode, Intent data) => OnActivityResult(requestCode, resultCode, data);
 	}
 
 	public sealed class KeyguardManager : Java.Lang.Object

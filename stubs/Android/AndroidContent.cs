@@ -46,13 +46,6 @@ namespace Android.Content
 		public ContentResolver ContentResolver => ContentResolver.Instance;
 		public Java.IO.File FilesDir => new Java.IO.File(Phone.FilesRoot);
 
-		public Java.IO.File GetExternalFilesDir(string type)
-		{
-			string path = Path.Combine(Path.GetDirectoryName(Phone.FilesRoot), "external", type ?? string.Empty);
-			Directory.CreateDirectory(path);
-			return new Java.IO.File(path);
-		}
-
 		public Java.Lang.Object GetSystemService(string name) => services.TryGetValue(name, out var service) ? service : null;
 
 		/// <summary>An intent that names an activity of this app starts it; any other goes to another app.</summary>
@@ -86,10 +79,6 @@ namespace Android.Content
 			clip.items.Add(new Item(uri));
 			return clip;
 		}
-
-		public int ItemCount => items.Count;
-		public Item GetItemAt(int index) => items[index];
-		public void AddItem(Item item) => items.Add(item);
 	}
 
 	public class Intent : Java.Lang.Object

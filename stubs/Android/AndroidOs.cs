@@ -20,7 +20,6 @@ namespace Android
 			public const string WriteExternalStorage = "android.permission.WRITE_EXTERNAL_STORAGE";
 			public const string ReadExternalStorage = "android.permission.READ_EXTERNAL_STORAGE";
 			public const string UseFingerprint = "android.permission.USE_FINGERPRINT";
-			public const string Internet = "android.permission.INTERNET";
 		}
 	}
 }
@@ -40,7 +39,6 @@ namespace Android.OS
 
 		/// <summary>True when a value is an open file descriptor; URIs are not.</summary>
 		public bool HasFileDescriptors => values.Values.Any(v => v is ParcelFileDescriptor);
-		public ICollection<string> KeySet() => values.Keys.ToList();
 		public bool ContainsKey(string key) => values.ContainsKey(key);
 		public bool IsEmpty => values.Count == 0;
 		public void PutString(string key, string value) => values[key] = value;
@@ -133,7 +131,6 @@ namespace Android.Util
 		public int HeightPixels { get; set; }
 		public float Density { get; set; }
 		public float ScaledDensity { get; set; }
-		public int DensityDpi => (int)(Density * 160);
 	}
 }
 
@@ -334,7 +331,6 @@ namespace Android.Provider
 				public const string Id = "_id";
 				public const string RawContactId = "raw_contact_id";
 				public const string Mimetype = "mimetype";
-				public const string Data1 = "data1";
 			}
 		}
 	}

@@ -46,8 +46,6 @@ namespace Android.Views
 			return LongClick != null && args.Handled;
 		}
 
-		protected void RaiseTouch(TouchEventArgs args) => Touch?.Invoke(this, args);
-
 		public class LongClickEventArgs : EventArgs
 		{
 			public LongClickEventArgs(bool handled) { Handled = handled; }

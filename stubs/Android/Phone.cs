@@ -159,7 +159,6 @@ namespace AndroidStandIn
 
 		public static UiThread UiThread => ui;
 		public static Activity CurrentActivity => activities.LastOrDefault();
-		public static IReadOnlyList<Activity> Activities => activities;
 		/// <summary>True once the last activity has finished.</summary>
 		public static bool AppClosed { get; internal set; }
 

@@ -21,7 +21,6 @@ namespace Android.Gms.Tasks
 	{
 		internal Task(Java.Lang.Object result) { Result = result; }
 		public Java.Lang.Object Result { get; }
-		public bool IsSuccessful => true;
 
 		public Task AddOnSuccessListener(IOnSuccessListener listener)
 		{
@@ -145,7 +144,6 @@ namespace Plugin.Fingerprint.Abstractions
 		public AuthenticationRequestConfiguration(string title, string reason) { Title = title; Reason = reason; }
 		public string Title { get; }
 		public string Reason { get; }
-		public string CancelTitle { get; set; }
 		public bool AllowAlternativeAuthentication { get; set; }
 	}
 

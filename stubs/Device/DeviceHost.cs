@@ -34,8 +34,8 @@ namespace ZennoRa.Device
 
 		int toastsShown;
 		int errorsShown;
-		/// <summary>The context actions of the list row held last (Android shows them in the action bar), and its page.</summary>
-		IList<MenuItem> contextMenu;
+		/// <summary>The list row held last, whose context actions Android shows in the action bar, and its page.</summary>
+		Cell contextMenu;
 		Page contextPage;
 
 		/// <summary>Points the app at the server stand-in; the calling thread becomes the phone's UI thread.</summary>
@@ -137,7 +137,7 @@ namespace ZennoRa.Device
 			foreach (var tool in page.ToolbarItems)
 				items.Add(new Item { Kind = "toolbar", Text = tool.Text, Target = tool });
 			if (contextMenu != null && contextPage == page)
-				foreach (var action in contextMenu)
+				foreach (var action in contextMenu.ContextActions)
 					items.Add(new Item { Kind = "menu", Text = action.Text, Target = action });
 			Walk(page, items, false);
 			foreach (var kind in items.GroupBy(i => i.Kind).Where(g => g.Key == "entry" || g.Key == "row"))
@@ -328,7 +328,7 @@ namespace ZennoRa.Device
 			Item item = Find(caption);
 			if (item.Target is ValueTuple<ListView, Cell, int, int> row && row.Item2.ContextActions.Count > 0)
 			{
-				contextMenu = row.Item2.ContextActions;
+				contextMenu = row.Item2;
 				contextPage = CurrentPage;
 				Pump();
 				return;

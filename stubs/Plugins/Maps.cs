@@ -4,13 +4,6 @@ using System.Collections.Generic;
 
 namespace Xamarin.Forms.Maps
 {
-    public enum MapType
-    {
-        Street,
-        Satellite,
-        Hybrid
-    }
-
     public enum PinType
     {
         Generic,
@@ -74,14 +67,7 @@ namespace Xamarin.Forms.Maps
 
         public IList<Pin> Pins { get; } = new List<Pin>();
 
-        public MapType MapType { get; set; }
-
         public MapSpan VisibleRegion { get; private set; }
-
-        public void MoveToRegion(MapSpan region)
-        {
-            VisibleRegion = region;
-        }
     }
 }
 

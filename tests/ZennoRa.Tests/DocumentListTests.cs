@@ -94,6 +94,9 @@ namespace ZennoRa.Tests
 			Assert.True(Device.WaitFor(() => Rows().Length == 1 && Rows()[0].EndsWith("250.00")), "The approved document is still open:\n" + Device.Show());
 			Device.Tap(DalrodexResources.StartPage_HistoryLabel.ToUpper());
 			Assert.True(Device.WaitFor(() => Rows().Length == 1 && Rows()[0].EndsWith("40.00")), "The approved document is not in the history:\n" + Device.Show());
+			// The history's last row asked for older history as it appeared; the open list stays the open list.
+			Device.Tap(DalrodexResources.StartPage_OpenLabel.ToUpper());
+			Assert.Equal(new[] { "250.00" }, Amounts());
 		}
 
 		/// <summary>The history's filter on documents read back from the service: its status section (shown once the history holds

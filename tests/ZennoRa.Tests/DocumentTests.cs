@@ -21,6 +21,13 @@ namespace ZennoRa.Tests
 			server.PostAsync(ServerUrl + "/admin/documents/" + id + "/status?value=" + value, null).Result.EnsureSuccessStatusCode();
 		}
 
+		/// <summary>Holds the row and taps its menu action; when the list renews its rows meanwhile, the user holds again.</summary>
+		void HoldAndTap(string row, string action)
+		{
+			Assert.True(Device.WaitFor(() => { Device.Hold(row); return Device.Items().Any(i => i.Kind == "menu" && i.Text == action); }), Device.Show());
+			Device.Tap(action);
+		}
+
 		void DragSubmitSlider() => Device.Tap((Device.Items().FindIndex(i => i.Kind == "slider") + 1).ToString());
 
 		/// <summary>Logs in as bob, fills a new expense (with a camera photo when given) and drags the Submit slider.</summary>
@@ -131,13 +138,10 @@ namespace ZennoRa.Tests
 			SubmitNewExpense("Taxi", "Taxi in Oslo", null);
 			Device.Tap("HISTORY");
 			Device.Pull();
-			Device.Hold("Taxi in Oslo");
-			File.WriteAllText("/tmp/doc-scratch/t3.txt", Device.Show());
-			Device.Tap(DalrodexResources.ReconcileDocument_Action);
+			HoldAndTap("Taxi in Oslo", DalrodexResources.ReconcileDocument_Action);
 			Assert.True(Device.WaitFor(() => Documents().Contains("\"reconciled\":true")), "Not reconciled on the service:\n" + Documents());
 
-			Device.Hold("Taxi in Oslo");
-			Device.Tap(DalrodexResources.ReOpenDocument_Title_Confirm);
+			HoldAndTap("Taxi in Oslo", DalrodexResources.ReOpenDocument_Title_Confirm);
 			Answer(DalrodexResources.MessageConfirm_Continue);
 			AssertPage("DocumentPage");
 			Assert.Contains(DalrodexResources.HeaderAction_Save_Title, Device.Show());
@@ -145,8 +149,7 @@ namespace ZennoRa.Tests
 			Device.Back();
 
 			Device.Tap(DalrodexResources.StartPage_OpenLabel);
-			Device.Hold("Taxi in Oslo");
-			Device.Tap(DalrodexResources.ActionMenu_Delete);
+			HoldAndTap("Taxi in Oslo", DalrodexResources.ActionMenu_Delete);
 			Answer(DalrodexResources.MessageConfirm_Yes);
 			Assert.True(Device.WaitFor(() => Documents().Contains("\"deprecated\":true")), "Not deleted on the service:\n" + Documents());
 		}

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net.Http;
 using Xunit;
 using ZennoRa.Resx;
@@ -55,7 +56,7 @@ namespace ZennoRa.Tests
 			AssertPage("StartPage");
 			Assert.True(Device.WaitFor(() => Documents().Contains("Hotel in Bergen")), "The edit did not reach the service:\n" + Documents());
 
-			Device.Hold("Hotel in Bergen");
+			Assert.True(Device.WaitFor(() => { Device.Hold("Hotel in Bergen"); return Device.Items().Any(i => i.Kind == "menu" && i.Text == DalrodexResources.ActionMenu_Delete); }), Device.Show());
 			Device.Tap(DalrodexResources.ActionMenu_Delete);
 			Answer(DalrodexResources.MessageConfirm_Yes);
 			Assert.True(Device.WaitFor(() => Documents().Contains("\"deprecated\":true")), "The service still holds the expense:\n" + Documents());

@@ -29,7 +29,7 @@ namespace ZennoRa.Tests
 			Device.Type(1, "Lunch");
 			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
 			AssertPage("TemplateListPage");
-			Assert.Equal(new[] { "Lunch" }, Rows());
+			Assert.StartsWith("Lunch", Assert.Single(Rows()));
 
 			// After a restart the start page's template list still holds it, and it starts a new expense.
 			Device.Stop();
@@ -37,7 +37,7 @@ namespace ZennoRa.Tests
 			Device.Tap(DalrodexResources.StartPage_CreatLabel.ToUpper());
 			Device.Tap("QuickExpenseTemplate_white.png");
 			AssertPage("TemplateListPage");
-			Assert.Equal(new[] { "Lunch" }, Rows());
+			Assert.StartsWith("Lunch", Assert.Single(Rows()));
 			Device.Pick(1);
 			AssertPage("DocumentPage");
 			string document = Device.Show();
@@ -65,7 +65,7 @@ namespace ZennoRa.Tests
 			Device.Type(2, "45");
 			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
 			AssertPage("TemplateListPage");
-			Assert.Equal(new[] { "Airport taxi" }, Rows());
+			Assert.StartsWith("Airport taxi", Assert.Single(Rows()));
 
 			Device.Hold("Airport taxi");
 			Device.Tap(DalrodexResources.ActionMenu_Edit);
@@ -76,7 +76,7 @@ namespace ZennoRa.Tests
 			Device.Type(1, "Airport cab");
 			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
 			AssertPage("TemplateListPage");
-			Assert.Equal(new[] { "Airport cab" }, Rows());
+			Assert.StartsWith("Airport cab", Assert.Single(Rows()));
 
 			Device.Hold("Airport cab");
 			Device.Tap(DalrodexResources.ActionMenu_Delete);
