@@ -328,10 +328,8 @@ namespace ZennoRa
                         historyStatusIsSet = historyStatus > (int)HistoryStatusEnum.HistoryStatusUnknown;
                         switch (historyStatus)
                         {
-                            // Note the mapping: plain Approved becomes Sent, and
-                            // ApprovedWithChanges becomes Approved.
                             case (int)HistoryStatusEnum.HistoryApproved:
-                                ExpenseStatus = (int)ExpenseStatusEnum.Sent;
+                                ExpenseStatus = (int)ExpenseStatusEnum.Approved;
                                 break;
                             case (int)HistoryStatusEnum.HistoryApprovedWithChanges:
                                 ExpenseStatus = (int)ExpenseStatusEnum.Approved;

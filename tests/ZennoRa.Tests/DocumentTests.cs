@@ -88,6 +88,8 @@ namespace ZennoRa.Tests
 			Assert.Matches("\"description\":\"Hotel in Oslo\".*\"attachments\":\\[\"[^\"]+\\.jpg\"\\]", Documents());
 			Assert.EndsWith(DalrodexResources.ExpenseState_Sent, HistoryStatus("Hotel in Oslo"));
 
+			SetStatus("approved");
+			Assert.EndsWith(DalrodexResources.ExpenseState_Approved, HistoryStatus("Hotel in Oslo"));
 			SetStatus("rejected");
 			Assert.EndsWith(DalrodexResources.ExpenseState_Rejected, HistoryStatus("Hotel in Oslo"));
 		}
