@@ -63,6 +63,19 @@ namespace ZennoRa.Tests
 			Assert.True(Device.WaitFor(() => (documents = new HttpClient().GetStringAsync(ServerUrl + "/admin/documents").GetAwaiter().GetResult()).Contains(".jpg")), "The service holds: " + documents);
 			var attachments = Newtonsoft.Json.Linq.JArray.Parse(documents)[0]["attachments"];
 			Assert.Single(attachments);
+
+			// Opened again, its last attachment deleted and saved, the service holds none.
+			Device.Tap("OPEN");
+			AssertShows("42.00");
+			Assert.True(Device.WaitFor(() => { Device.Tap("42.00"); return Device.PageName == "DocumentPage"; }), Device.Show());
+			Device.Tap("Attachments (");
+			Device.Tap(".thm");
+			AssertPage("ImagePage");
+			Device.Tap(DalrodexResources.HeaderAction_Delete_Title);
+			AssertPage("DocumentPage");
+			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
+			AssertPage("StartPage");
+			Assert.True(Device.WaitFor(() => !(documents = new HttpClient().GetStringAsync(ServerUrl + "/admin/documents").GetAwaiter().GetResult()).Contains(".jpg")), "The service holds: " + documents);
 		}
 
 		/// <summary>Job 19: a receipt snapped from the start page without a document is browsed and attached to a new expense.</summary>

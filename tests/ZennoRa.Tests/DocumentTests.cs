@@ -62,7 +62,8 @@ namespace ZennoRa.Tests
 			Assert.True(Device.WaitFor(() => Documents().Contains("\"completed\":true")), "The service has no completed document:\n" + Documents());
 		}
 
-		/// <summary>The document's Status field on its page in the history list, after a pull of the list.</summary>
+		/// <summary>The document's Status field on its page in the history list, after a pull of the list; the document, read
+		/// back from the service, keeps its Cash/Private Card switch on.</summary>
 		string HistoryStatus(string description)
 		{
 			Device.Tap("HISTORY");
@@ -71,6 +72,7 @@ namespace ZennoRa.Tests
 			Assert.True(Device.WaitFor(() => { Device.Tap(description); return Device.PageName == "DocumentPage"; }), Device.Show());
 			var items = Device.Items();
 			string status = items[items.FindIndex(i => i.Text == "Status") + 1].Text;
+			Assert.Equal("switch on", items[items.FindIndex(i => i.Text == "Cash/Private Card") + 1].ToString());
 			Device.Back();
 			AssertPage("StartPage");
 			return status;
