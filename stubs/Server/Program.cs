@@ -226,7 +226,7 @@ namespace ZennoRa.Server
 				Put(path, async (ctx, u, o, c) =>
 				{
 					var package = ParseOrNull(await Body(ctx.Request));
-					return package == null ? Error("EXP-NO-DOCUMENT", 400) : ReceiveAnswer(store, c, o, package, new List<Attachment>());
+					return package == null ? Error("EXP-NO-DOCUMENT", 400) : ReceiveAnswer(store, c, o, package, null);
 				});
 			Put("AppReceiveExpenseImages", async (ctx, u, o, c) =>
 			{

@@ -216,7 +216,8 @@ namespace ZennoRa.Server
 		static string Str(double value) => Math.Round(value, 2).ToString("G", Inv);
 
 		/// <summary>
-		/// Keeps a received package (with its attachments when any were sent). Returns the document, or an error
+		/// Keeps a received package; an upload of the whole document (attachments not null) replaces its attachments
+		/// with the sent set, none included, a bare package keeps them. Returns the document, or an error
 		/// message for the Error element when the service may not take the change.
 		/// </summary>
 		public (Document Doc, string Error) Receive(string company, string owner, XElement package, List<Attachment> attachments)
@@ -250,7 +251,7 @@ namespace ZennoRa.Server
 					doc.Completed = true;
 					doc.Status = "notreleased";
 				}
-				if (attachments.Count > 0) doc.Attachments = attachments;
+				if (attachments != null) doc.Attachments = attachments;
 				Compute(doc);
 				Touch(doc);
 				return (doc, null);
