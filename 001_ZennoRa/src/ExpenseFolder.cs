@@ -12,25 +12,31 @@ using ZennoRa.Resx;
 namespace ZennoRa
 {
     /// <summary>
-    /// State that the document pages watch: each property raises PropertyChanged on every set, so
-    /// setting the same value again still reaches the pages.
+    /// Property values kept by name; every set raises PropertyChanged, so setting the same value
+    /// again still reaches the pages.
     /// </summary>
-    public class ExpenseInfoPart : INotifyPropertyChanged
+    public abstract class InfoPartBase : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
-        T Get<T>(string name, T defaultValue = default(T))
+        protected T Get<T>(string name, T defaultValue = default(T))
         {
             return values.TryGetValue(name, out object value) ? (T)value : defaultValue;
         }
 
-        void Set<T>(string name, T value)
+        protected void Set<T>(string name, T value)
         {
             values[name] = value;
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
         }
+    }
 
+    /// <summary>
+    /// State that the document pages watch.
+    /// </summary>
+    public class ExpenseInfoPart : InfoPartBase
+    {
         public bool BackButtonIsPressed { get => Get<bool>(nameof(BackButtonIsPressed)); set => Set(nameof(BackButtonIsPressed), value); }
         public bool DocumentSubmitComplete { get => Get<bool>(nameof(DocumentSubmitComplete)); set => Set(nameof(DocumentSubmitComplete), value); }
         public bool DocumentUploadCompleted { get => Get<bool>(nameof(DocumentUploadCompleted)); set => Set(nameof(DocumentUploadCompleted), value); }
@@ -90,22 +96,8 @@ namespace ZennoRa
     /// Requests to the start page: messages to show, busy screen, tab to open. Every set raises
     /// PropertyChanged.
     /// </summary>
-    public class StartPageMessageInfo : INotifyPropertyChanged
+    public class StartPageMessageInfo : InfoPartBase
     {
-        public event PropertyChangedEventHandler PropertyChanged;
-        readonly Dictionary<string, object> values = new Dictionary<string, object>();
-
-        T Get<T>(string name, T defaultValue = default(T))
-        {
-            return values.TryGetValue(name, out object value) ? (T)value : defaultValue;
-        }
-
-        void Set<T>(string name, T value)
-        {
-            values[name] = value;
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
-        }
-
         public bool CameraDoneAfterQuickExpenseStart { get => Get<bool>(nameof(CameraDoneAfterQuickExpenseStart)); set => Set(nameof(CameraDoneAfterQuickExpenseStart), value); }
         public string ConnectionNotAllowed { get => Get<string>(nameof(ConnectionNotAllowed), string.Empty); set => Set(nameof(ConnectionNotAllowed), value); }
         public int DebugShowStatus { get => Get<int>(nameof(DebugShowStatus)); set => Set(nameof(DebugShowStatus), value); }

@@ -16,10 +16,7 @@ namespace ZennoRa.Tests
 		public void ExpenseSplitOverTwoLinesReachesService()
 		{
 			if (InFreshApp()) return;
-			Launch("LoginPage");
-			Login("bob", "bob123");
-			AssertPage("StartPage");
-			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()), "No field setup was read from the service");
+			LoginWithFieldSetup("bob", "bob123");
 
 			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
 			AssertPage("DocumentPage");
@@ -57,10 +54,7 @@ namespace ZennoRa.Tests
 		public void LineAboveHeaderIsRefusedAndNewHeaderAmountDropsLines()
 		{
 			if (InFreshApp()) return;
-			Launch("LoginPage");
-			Login("bob", "bob123");
-			AssertPage("StartPage");
-			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()), "No field setup was read from the service");
+			LoginWithFieldSetup("bob", "bob123");
 
 			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
 			AssertPage("DocumentPage");

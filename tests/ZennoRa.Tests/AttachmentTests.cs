@@ -15,10 +15,7 @@ namespace ZennoRa.Tests
 		public void PhotoGalleryAndFileAttachViewDeleteAndUpload()
 		{
 			if (InFreshApp()) return;
-			Launch("LoginPage");
-			Login("bob", "bob123");
-			AssertPage("StartPage");
-			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()), "No field setup was read from the service");
+			LoginWithFieldSetup("bob", "bob123");
 			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
 			AssertPage("DocumentPage");
 			Answer("Cash/Private Card");
@@ -83,10 +80,7 @@ namespace ZennoRa.Tests
 		public void QuickImageFromStartPageAttachesToNewExpense()
 		{
 			if (InFreshApp()) return;
-			Launch("LoginPage");
-			Login("bob", "bob123");
-			AssertPage("StartPage");
-			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()), "No field setup was read from the service");
+			LoginWithFieldSetup("bob", "bob123");
 
 			Plugin.Media.CrossMedia.NextPhotoPaths.Add(WriteFile("receipt.jpg", Jpeg(60, 80)));
 			Device.Tap(DalrodexResources.StartPage_CreatLabel);
@@ -127,10 +121,7 @@ namespace ZennoRa.Tests
 			if (InFreshApp()) return;
 			AndroidStandIn.Phone.Contacts.Add(new AndroidStandIn.PhoneContact { Id = "1", FirstName = "Karen", LastName = "Blixen", Company = "Rungsted AS" });
 			AndroidStandIn.Phone.Contacts.Add(new AndroidStandIn.PhoneContact { Id = "2", FirstName = "Niels", LastName = "Bohr", Company = "Institute" });
-			Launch("LoginPage");
-			Login("bob", "bob123");
-			AssertPage("StartPage");
-			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()), "No field setup was read from the service");
+			LoginWithFieldSetup("bob", "bob123");
 			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
 			AssertPage("DocumentPage");
 			Answer("Cash/Private Card");

@@ -13,10 +13,7 @@ namespace ZennoRa.Tests
 		/// <summary>Logs bob in and waits for the service's field setup.</summary>
 		protected void LoginBob()
 		{
-			Launch("LoginPage");
-			Login("bob", "bob123");
-			AssertPage("StartPage");
-			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()), "No field setup was read from the service");
+			LoginWithFieldSetup("bob", "bob123");
 		}
 
 		/// <summary>Creates an expense from the start page's Expense tile and saves it.</summary>

@@ -14,10 +14,7 @@ namespace ZennoRa.Tests
 		public void DaysWithDestinationAndResetMealsReachService()
 		{
 			if (InFreshApp()) return;
-			Launch("LoginPage");
-			Login("bob", "bob123");
-			AssertPage("StartPage");
-			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()), "No field setup was read from the service");
+			LoginWithFieldSetup("bob", "bob123");
 
 			Device.Tap(DalrodexResources.StartPage_NewPerDiemLabel);
 			AssertPage("DocumentPage");
@@ -80,10 +77,7 @@ namespace ZennoRa.Tests
 		public void TooLongPeriodAndBadDestinationAreRefused()
 		{
 			if (InFreshApp()) return;
-			Launch("LoginPage");
-			Login("bob", "bob123");
-			AssertPage("StartPage");
-			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()), "No field setup was read from the service");
+			LoginWithFieldSetup("bob", "bob123");
 
 			Device.Tap(DalrodexResources.StartPage_NewPerDiemLabel);
 			AssertPage("DocumentPage");

@@ -14,10 +14,7 @@ namespace ZennoRa.Tests
 		public void SettlementWithOpenDocumentIsListedAndSubmitted()
 		{
 			if (InFreshApp()) return;
-			Launch("LoginPage");
-			Login("bob", "bob123");
-			AssertPage("StartPage");
-			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()), "No field setup was read from the service");
+			LoginWithFieldSetup("bob", "bob123");
 
 			// An open per diem to put into the settlement.
 			Device.Tap(DalrodexResources.StartPage_NewPerDiemLabel);
@@ -70,10 +67,7 @@ namespace ZennoRa.Tests
 		public void SettlementWithIncompleteDocumentIsNotSubmitted()
 		{
 			if (InFreshApp()) return;
-			Launch("LoginPage");
-			Login("bob", "bob123");
-			AssertPage("StartPage");
-			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()), "No field setup was read from the service");
+			LoginWithFieldSetup("bob", "bob123");
 
 			// An open expense that lacks its mandatory department.
 			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);

@@ -130,6 +130,15 @@ namespace ZennoRa.Tests
 			Answer(ZennoRa.Resx.DalrodexResources.Message_OK);
 		}
 
+		/// <summary>Starts the app, logs in a user with one company and waits for the field setup from the service.</summary>
+		protected void LoginWithFieldSetup(string user, string password)
+		{
+			Launch("LoginPage");
+			Login(user, password);
+			AssertPage("StartPage");
+			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()), "No field setup was read from the service");
+		}
+
 		public void Dispose()
 		{
 			if (device != null && Phone.UiThread.ThreadId == Thread.CurrentThread.ManagedThreadId)
