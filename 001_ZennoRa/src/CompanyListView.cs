@@ -244,6 +244,8 @@ namespace ZennoRa
 
                     if (element != null)
                     {
+                        // All the company's setups, as at login and at start; the reads below repeat some of them.
+                        DataStructure.ParseAndSetCompanyValueXML(CompanyData.CompanyDataXml);
                         DataStructure.CurrentCompanyName = CompanyData.CompanyName;
                         DataStructure.WebCompanyGuid = CompanyData.CompanyGuid;
                         DataStructure.CompanyInfoUrl = DataStructure.ReadRegAttributeString(element, "CompanyInfoURL", string.Empty);

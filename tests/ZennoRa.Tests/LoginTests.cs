@@ -32,7 +32,8 @@ namespace ZennoRa.Tests
 			Assert.Equal(2, Device.Items().Count(i => i.Kind == "row"));
 		}
 
-		/// <summary>Job 5: the company picked after login shows on StartPage; the top bar's list switches to the other.</summary>
+		/// <summary>Job 5: the company picked after login shows on StartPage with its settings; the top bar's list switches to
+		/// the other with its own.</summary>
 		[Fact]
 		public void CompanyIsChosenAndSwitched()
 		{
@@ -45,11 +46,14 @@ namespace ZennoRa.Tests
 			Assert.Contains("Fjordline Engineering", Device.Show());
 			Assert.True(Device.WaitFor(() => Device.Items().Any(i => i.Text == DalrodexResources.StartPage_NewExpenseLabel)), Device.Show());
 			string fjordline = DataStructure.WebCompanyGuid;
+			// The picked company's own setups apply at once.
+			Assert.True(DataStructure.HistoryInOnlineEnabled);
 
 			Device.Tap("CompanyDropDown.png");
 			Device.Tap("Nordlys Consulting");
 			Assert.True(Device.WaitFor(() => DataStructure.CurrentCompanyName == "Nordlys Consulting"), Device.Show());
 			Assert.NotEqual(fjordline, DataStructure.WebCompanyGuid);
+			Assert.True(DataStructure.AllowMileageAttachment && DataStructure.PerDiemDetailMultiDestinationAllowed);
 			Assert.True(Device.WaitFor(() => Device.Items().Any(i => i.Text == "Nordlys Consulting" && i.Kind == "label")), Device.Show());
 		}
 
