@@ -55,7 +55,7 @@ namespace ZennoRa
         static object parentWindow;
         static IPublicClientApplication identityClient;
         static bool appWasPaused;
-        static bool pushIsRegistered;
+        static string pushRegisteredUser;
 
         public App(bool isNotchPhone, double pageWidth, double pageHeight, float pageDensity, string appVersion, double appVersionNo,
             bool forcedPressStartup, object parentWindow, byte[] incomingFileArray, string incomingFileType)
@@ -202,7 +202,7 @@ namespace ZennoRa
         }
 
         /// <summary>
-        /// Registers this device for push notifications once per run, when signed in and the
+        /// Registers this device for push notifications once per run for each signed-in user, when the
         /// platform has a push token (at start, on resume, and after a login's first load).
         /// </summary>
         internal static async Task RegisterPushNotificationAsync()
@@ -210,10 +210,10 @@ namespace ZennoRa
             try
             {
                 IDeviceInstallationService deviceInstallationService = ServiceContainer.Resolve<IDeviceInstallationService>();
-                if (!pushIsRegistered && deviceInstallationService.NotificationsSupported && !string.IsNullOrEmpty(deviceInstallationService.Token) && DataStructure.IsLoginToService(false))
+                if (pushRegisteredUser != DataStructure.AppUserId && deviceInstallationService.NotificationsSupported && !string.IsNullOrEmpty(deviceInstallationService.Token) && DataStructure.IsLoginToService(false))
                 {
                     await ServiceContainer.Resolve<INotificationRegistrationService>().RegisterDeviceAsync(DataStructure.AppUserId);
-                    pushIsRegistered = true;
+                    pushRegisteredUser = DataStructure.AppUserId;
                 }
             }
             catch

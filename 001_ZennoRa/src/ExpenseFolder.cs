@@ -656,7 +656,7 @@ namespace ZennoRa
                         await GetHistoryDataFromOnline();
                     }
                     UploadExpensesAsync();
-                    // Signed in: the device registers for the user's push notifications (once per run).
+                    // Signed in: the device registers for the user's push notifications (once per run for each user).
                     await App.RegisterPushNotificationAsync();
                 }
                 await RefreshDocumentList(ActiveGroupDefinition, false);

@@ -46,7 +46,7 @@ namespace ZennoRa.Tests
 
 		/// <summary>While the app runs (the tap reaches the running activity): a notification for another owner's document is
 		/// not opened, the app names its company; one for the user's document that the service has approved since
-		/// (notificationStatus 0) fetches it again and opens it read-only from the history.</summary>
+		/// (notificationStatus 0) fetches it again and opens it read-only from the history. The next user's login registers anew.</summary>
 		[Fact]
 		public void NotificationWhileRunningChecksTheOwnerAndRefreshesAHistoryDocument()
 		{
@@ -71,6 +71,16 @@ namespace ZennoRa.Tests
 			Device.Back();
 			AssertPage("StartPage");
 			Assert.True(Device.WaitFor(() => Device.Show().Contains("History") && Device.Show().Contains("TAXI")), Device.Show());
+
+			// Bob logs out and anna logs in, in the same run: the device registers again, for her.
+			Device.Tap("BurgerMenuAction.png");
+			Device.Tap(DalrodexResources.Button_Logout);
+			AssertPage("LoginPage");
+			Login("anna", "anna123");
+			AssertPage("CompanyListSelectionPage");
+			Device.Tap("Nordlys Consulting");
+			AssertPage("StartPage");
+			Assert.True(Device.WaitFor(() => Admin("installations").Contains("\"tags\":[\"anna\"]")), "The device did not register for anna: " + Admin("installations"));
 		}
 	}
 }
