@@ -174,6 +174,8 @@ namespace Android.Content
 						rows.Add(new object[] { c.Id + "1", c.Id, "vnd.android.cursor.item/name", c.DisplayName });
 						if (!string.IsNullOrEmpty(c.Company))
 							rows.Add(new object[] { c.Id + "2", c.Id, "vnd.android.cursor.item/organization", c.Company });
+						if (!string.IsNullOrEmpty(c.Email))
+							rows.Add(new object[] { c.Id + "3", c.Id, "vnd.android.cursor.item/email_v2", c.Email });
 					}
 					break;
 				default:

@@ -20,6 +20,7 @@ namespace AndroidStandIn
 		public string FirstName { get; set; }
 		public string LastName { get; set; }
 		public string Company { get; set; }
+		public string Email { get; set; }
 		public string DisplayName => string.IsNullOrEmpty(LastName) ? FirstName : (FirstName + " " + LastName).Trim();
 		/// <summary>Android's "Last, First" form.</summary>
 		public string DisplayNameAlt => string.IsNullOrEmpty(FirstName) ? LastName : LastName + ", " + FirstName;

@@ -34,6 +34,7 @@ namespace ZennoRa.Device
 
 		int toastsShown;
 		int errorsShown;
+		int intentsShown;
 		/// <summary>The list row held last, whose context actions Android shows in the action bar, and its page.</summary>
 		Cell contextMenu;
 		Page contextPage;
@@ -75,6 +76,7 @@ namespace ZennoRa.Device
 			DependencyService.Register<IMsalHttpClientFactory, SignInBrowser>();
 			toastsShown = Phone.Toasts.Count;
 			errorsShown = Phone.Errors.Count;
+			intentsShown = Phone.SentIntents.Count;
 		}
 
 		public static Intent LauncherIntent() => Phone.LauncherIntent();
@@ -85,6 +87,16 @@ namespace ZennoRa.Device
 		/// <summary>A notification's data as typed: "documentid=...,companyGuid=...,notificationStatus=1".</summary>
 		public static IDictionary<string, string> NotificationData(string typed) =>
 			typed.Split(',').Select(p => p.Split(new[] { '=' }, 2)).ToDictionary(p => p[0].Trim(), p => p.Length > 1 ? p[1].Trim() : string.Empty);
+
+		/// <summary>The phone's address book from a file, one contact a line: "first;last;company;e-mail".</summary>
+		public static void AddContacts(string file)
+		{
+			foreach (string line in File.ReadAllLines(file).Where(l => l.Trim().Length > 0))
+			{
+				string[] f = line.Split(';').Select(p => p.Trim()).Concat(new string[3]).ToArray();
+				Phone.Contacts.Add(new PhoneContact { Id = (Phone.Contacts.Count + 1).ToString(), FirstName = f[0], LastName = f[1], Company = f[2], Email = f[3] });
+			}
+		}
 
 		static string MimeType(string file)
 		{
@@ -237,7 +249,7 @@ namespace ZennoRa.Device
 					CellTexts(child, texts);
 		}
 
-		/// <summary>The page as text: title, numbered items, open dialogs, and toasts and errors since the last time.</summary>
+		/// <summary>The page as text: title, numbered items, open dialogs, and toasts, intents sent to other apps and errors since the last time.</summary>
 		public string Show()
 		{
 			var text = new StringBuilder();
@@ -250,6 +262,11 @@ namespace ZennoRa.Device
 				text.AppendLine("  ! " + dialog + "   (answer TEXT)");
 			for (; toastsShown < Phone.Toasts.Count; toastsShown++)
 				text.AppendLine("  toast: " + Phone.Toasts[toastsShown]);
+			for (; intentsShown < Phone.SentIntents.Count; intentsShown++)
+			{
+				Intent sent = Phone.SentIntents[intentsShown];
+				text.AppendLine("  sent: " + string.Join(" ", new[] { sent.Action, sent.Type, sent.Data?.ToString() }.Where(t => !string.IsNullOrEmpty(t))));
+			}
 			for (; errorsShown < Phone.Errors.Count; errorsShown++)
 				text.AppendLine("  error: " + Phone.Errors[errorsShown].GetType().Name + ": " + Phone.Errors[errorsShown].Message);
 			return text.ToString();
@@ -467,8 +484,10 @@ namespace ZennoRa.Device
 					case "view": Start(ViewIntent(arg)); break;
 					case "notify": Start(NotificationIntent(NotificationData(arg))); break;
 					case "answer": Answer(arg); break;
+					case "photo": lock (Plugin.Media.CrossMedia.NextPhotoPaths) Plugin.Media.CrossMedia.NextPhotoPaths.Add(Path.GetFullPath(arg)); break;
+					case "file": lock (Xamarin.Essentials.FilePicker.NextPickedFilePaths) Xamarin.Essentials.FilePicker.NextPickedFilePaths.Add(Path.GetFullPath(arg)); break;
 					default:
-						return "commands: show | tap CAPTION-or-N | hold CAPTION-or-N | type N TEXT | pick N | pull | back | pause | resume | share FILE | view FILE | notify KEY=VALUE,KEY=VALUE | answer TEXT | quit";
+						return "commands: show | tap CAPTION-or-N | hold CAPTION-or-N | type N TEXT | pick N | pull | back | pause | resume | share FILE | view FILE | notify KEY=VALUE,KEY=VALUE | answer TEXT | photo FILE (the next camera shot or gallery pick) | file FILE (the next picked file) | quit";
 				}
 			}
 			catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException || ex is FormatException || ex is IOException)

@@ -1,7 +1,8 @@
 // Stand-in for the Android phone's start of the app: the device program. It starts the app with the launcher's
 // intent (or a shared/opened file, or a tapped notification) and then takes typed commands; see DeviceHost.
 // Start: dotnet run --project stubs/Device -- --server http://127.0.0.1:5080 [--signin https://127.0.0.1:5081]
-//        [--folder DIR] [--location LAT,LNG] [--share FILE | --view FILE | --notification key=value,key=value]
+//        [--folder DIR] [--location LAT,LNG] [--contacts FILE (first;last;company;e-mail a line)]
+//        [--share FILE | --view FILE | --notification key=value,key=value]
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -24,6 +25,9 @@ namespace ZennoRa.Device
 			var server = new Uri(Option("server", "http://127.0.0.1:5080"));
 			string signIn = Option("signin", "https://" + server.Host + ":" + (server.Port + 1));
 			var host = new DeviceHost(server.ToString(), signIn, Option("folder", Path.Combine(Path.GetTempPath(), "ZennoRaDevice")), Option("location", null));
+			// The app reads the address book once, at start.
+			if (options.ContainsKey("contacts"))
+				DeviceHost.AddContacts(options["contacts"]);
 
 			if (options.ContainsKey("share"))
 				host.Start(DeviceHost.ShareIntent(options["share"]));
