@@ -146,8 +146,10 @@ namespace ZennoRa.Device
 			Page page = CurrentPage;
 			if (page == null)
 				return items;
-			foreach (var tool in page.ToolbarItems)
-				items.Add(new Item { Kind = "toolbar", Text = tool.Text, Target = tool });
+			// Android shows a page's toolbar items in the action bar of the navigation page that holds it, when that bar shows.
+			if (page.Parent is NavigationPage && NavigationPage.GetHasNavigationBar(page))
+				foreach (var tool in page.ToolbarItems)
+					items.Add(new Item { Kind = "toolbar", Text = tool.Text, Target = tool });
 			if (contextMenu != null && contextPage == page)
 				foreach (var action in contextMenu.ContextActions)
 					items.Add(new Item { Kind = "menu", Text = action.Text, Target = action });
