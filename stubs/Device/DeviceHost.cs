@@ -261,7 +261,7 @@ namespace ZennoRa.Device
 			foreach (var item in Items())
 				text.AppendLine((++n).ToString().PadLeft(3) + " " + item);
 			foreach (var dialog in Phone.Dialogs)
-				text.AppendLine("  ! " + dialog + "   (answer TEXT)");
+				text.AppendLine("  ! " + dialog + "   (answer TEXT" + (string.IsNullOrEmpty(dialog.InitialValue) ? ")" : "; prefilled: " + dialog.InitialValue + ")"));
 			for (; toastsShown < Phone.Toasts.Count; toastsShown++)
 				text.AppendLine("  toast: " + Phone.Toasts[toastsShown]);
 			for (; intentsShown < Phone.SentIntents.Count; intentsShown++)

@@ -1,6 +1,6 @@
 // Stand-in for the work-account sign-in service that Microsoft.Identity.Client talks to (App.SignIn): the
-// authority's metadata, a plain authorize step that signs in the user named by login_hint, the token endpoint,
-// and the self-signed certificate for its HTTPS address on 127.0.0.1.
+// authority's metadata, a plain authorize step that signs in the account typed on the sign-in page, the token
+// endpoint, and the self-signed certificate for its HTTPS address on 127.0.0.1.
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -64,16 +64,16 @@ namespace ZennoRa.Server
 				domain_name = user.Contains('@') ? user.Split('@')[1] : "localhost", cloud_instance_name = "localhost", cloud_audience_urn = "urn:federation:localhost",
 			}));
 
-			// Authorize: the user named by login_hint (the first user when none is named) goes straight back to the
-			// redirect address with a one-time code; an unknown name is refused there.
+			// Authorize: the account typed on the sign-in page (`login`, which the page prefills from login_hint) goes
+			// back to the redirect address with a one-time code; an unknown account is refused there.
 			app.MapGet("/{tenant}/oauth2/v2.0/authorize", (HttpRequest r) =>
 			{
-				var hint = r.Query["login_hint"].ToString();
-				var user = string.IsNullOrEmpty(hint) ? store.Data.Users.FirstOrDefault() : store.User(hint);
+				var login = r.Query["login"].ToString();
+				var user = store.User(login);
 				string redirect = r.Query["redirect_uri"], state = r.Query["state"];
 				var join = redirect.Contains('?') ? "&" : "?";
 				if (user == null)
-					return Results.Redirect(redirect + join + "error=access_denied&error_description=" + Uri.EscapeDataString("AADSTS50034: The user account " + hint + " does not exist.") + "&state=" + Uri.EscapeDataString(state ?? ""));
+					return Results.Redirect(redirect + join + "error=access_denied&error_description=" + Uri.EscapeDataString("AADSTS50034: The user account " + login + " does not exist.") + "&state=" + Uri.EscapeDataString(state ?? ""));
 				var code = NewSecret();
 				lock (Codes) Codes[code] = (user.Id, r.Query["code_challenge"].ToString());
 				return Results.Redirect(redirect + join + "code=" + Uri.EscapeDataString(code) + "&state=" + Uri.EscapeDataString(state ?? ""));

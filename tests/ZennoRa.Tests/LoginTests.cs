@@ -57,13 +57,20 @@ namespace ZennoRa.Tests
 			Assert.True(Device.WaitFor(() => Device.Items().Any(i => i.Text == "Nordlys Consulting" && i.Kind == "label")), Device.Show());
 		}
 
-		/// <summary>Job 3: the Microsoft tile signs in with the work account and logs in to the service with its token.</summary>
+		/// <summary>Job 3: the Microsoft tile signs in with the work account typed on the sign-in page (prefilled with the
+		/// last user id) and logs in to the service with its token.</summary>
 		[Fact]
 		public void WorkAccountSignInLogsIn()
 		{
 			if (InFreshApp()) return;
 			Launch("LoginPage");
+			Device.Type(1, "bob");
+			Device.Type(2, "wrong");
+			Answer(DalrodexResources.Message_OK);
 			Device.Tap(DalrodexResources.LoginMSignInText);
+			Assert.True(Device.WaitFor(() => Device.Dialogs.Count > 0), Device.Show());
+			Assert.Equal("bob", Device.Dialogs[0].InitialValue);
+			Device.Answer("anna@nordlys.example");
 			Answer(DalrodexResources.Message_OK);
 			AssertPage("CompanyListSelectionPage");
 			Assert.True(DataStructure.UseWindowsLogin);
@@ -80,6 +87,7 @@ namespace ZennoRa.Tests
 			Device.Type(2, "wrong");
 			Answer(DalrodexResources.Message_OK);
 			Device.Tap(DalrodexResources.LoginMSignInText);
+			Answer("nobody@nordlys.example");
 			Assert.True(Device.WaitFor(() => Device.Dialogs.Count > 0), Device.Show());
 			Assert.Contains("AADSTS50034", Device.Dialogs[0].Message);
 			Device.Answer(DalrodexResources.Message_OK);
