@@ -1357,7 +1357,7 @@ namespace ZennoRa
             }
             await mediaPicker.SaveMediaFile(image, imageName, fromCameraRoll, true);
             var data = new XElement("QuickImage",
-                new XElement(Constants.NameGpsLocation, DataStructure.GeoLocationCoordinate ?? string.Empty),
+                new XElement(Constants.NameGpsLocation, DataStructure.ImageGeoLocation ?? string.Empty),
                 new XElement(Constants.NameImageName, string.Empty));
             await FileHelper.WriteQuickImageTextAsync(imageName + Constants.NameImageDataFileExt, data.ToString());
             expenseInfoPart.CameraPictureIsProcessing = false;

@@ -75,14 +75,15 @@ namespace ZennoRa.Tests
 			Assert.True(Device.WaitFor(() => !(documents = new HttpClient().GetStringAsync(ServerUrl + "/admin/documents").GetAwaiter().GetResult()).Contains(".jpg")), "The service holds: " + documents);
 		}
 
-		/// <summary>Job 19: a receipt snapped from the start page without a document is browsed and attached to a new expense.</summary>
+		/// <summary>Job 19: a receipt snapped from the start page without a document is browsed, its location (the photo's
+		/// Exif GPS position) shown, and attached to a new expense.</summary>
 		[Fact]
 		public void QuickImageFromStartPageAttachesToNewExpense()
 		{
 			if (InFreshApp()) return;
 			LoginWithFieldSetup("bob", "bob123");
 
-			Plugin.Media.CrossMedia.NextPhotoPaths.Add(WriteFile("receipt.jpg", Jpeg(60, 80)));
+			Plugin.Media.CrossMedia.NextPhotoPaths.Add(WriteFile("receipt.jpg", JpegWithGps(new[] { 59, 54, 36 }, new[] { 10, 45, 0 })));
 			Device.Tap(DalrodexResources.StartPage_CreatLabel);
 			Device.Tap("camera_darkblue.png");
 			Device.Tap(DalrodexResources.Message_OK);
@@ -92,6 +93,11 @@ namespace ZennoRa.Tests
 			AssertPage("DocumentPage");
 			Answer("Cash/Private Card");
 			Device.Tap("quickimagelist_white.png");
+			AssertPage("BrowseQuickImagePage");
+			Device.Hold(Device.Items().First(i => i.Kind == "row").Text);
+			Device.Tap(DalrodexResources.Permission_Location);
+			AssertPage("MapPage");
+			Device.Tap(DalrodexResources.HeaderAction_Done_Title);
 			AssertPage("BrowseQuickImagePage");
 			Device.Pick(1);
 			Device.Tap(DalrodexResources.HeaderAction_Done_Title);
@@ -153,6 +159,21 @@ namespace ZennoRa.Tests
 		}
 
 		static byte[] Jpeg(int width, int height) => SKImage.FromBitmap(new SKBitmap(width, height)).Encode(SKEncodedImageFormat.Jpeg, 90).ToArray();
+
+		/// <summary>A JPEG with an Exif APP1 segment whose GPS IFD holds a position north and east (degrees, minutes, seconds).</summary>
+		static byte[] JpegWithGps(int[] latitude, int[] longitude)
+		{
+			var tiff = new MemoryStream();
+			var writer = new BinaryWriter(tiff);
+			void Entry(short tag, short type, int count, int value) { writer.Write(tag); writer.Write(type); writer.Write(count); writer.Write(value); }
+			writer.Write(new byte[] { (byte)'I', (byte)'I', 42, 0, 8, 0, 0, 0 });
+			// IFD0 at 8 points to the GPS IFD at 26, whose latitude and longitude rationals follow at 80 and 104.
+			writer.Write((short)1); Entry(unchecked((short)0x8825), 4, 1, 26); writer.Write(0);
+			writer.Write((short)4); Entry(1, 2, 2, 'N'); Entry(2, 5, 3, 80); Entry(3, 2, 2, 'E'); Entry(4, 5, 3, 104); writer.Write(0);
+			foreach (int value in latitude.Concat(longitude)) { writer.Write(value); writer.Write(1); }
+			byte[] jpeg = Jpeg(60, 80), exif = System.Text.Encoding.ASCII.GetBytes("Exif\0\0").Concat(tiff.ToArray()).ToArray();
+			return jpeg.Take(2).Concat(new byte[] { 0xFF, 0xE1, 0, (byte)(exif.Length + 2) }).Concat(exif).Concat(jpeg.Skip(2)).ToArray();
+		}
 
 		string WriteFile(string name, byte[] content)
 		{
