@@ -421,9 +421,12 @@ namespace ZennoRa
             {
                 if (await FileHelper.ExistsAsync(filename))
                     await FileHelper.DeleteFileAsync(filename);
-                string thumbnail = System.IO.Path.ChangeExtension(filename, Constants.NameThumbnailFileExt);
-                if (thumbnail != filename && await FileHelper.ExistsAsync(thumbnail))
-                    await FileHelper.DeleteFileAsync(thumbnail);
+                foreach (string extension in new[] { Constants.NameImageFileExt, Constants.NameThumbnailFileExt })
+                {
+                    string file = System.IO.Path.ChangeExtension(filename, extension);
+                    if (file != filename && await FileHelper.ExistsAsync(file))
+                        await FileHelper.DeleteFileAsync(file);
+                }
             }
             catch (Exception)
             {
