@@ -1379,7 +1379,7 @@ namespace ZennoRa
 
         /// <summary>
         /// Writes the file that came in (App.IncomingFileArray) to the app's folder and returns
-        /// its path, or "" when there is none.
+        /// its path, or "" when there is none. A picture is stored as the camera's are (.jpg and .thm).
         /// </summary>
         public async Task<string> SetIncomingFile()
         {
@@ -1389,7 +1389,7 @@ namespace ZennoRa
             string filename = "IncomingFile" + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff") + extension;
             string path;
             if (DataStructure.IsImageFile(filename))
-                path = await FileHelper.WriteImagefileAsync(filename, App.IncomingFileArray);
+                path = Path.ChangeExtension(await new MediaPickerControl().SaveMediaFile(App.IncomingFileArray, Path.GetFileNameWithoutExtension(filename)), Constants.NameImageFileExt);
             else
                 path = await FileHelper.WriteDocumentfileAsync(filename, App.IncomingFileArray);
             App.IncomingFileArray = null;

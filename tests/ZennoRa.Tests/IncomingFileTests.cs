@@ -47,9 +47,12 @@ namespace ZennoRa.Tests
 			Device.Tap(DalrodexResources.HeaderAction_Done_Title);
 			AssertPage("DocumentPage");
 			Assert.Contains("Attachments (2)", Device.Show());
+			// The picture is stored as the camera's are: a JPEG with its thumbnail.
+			Device.Tap("Attachments (");
+			Assert.Contains(Device.Items(), i => i.Kind == "image" && i.Text.EndsWith(".thm") && File.Exists(i.Text));
 			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
 			AssertPage("StartPage");
-			AssertAttachments(".pdf", ".png");
+			AssertAttachments(".pdf", ".jpg");
 		}
 
 		/// <summary>An Office file opened with the app (ACTION_VIEW): it asks where the file goes, refuses Next without a choice
