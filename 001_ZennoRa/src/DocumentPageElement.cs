@@ -3245,14 +3245,14 @@ namespace ZennoRa
                     AllocationDefinition.Clear();
                     DocumentExpense.allocationList.Clear();
                     documentPage.UpdateFields(true);
+                    AllocationDefinition.HeaderAmount = tempAmountDec;
                 }
                 else
                 {
                     elementValue = amountFieldBefore;
                     decimalValue.Text = elementValue;
+                    DocumentExpense.Amount = elementValue;
                 }
-                // The header amount is set even when the user refuses to clear the allocations.
-                AllocationDefinition.HeaderAmount = tempAmountDec;
             }
 
 

@@ -77,6 +77,16 @@ namespace ZennoRa.Tests
 			AssertPage("DocumentPage");
 			Assert.Contains(string.Format(DalrodexResources.Allocation_NumberOfAllocationLines, 2), Device.Show());
 
+			// A new expense amount that is not confirmed leaves the expense and its lines as they were.
+			Device.Type(1, "300");
+			Answer(DalrodexResources.MessageConfirm_No);
+			Device.Tap(string.Format(DalrodexResources.Allocation_NumberOfAllocationLines, 2));
+			AssertPage("AllocationsPage");
+			Assert.Contains("200.00", Device.Show());
+			Assert.DoesNotContain("300.00", Device.Show());
+			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
+			AssertPage("DocumentPage");
+
 			// A new expense amount, once confirmed, drops the lines.
 			Device.Type(1, "300");
 			Answer(DalrodexResources.MessageConfirm_Yes);
