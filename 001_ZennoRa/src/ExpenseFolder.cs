@@ -1098,7 +1098,7 @@ namespace ZennoRa
                 return (int)SubmitExpenseReturnStatus.NoAttachment;
             if (expense.IsMileage && !expense.routeDetailList.Any() && !string.IsNullOrEmpty(expense.AddressFrom.AddressDetails) && !string.IsNullOrEmpty(expense.AddressTo.AddressDetails))
                 return (int)SubmitExpenseReturnStatus.RouteDetailIsMissing;
-            if (expense.IsExpense && !expense.imageList.Any())
+            if (expense.IsExpense && !expense.imageList.Any() && DataStructure.GetAttachmentExpectationMessageType(expense.ExpenseType) == (byte)ExpenseAttachmentExpectationMessageTypeEnum.WARNING_WITH_MSG)
                 return (int)SubmitExpenseReturnStatus.SubmitConfirmNoImageAttachment;
             return (int)SubmitExpenseReturnStatus.Ok;
         }

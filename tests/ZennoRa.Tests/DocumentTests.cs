@@ -97,7 +97,8 @@ namespace ZennoRa.Tests
 		}
 
 		/// <summary>The submit checks: the field setup's mandatory currency, the expense type's attachment expectation
-		/// (Hotel: mandatory, Taxi: a warning the user may decline); nothing refused reaches the service.</summary>
+		/// (Hotel: mandatory, Taxi: a warning the user may decline, on the page and in the open list's row menu; Train: none);
+		/// nothing refused reaches the service.</summary>
 		[Fact]
 		public void SubmitKeepsMandatoryFieldsAndAttachmentExpectation()
 		{
@@ -132,7 +133,22 @@ namespace ZennoRa.Tests
 			DragSubmitSlider();
 			Answer(DalrodexResources.MessageConfirm_No);
 			AssertPage("DocumentPage");
+			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
+			AssertPage("StartPage");
+			Device.Tap(DalrodexResources.StartPage_OpenLabel);
+			HoldAndTap("80.00", DalrodexResources.ToolbarButton_SubmitExpense);
+			Assert.True(Device.WaitFor(() => Device.Dialogs.Count > 0), Device.Show());
+			Assert.Equal(new[] { DalrodexResources.MessageConfirm_Yes, DalrodexResources.MessageConfirm_No }, Device.Dialogs[0].Buttons);
+			Device.Answer(DalrodexResources.MessageConfirm_No);
 			Assert.DoesNotContain("\"completed\":true", Documents());
+
+			// A train ticket is submitted without asking.
+			Assert.True(Device.WaitFor(() => { Device.Tap("80.00"); return Device.PageName == "DocumentPage"; }), Device.Show());
+			Device.Tap("TAXI");
+			Device.Tap("Train ticket");
+			DragSubmitSlider();
+			Assert.True(Device.WaitFor(() => Device.Dialogs.Count > 0 || Documents().Contains("\"completed\":true")), Device.Show());
+			Assert.Empty(Device.Dialogs);
 		}
 
 		[Fact]
