@@ -189,6 +189,7 @@ namespace ZennoRa
                 else
                 {
                     element.Value = code;
+                    element.UpdateMandatoryFields();
                     if (fieldName == Constants.FieldNameExpenseType)
                         element.UpdateDescriptionFromExpenseType(item.SearchDetails);
                 }
