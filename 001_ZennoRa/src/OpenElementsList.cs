@@ -1250,8 +1250,8 @@ namespace ZennoRa
                                 await App.ExpensesFolder.MoveExpenseFromGroup(expense, expenseStatusBefore, true);
 
                                 // When the list is now empty, we need to display a message to the user.
-                                _MainPageTemplate.ShowBackgroundMessage = App.ExpensesFolder.Expenses.Count <= 1;
-                                _MainPageTemplate.BackgroundMessage = App.ExpensesFolder.Expenses.Count <= 1 ? DalrodexResources.OpenDocumentList_InfoMessage_Text : string.Empty;
+                                _MainPageTemplate.ShowBackgroundMessage = App.ExpensesFolder.Expenses.Count == 0;
+                                _MainPageTemplate.BackgroundMessage = App.ExpensesFolder.Expenses.Count == 0 ? DalrodexResources.OpenDocumentList_InfoMessage_Text : string.Empty;
 
                                 App.ExpensesFolder.UploadExpensesAsync();
                             }
