@@ -773,6 +773,8 @@ namespace ZennoRa
                         continue;
                     var expense = new Expense(existing != null ? existing.Filename : NewDocumentFilename(), document.Key);
                     await expense.ParseExpenseXml(document.Value.ToString(), true, false, false, isHistoryDocument);
+                    if (DataStructure.ReadRegAttributeBool(document.Value, "Paid", false))
+                        expense.ExpenseStatus = ExpenseStatusDefinition.Paid;
                     if (expense.ExpenseId == Guid.Empty)
                         continue;
                     if (existing == null)
@@ -855,6 +857,8 @@ namespace ZennoRa
                                 continue;
                             var expense = new Expense(local != null ? local.Filename : NewDocumentFilename(), document.Key);
                             await expense.ParseExpenseXml(document.Value.ToString(), true, false, false, true);
+                            if (DataStructure.ReadRegAttributeBool(document.Value, "Paid", false))
+                                expense.ExpenseStatus = ExpenseStatusDefinition.Paid;
                             if (!expense.IsHistoryDocument)
                                 continue;
                             historyList.RemoveAll(x => x.ExpenseId == id);

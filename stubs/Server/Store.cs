@@ -101,7 +101,7 @@ namespace ZennoRa.Server
 		public static readonly string[] Kinds = { "Receipt", "Mileage", "Settlement", "PerDiem" };
 		public static readonly Dictionary<string, int> HistoryStatus = new()
 		{
-			["open"] = 0, ["approved"] = 1, ["approvedwithchanges"] = 2, ["rejected"] = 3, ["notreleased"] = 4, ["paid"] = 5,
+			["open"] = 0, ["approved"] = 1, ["approvedwithchanges"] = 2, ["rejected"] = 3, ["notreleased"] = 4, ["paid"] = 1,
 		};
 		static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 

@@ -97,7 +97,8 @@ namespace ZennoRa.Tests
 		}
 
 		/// <summary>The history's filter on documents read back from the service: its status section (shown once the history holds
-		/// two statuses) hides the rejected ones, and its type section tells cash from company-card expenses.</summary>
+		/// two statuses) hides the rejected ones and the completed (paid) ones, and its type section tells cash from company-card
+		/// expenses.</summary>
 		[Fact]
 		public void HistoryFilterSortsOutStatusesAndPaymentTypes()
 		{
@@ -106,10 +107,10 @@ namespace ZennoRa.Tests
 			SaveNewExpense(DalrodexResources.PaymentType_CashPrivate_Cap, "40", "TAXI | Taxi");
 			SaveNewExpense(DalrodexResources.PaymentType_CorporateCard_Cap, "250", "HOTEL | Hotel");
 			using var client = new HttpClient();
-			string rejected = null, submitted = null;
-			Assert.True(Device.WaitFor(() => (rejected = ServerDocumentId(client, 40)) != null && (submitted = ServerDocumentId(client, 250)) != null), "The saved documents did not reach the service");
+			string rejected = null, paid = null;
+			Assert.True(Device.WaitFor(() => (rejected = ServerDocumentId(client, 40)) != null && (paid = ServerDocumentId(client, 250)) != null), "The saved documents did not reach the service");
 			client.PostAsync(ServerUrl + "/admin/documents/" + rejected + "/status?value=rejected", null).GetAwaiter().GetResult().EnsureSuccessStatusCode();
-			client.PostAsync(ServerUrl + "/admin/documents/" + submitted + "/status?value=notreleased", null).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+			client.PostAsync(ServerUrl + "/admin/documents/" + paid + "/status?value=paid", null).GetAwaiter().GetResult().EnsureSuccessStatusCode();
 
 			Device.Tap(DalrodexResources.StartPage_OpenLabel.ToUpper());
 			Device.Pull();
@@ -120,6 +121,9 @@ namespace ZennoRa.Tests
 			Device.Tap(DalrodexResources.ExpenseState_Rejected);
 			Assert.Equal(new[] { "250.00" }, Amounts());
 			Device.Tap(DalrodexResources.ExpenseState_Rejected);
+			Device.Tap(DalrodexResources.ExpenseState_Completed);
+			Assert.Equal(new[] { "40.00" }, Amounts());
+			Device.Tap(DalrodexResources.ExpenseState_Completed);
 			Device.Tap(DalrodexResources.FilterCaption_Expenses + " - " + DalrodexResources.PaymentType_CorporateCard_Cap);
 			Assert.Equal(new[] { "40.00" }, Amounts());
 		}
