@@ -44,7 +44,8 @@ namespace ZennoRa
     }
 
     /// <summary>
-    /// Result of the checks made before a document or a settlement is submitted.
+    /// Result of the checks made before a document or a settlement is submitted. The open list's
+    /// submit reads 5, 16, 18 and 19 by number.
     /// </summary>
     public enum SubmitExpenseReturnStatus
     {
@@ -52,11 +53,11 @@ namespace ZennoRa
         NoAttachment = 1,
         AmountIsMissing = 2,
         DescriptionIsMissing = 3,
-        RouteDetailIsMissing = 4,
-        SubmitConfirmNoImageAttachment = 5,
-        AllocationLinesMustEqualTotalAmount = 6,
-        SettlementHaveDifferentTotalAmount = 7,
+        SettlementHaveDifferentTotalAmount = 5,
         MissingApproverInformation = 8,
+        AllocationLinesMustEqualTotalAmount = 16,
+        RouteDetailIsMissing = 18,
+        SubmitConfirmNoImageAttachment = 19,
     }
 
     /// <summary>

@@ -1670,9 +1670,9 @@ namespace ZennoRa
                     }
                     string message = allocationLinesDifference != 0 ? App.ExpensesFolder.GetSubmitExpenseErrorMessage(submitStatusCode, new object[] { allocationLinesDifference }) : App.ExpensesFolder.GetSubmitExpenseErrorMessage(submitStatusCode, Array.Empty<object>());
 
-                    // Codes 18 and 19, and a missing image the expense type warns of, can be
-                    // overridden by answering Yes. Every other code only shows the message.
-                    if (submitStatusCode == 18 || submitStatusCode == 19 || submitStatusCode == (int)SubmitExpenseReturnStatus.SubmitConfirmNoImageAttachment)
+                    // Codes 18 and 19 can be overridden by answering Yes. Every other code only
+                    // shows the message.
+                    if (submitStatusCode == 18 || submitStatusCode == 19)
                     {
                         sendExpense = await parentPage.DisplayAlert(DalrodexResources.ExpensePageTitle, message, DalrodexResources.MessageConfirm_Yes, DalrodexResources.MessageConfirm_No);
                     }
