@@ -3699,6 +3699,7 @@ namespace ZennoRa
 					await DocumentExpense.ClearExistingRouteDetails();
 					var retDistance = await DocumentExpense.CreateRoutes(true); // Regenereate all ///
 					DocumentExpense.AmountLCY = Constants.ZeroString; // New mileage report - must create AmountLCY again ///
+					UpdateAmountLCY();
 					DocumentExpense.Distance.DistanceMeasured = (retDistance == Constants.CreateRouteErrorString1 || retDistance == Constants.CreateRouteErrorString2) ?
 							string.Empty : retDistance;
 					distanceField.IsEnabled = distanceField.ElementIsEnabled;

@@ -65,6 +65,20 @@ namespace ZennoRa.Tests
 			AssertPage("StartPage");
 			// 251.1 km at the company's rate, with the route map attached.
 			Assert.True(Device.WaitFor(() => Documents().Contains("\"kind\":\"Mileage\"") && Documents().Contains("\"amountLCY\":\"951.67\",\"attachments\":[\"RouImage")), "The mileage did not reach the service:\n" + Documents());
+
+			// Reopened with the service's amount, a new To address leaves no amount of the old route.
+			Device.Tap(DalrodexResources.StartPage_OpenLabel.ToUpper());
+			Device.Pull();
+			Device.Pick(1);
+			AssertPage("DocumentPage");
+			Assert.True(Device.WaitFor(() => Device.Show().Contains("] 951.67")), "The service's amount is not shown:\n" + Device.Show());
+			Device.Tap("Customer Roskilde");
+			AssertPage("AddressSearchPage");
+			Device.Type(1, "Banegårdspladsen");
+			Device.Pick(1);
+			AssertPage("DocumentPage");
+			Assert.True(Device.WaitFor(() => Device.Show().Contains("] 156.5")), "No new distance:\n" + Device.Show());
+			Assert.DoesNotContain("951.67", Device.Show());
 		}
 	
 		/// <summary>The To address from the current position: offline only the GPS position is kept (if the user wants),
