@@ -98,7 +98,7 @@ namespace ZennoRa
                 fieldValue = value == "0" ? string.Empty : value;
                 // DocumentExpense must be set before this setter runs; the constructor assigns it
                 // before building the element and setting the initial value.
-                decimalValue.Text = DocumentExpense.FormatAmountValue("AMOUNT", fieldValue);
+                decimalValue.SetTextNoDelimiterValidate(DocumentExpense.FormatAmountValue("AMOUNT", fieldValue));
                 if (string.IsNullOrEmpty(fieldValue))
                 {
                     placeholderLabel.IsVisible = true;

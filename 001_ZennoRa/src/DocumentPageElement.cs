@@ -3521,7 +3521,7 @@ namespace ZennoRa
         {
             if (decimalValue != null)
             {
-                decimalValue.Text = DocumentExpense.FormatAmountValue(FieldName, elementValue, FormatAsAmountValue, true);
+                decimalValue.SetTextNoDelimiterValidate(DocumentExpense.FormatAmountValue(FieldName, elementValue, FormatAsAmountValue, true));
             }
 
         }

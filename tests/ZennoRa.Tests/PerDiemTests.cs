@@ -71,6 +71,17 @@ namespace ZennoRa.Tests
 			Assert.All(days, day => Assert.Contains((string)day.Attribute("Breakfast"), new[] { "false", "0" }));
 			Assert.Equal("DE", (string)days[1].Descendants("Destination").Single().Attribute("DestinationCountryRegion"));
 			Assert.True(double.Parse((string)perDiem.Attribute("AmountLCY"), System.Globalization.CultureInfo.InvariantCulture) > 0, perDiem.ToString());
+
+			// Reopened from the service, its amount of 1000 and more keeps the group separator, in the header and on the days page.
+			string amount = double.Parse((string)perDiem.Attribute("Amount"), System.Globalization.CultureInfo.InvariantCulture).ToString("N2", System.Globalization.CultureInfo.InvariantCulture);
+			Device.Tap(DalrodexResources.StartPage_OpenLabel.ToUpper());
+			Device.Pull();
+			Device.Pick(1);
+			AssertPage("DocumentPage");
+			Assert.True(Device.WaitFor(() => Device.Show().Contains("] " + amount)), "Expected the amount " + amount + ":\n" + Device.Show());
+			Device.Tap(string.Format(DalrodexResources.PerDiemDetail_ControlInfo, 3));
+			AssertPage("PerDiemDetailsPage");
+			Assert.Contains("] " + amount, Device.Show());
 		}
 
 		[Fact]
