@@ -302,8 +302,8 @@ namespace ZennoRa.Server
 		}
 
 		/// <summary>
-		/// A day's rate comes from its destination, else the document's destination (else departure) country; each meal that is not claimed (its flag false) takes its
-		/// share off. Without detail lines every started day counts in full.
+		/// A day's rate comes from the country the app shows as its current location: its last destination by arrival time, else the day before's, starting
+		/// from the departure country; each meal that is not claimed (its flag false) takes its share off. Without detail lines every started day counts in full.
 		/// </summary>
 		void ComputePerDiem(XElement p, CompanyData company)
 		{
@@ -312,10 +312,12 @@ namespace ZennoRa.Server
 			if (!Data.PerDiemRates.TryGetValue(country, out var headerRate) && !Data.PerDiemRates.TryGetValue("", out headerRate)) return;
 			double total = 0;
 			var details = p.Descendants("PerDiemDetail").ToList();
+			var current = Attr(p, "DepartureCountryRegion");
 			foreach (var detail in details)
 			{
-				var destination = detail.Descendants("Destination").Select(d => Attr(d, "DestinationCountryRegion")).FirstOrDefault(c => c != "") ?? country;
-				var rate = Data.PerDiemRates.TryGetValue(destination, out var r) ? r : headerRate;
+				current = detail.Descendants("Destination").Where(d => Attr(d, "DestinationCountryRegion") != "")
+					.OrderBy(d => TimeSpan.TryParse(Attr(d, "ArrivalTime"), Inv, out var t) ? t : TimeSpan.Zero).Select(d => Attr(d, "DestinationCountryRegion")).LastOrDefault() ?? current;
+				var rate = Data.PerDiemRates.TryGetValue(current, out var r) ? r : headerRate;
 				double amount = rate.Rate;
 				foreach (var meal in Data.MealDeductions)
 					if (detail.Attribute(meal.Key) != null && !Bool(Attr(detail, meal.Key)))
