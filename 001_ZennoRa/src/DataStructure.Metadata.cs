@@ -408,22 +408,22 @@ namespace ZennoRa
         }
 
         /// <summary>
-        /// The user's open settlements (lookup values of the SETTLEMENT field) as
+        /// The user's open settlements, as the start page lists them, as
         /// { Code, Description, SettlementGuid } rows.
         /// </summary>
         public static IEnumerable<string[]> GetSettlementLookupValues()
         {
-            return GetFieldLookupValues("SETTLEMENT").Select(v => new string[] { v.Code, v.Description, v.SettlementGuid.ToString() }).ToList();
+            return App.ExpensesFolder.DocumentsOfGroup(ExpenseFolder.listGroups.settlement).Select(x => new string[] { x.ExternalDocumentNo, x.Description, x.ExpenseId.ToString() }).ToList();
         }
 
         public static string GetSettlementDescription(Guid settlementGuid)
         {
             if (settlementGuid == Guid.Empty)
                 return string.Empty;
-            var value = GetFieldLookupValues("SETTLEMENT").FirstOrDefault(v => v.SettlementGuid == settlementGuid);
+            var value = GetSettlementLookupValues().FirstOrDefault(v => v[2] == settlementGuid.ToString());
             if (value == null)
                 return string.Empty;
-            return string.IsNullOrEmpty(value.Description) ? value.Code : value.Code + " " + value.Description;
+            return string.IsNullOrEmpty(value[1]) ? value[0] : value[0] + " " + value[1];
         }
 
         /// <summary>

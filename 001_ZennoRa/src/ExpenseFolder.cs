@@ -395,7 +395,7 @@ namespace ZennoRa
             UpdateSectionNumbers();
         }
 
-        IEnumerable<Expense> DocumentsOfGroup(int group)
+        internal IEnumerable<Expense> DocumentsOfGroup(int group)
         {
             var deleted = new[] { ExpenseStatusDefinition.Deleted, ExpenseStatusDefinition.DeletedComplete, ExpenseStatusDefinition.DeletedOnlyOnline };
             if (group == listGroups.historySyncHistory || group == listGroups.sent)

@@ -101,6 +101,16 @@ namespace ZennoRa.Tests
 			Device.Answer(DalrodexResources.Message_OK);
 			Device.WaitFor(() => false, 2);
 			Assert.False((bool)Document("Settlement")["completed"], "The settlement was completed on the service");
+
+			// The expense, opened again, shows the settlement made after the login and offers it.
+			Device.Tap(DalrodexResources.HeaderAction_Cancel_Title);
+			AssertPage("StartPage");
+			Device.Tap(DalrodexResources.StartPage_OpenLabel.ToUpper());
+			Device.Tap("HOTEL");
+			AssertPage("DocumentPage");
+			Device.Tap("Oslo week");
+			AssertPage("SettlementSearchPage");
+			Assert.Contains("Oslo week", Device.Show());
 		}
 
 		JToken Document(string kind)
