@@ -250,6 +250,13 @@ namespace ZennoRa.Server
 				{
 					doc.Completed = true;
 					doc.Status = "notreleased";
+					if (kind == "Settlement")
+						foreach (var item in Documents.Values.Where(d => d.SettlementId == doc.Id && !d.Deprecated && !d.Completed))
+						{
+							item.Completed = true;
+							item.Status = "notreleased";
+							Touch(item);
+						}
 				}
 				if (attachments != null) doc.Attachments = attachments;
 				Compute(doc);

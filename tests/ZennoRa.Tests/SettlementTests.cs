@@ -61,6 +61,12 @@ namespace ZennoRa.Tests
 			Device.Tap(slider.ToString());
 			Answer(DalrodexResources.MessageConfirm_Yes);
 			Assert.True(Device.WaitFor(() => (bool)Document("Settlement")["completed"]), "The settlement was not completed on the service");
+
+			// Its documents are completed with it: a pull does not bring the per diem back to the open list.
+			AssertPage("StartPage");
+			Device.Tap(DalrodexResources.StartPage_OpenLabel.ToUpper());
+			Device.Pull();
+			Assert.DoesNotContain(Device.Items(), i => i.Kind == "row");
 		}
 
 		[Fact]
