@@ -1191,7 +1191,8 @@ namespace ZennoRa
 
         static string AmountOf(Expense document)
         {
-            return string.IsNullOrEmpty(document.AmountLCY) ? document.Amount : document.AmountLCY;
+            bool localCurrency = string.IsNullOrEmpty(document.CurrencyCode) || document.CurrencyCode == DataStructure.DefaultCurrency;
+            return string.IsNullOrEmpty(document.AmountLCY) && localCurrency ? document.Amount : document.AmountLCY;
         }
 
         public void GetExpenseSettlementTotalAmount(Expense settlement, out string cardAmount, out string cashAmount)
