@@ -408,12 +408,12 @@ namespace ZennoRa
         }
 
         /// <summary>
-        /// The user's open settlements, as the start page lists them, as
+        /// The user's open settlements, as the start page lists them (whatever its filter), as
         /// { Code, Description, SettlementGuid } rows.
         /// </summary>
         public static IEnumerable<string[]> GetSettlementLookupValues()
         {
-            return App.ExpensesFolder.DocumentsOfGroup(ExpenseFolder.listGroups.settlement).Select(x => new string[] { x.ExternalDocumentNo, x.Description, x.ExpenseId.ToString() }).ToList();
+            return App.ExpensesFolder.DocumentsOfGroup(ExpenseFolder.listGroups.settlement, false).Select(x => new string[] { x.ExternalDocumentNo, x.Description, x.ExpenseId.ToString() }).ToList();
         }
 
         public static string GetSettlementDescription(Guid settlementGuid)

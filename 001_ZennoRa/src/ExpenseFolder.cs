@@ -395,7 +395,7 @@ namespace ZennoRa
             UpdateSectionNumbers();
         }
 
-        internal IEnumerable<Expense> DocumentsOfGroup(int group)
+        internal IEnumerable<Expense> DocumentsOfGroup(int group, bool filtered = true)
         {
             var deleted = new[] { ExpenseStatusDefinition.Deleted, ExpenseStatusDefinition.DeletedComplete, ExpenseStatusDefinition.DeletedOnlyOnline };
             if (group == listGroups.historySyncHistory || group == listGroups.sent)
@@ -407,7 +407,7 @@ namespace ZennoRa
             // The open list (draft group for API version 1, reminder group later) holds drafts,
             // documents waiting for upload and open documents from the service.
             IEnumerable<Expense> documents = group == listGroups.settlement ? OpenDocuments.Where(x => x.IsSettlement) : OpenDocuments;
-            var list = documents.Where(x => !deleted.Contains(x.ExpenseStatus) && !x.IsRouteTemplate && !x.IsExpenseTemplate && !x.IsPerDiemTemplate && PassesDocumentFilter(x)).ToList();
+            var list = documents.Where(x => !deleted.Contains(x.ExpenseStatus) && !x.IsRouteTemplate && !x.IsExpenseTemplate && !x.IsPerDiemTemplate && (!filtered || PassesDocumentFilter(x))).ToList();
             list.Sort(new ExpenseCompare());
             return list;
         }
