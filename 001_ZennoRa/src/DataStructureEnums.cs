@@ -45,7 +45,7 @@ namespace ZennoRa
 
     /// <summary>
     /// Result of the checks made before a document or a settlement is submitted. The open list's
-    /// submit reads 5, 16, 18 and 19 by number.
+    /// submit reads 5 and the SubmitStatus codes 16, 18 and 19 by number.
     /// </summary>
     public enum SubmitExpenseReturnStatus
     {
@@ -55,9 +55,9 @@ namespace ZennoRa
         DescriptionIsMissing = 3,
         SettlementHaveDifferentTotalAmount = 5,
         MissingApproverInformation = 8,
-        AllocationLinesMustEqualTotalAmount = 16,
-        RouteDetailIsMissing = 18,
-        SubmitConfirmNoImageAttachment = 19,
+        AllocationLinesMustEqualTotalAmount = SubmitStatus.Document_AllocationLineAmountsDoNotMatchHeader,
+        SubmitConfirmNoImageAttachment = SubmitStatus.Document_ExpenseHaveNotImageAttachedWarning,
+        RouteDetailIsMissing = SubmitStatus.Document_MileageHaveAlternativeRoute,
     }
 
     /// <summary>
