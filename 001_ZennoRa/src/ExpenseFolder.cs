@@ -716,6 +716,19 @@ namespace ZennoRa
         }
 
         /// <summary>
+        /// A document of the service's list, read into the file it is kept in; the service's Paid mark
+        /// makes it Paid (the history's Completed).
+        /// </summary>
+        static async Task<Expense> ParseServiceDocument(string filename, KeyValuePair<int, XElement> document, bool isHistoryDocument)
+        {
+            var expense = new Expense(filename, document.Key);
+            await expense.ParseExpenseXml(document.Value.ToString(), true, false, false, isHistoryDocument);
+            if (DataStructure.ReadRegAttributeBool(document.Value, "Paid", false))
+                expense.ExpenseStatus = ExpenseStatusDefinition.Paid;
+            return expense;
+        }
+
+        /// <summary>
         /// The documents in a list answer of the service (&lt;Root&gt;&lt;ReceiptList&gt;&lt;Receipt/&gt;...), with
         /// their registration type.
         /// </summary>
@@ -771,10 +784,7 @@ namespace ZennoRa
                     var existing = AllDocuments.FirstOrDefault(x => x.ExpenseId == id);
                     if (existing != null && (IsUploadStatus(existing.ExpenseStatus) || onlyNewDocuments))
                         continue;
-                    var expense = new Expense(existing != null ? existing.Filename : NewDocumentFilename(), document.Key);
-                    await expense.ParseExpenseXml(document.Value.ToString(), true, false, false, isHistoryDocument);
-                    if (DataStructure.ReadRegAttributeBool(document.Value, "Paid", false))
-                        expense.ExpenseStatus = ExpenseStatusDefinition.Paid;
+                    var expense = await ParseServiceDocument(existing != null ? existing.Filename : NewDocumentFilename(), document, isHistoryDocument);
                     if (expense.ExpenseId == Guid.Empty)
                         continue;
                     if (existing == null)
@@ -855,10 +865,7 @@ namespace ZennoRa
                             var local = AllDocuments.FirstOrDefault(x => x.ExpenseId == id);
                             if (id == Guid.Empty || (local != null && IsUploadStatus(local.ExpenseStatus)))
                                 continue;
-                            var expense = new Expense(local != null ? local.Filename : NewDocumentFilename(), document.Key);
-                            await expense.ParseExpenseXml(document.Value.ToString(), true, false, false, true);
-                            if (DataStructure.ReadRegAttributeBool(document.Value, "Paid", false))
-                                expense.ExpenseStatus = ExpenseStatusDefinition.Paid;
+                            var expense = await ParseServiceDocument(local != null ? local.Filename : NewDocumentFilename(), document, true);
                             if (!expense.IsHistoryDocument)
                                 continue;
                             historyList.RemoveAll(x => x.ExpenseId == id);
