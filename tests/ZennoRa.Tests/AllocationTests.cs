@@ -1,8 +1,5 @@
-using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using System.Xml.Linq;
-using Newtonsoft.Json.Linq;
 using Xunit;
 using ZennoRa.Resx;
 
@@ -12,20 +9,23 @@ namespace ZennoRa.Tests
 	/// and the saved expense reaches the service with its lines.</summary>
 	public class AllocationTests : DeviceTest
 	{
-		[Fact]
-		public void ExpenseSplitOverTwoLinesReachesService()
+		/// <summary>Logs bob in, starts an expense of 200 and opens its first allocation line.</summary>
+		void NewExpenseWithFirstAllocationLine()
 		{
-			if (InFreshApp()) return;
 			LoginWithFieldSetup("bob", "bob123");
-
-			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
-			AssertPage("DocumentPage");
-			Answer("Cash/Private Card");
+			NewExpense();
 			Device.Type(1, "200");
 			Device.Tap(DalrodexResources.Allocation_AddAllocationCaption);
 			AssertPage("AllocationsPage");
 			Device.Tap("plus_white.png");
 			AssertPage("DocumentPage");
+		}
+
+		[Fact]
+		public void ExpenseSplitOverTwoLinesReachesService()
+		{
+			if (InFreshApp()) return;
+			NewExpenseWithFirstAllocationLine();
 			Device.Type(1, "80");
 			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
 			AssertPage("AllocationsPage");
@@ -36,15 +36,10 @@ namespace ZennoRa.Tests
 			AssertPage("DocumentPage");
 			Assert.Contains(string.Format(DalrodexResources.Allocation_NumberOfAllocationLines, 2), Device.Show());
 
-			Device.Tap("Expense Type");
-			Device.Pick(2);
-			Device.Tap("Department");
-			Device.Pick(2);
-			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
-			AssertPage("StartPage");
+			SaveWithTypeAndDepartment(2);
 
 			XElement receipt = null;
-			Assert.True(Device.WaitFor(() => (receipt = ServiceDocument(ServerUrl, "Receipt")) != null), "The service holds no expense");
+			Assert.True(Device.WaitFor(() => (receipt = ServiceDocument("Receipt")) != null), "The service holds no expense");
 			var amounts = receipt.Descendants().Where(e => e.Name.LocalName.Contains("Allocation") && e.Attribute("Amount") != null)
 				.Select(e => double.Parse((string)e.Attribute("Amount"), System.Globalization.CultureInfo.InvariantCulture)).ToList();
 			Assert.Equal(new[] { 120d, 80d }, amounts);
@@ -54,16 +49,7 @@ namespace ZennoRa.Tests
 		public void LineAboveHeaderIsRefusedAndNewHeaderAmountDropsLines()
 		{
 			if (InFreshApp()) return;
-			LoginWithFieldSetup("bob", "bob123");
-
-			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
-			AssertPage("DocumentPage");
-			Answer("Cash/Private Card");
-			Device.Type(1, "200");
-			Device.Tap(DalrodexResources.Allocation_AddAllocationCaption);
-			AssertPage("AllocationsPage");
-			Device.Tap("plus_white.png");
-			AssertPage("DocumentPage");
+			NewExpenseWithFirstAllocationLine();
 
 			// A line larger than the expense is refused.
 			Device.Type(1, "250");
@@ -92,22 +78,6 @@ namespace ZennoRa.Tests
 			Answer(DalrodexResources.MessageConfirm_Yes);
 			Assert.True(Device.WaitFor(() => Device.Show().Contains(DalrodexResources.Allocation_AddAllocationCaption)), "The lines stayed:\n" + Device.Show());
 			Assert.DoesNotContain(string.Format(DalrodexResources.Allocation_NumberOfAllocationLines, 2), Device.Show());
-		}
-
-		/// <summary>The first document of that kind as the service answers GetDocument for bob, or null.</summary>
-		internal static XElement ServiceDocument(string serverUrl, string kind)
-		{
-			var client = new HttpClient();
-			var documents = JArray.Parse(client.GetStringAsync(serverUrl + "/admin/documents").GetAwaiter().GetResult());
-			var document = documents.FirstOrDefault(d => (string)d["kind"] == kind);
-			if (document == null)
-				return null;
-			var login = new FormUrlEncodedContent(new Dictionary<string, string> { { "grant_type", "password" }, { "username", "bob" }, { "password", "bob123" } });
-			string token = (string)JObject.Parse(client.PostAsync(serverUrl + "/token", login).GetAwaiter().GetResult().Content.ReadAsStringAsync().GetAwaiter().GetResult())["access_token"];
-			var request = new HttpRequestMessage(HttpMethod.Get, serverUrl + "/api/v3/company/" + (string)document["company"] + "/App/GetDocument?documentId=" + (string)document["id"]);
-			request.Headers.Add("Authorization", "Bearer " + token);
-			string xml = client.SendAsync(request).GetAwaiter().GetResult().Content.ReadAsStringAsync().GetAwaiter().GetResult();
-			return XElement.Parse(xml).Descendants(kind).FirstOrDefault();
 		}
 	}
 }

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using SkiaSharp;
 using Xunit;
 using ZennoRa.Resx;
@@ -16,9 +15,7 @@ namespace ZennoRa.Tests
 		{
 			if (InFreshApp()) return;
 			LoginWithFieldSetup("bob", "bob123");
-			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
-			AssertPage("DocumentPage");
-			Answer("Cash/Private Card");
+			NewExpense();
 
 			Plugin.Media.CrossMedia.NextPhotoPaths.Add(WriteFile("camera.jpg", Jpeg(60, 80)));
 			Device.Tap("camera_lightblue.png");
@@ -50,14 +47,9 @@ namespace ZennoRa.Tests
 
 			// Saved, the expense reaches the service with the one photo left.
 			Device.Type(1, "42.00");
-			Device.Tap("Expense Type");
-			Device.Pick(2);
-			Device.Tap("Department");
-			Device.Pick(2);
-			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
-			AssertPage("StartPage");
+			SaveWithTypeAndDepartment(2);
 			string documents = null;
-			Assert.True(Device.WaitFor(() => (documents = new HttpClient().GetStringAsync(ServerUrl + "/admin/documents").GetAwaiter().GetResult()).Contains(".jpg")), "The service holds: " + documents);
+			Assert.True(Device.WaitFor(() => (documents = Admin("documents")).Contains(".jpg")), "The service holds: " + documents);
 			var attachments = Newtonsoft.Json.Linq.JArray.Parse(documents)[0]["attachments"];
 			Assert.Single(attachments);
 
@@ -72,7 +64,7 @@ namespace ZennoRa.Tests
 			AssertPage("DocumentPage");
 			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
 			AssertPage("StartPage");
-			Assert.True(Device.WaitFor(() => !(documents = new HttpClient().GetStringAsync(ServerUrl + "/admin/documents").GetAwaiter().GetResult()).Contains(".jpg")), "The service holds: " + documents);
+			Assert.True(Device.WaitFor(() => !(documents = Admin("documents")).Contains(".jpg")), "The service holds: " + documents);
 		}
 
 		/// <summary>Job 19: a receipt snapped from the start page without a document is browsed, its location (the photo's
@@ -89,9 +81,7 @@ namespace ZennoRa.Tests
 			Device.Tap(DalrodexResources.Message_OK);
 			Assert.True(Device.WaitFor(() => Plugin.Media.CrossMedia.NextPhotoPaths.Count == 0), "The camera was not opened");
 
-			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
-			AssertPage("DocumentPage");
-			Answer("Cash/Private Card");
+			NewExpense();
 			Device.Tap("quickimagelist_white.png");
 			AssertPage("BrowseQuickImagePage");
 			Device.Hold(Device.Items().First(i => i.Kind == "row").Text);
@@ -108,15 +98,8 @@ namespace ZennoRa.Tests
 
 			// Saved with the expense, the quick image leaves the quick images: the next expense offers none.
 			Device.Type(1, "9.50");
-			Device.Tap("Expense Type");
-			Device.Pick(4);
-			Device.Tap("Department");
-			Device.Pick(2);
-			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
-			AssertPage("StartPage");
-			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
-			AssertPage("DocumentPage");
-			Answer("Cash/Private Card");
+			SaveWithTypeAndDepartment(4);
+			NewExpense();
 			Assert.DoesNotContain("quickimagelist_white.png", Device.Show());
 		}
 
@@ -128,9 +111,7 @@ namespace ZennoRa.Tests
 			AndroidStandIn.Phone.Contacts.Add(new AndroidStandIn.PhoneContact { Id = "1", FirstName = "Karen", LastName = "Blixen", Company = "Rungsted AS" });
 			AndroidStandIn.Phone.Contacts.Add(new AndroidStandIn.PhoneContact { Id = "2", FirstName = "Niels", LastName = "Bohr", Company = "Institute" });
 			LoginWithFieldSetup("bob", "bob123");
-			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
-			AssertPage("DocumentPage");
-			Answer("Cash/Private Card");
+			NewExpense();
 
 			Device.Tap("Attendees");
 			AssertPage("AttendeesAddedPage");
@@ -148,12 +129,7 @@ namespace ZennoRa.Tests
 			AssertPage("DocumentPage");
 
 			Device.Type(1, "80.00");
-			Device.Tap("Expense Type");
-			Device.Pick(3);
-			Device.Tap("Department");
-			Device.Pick(2);
-			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
-			AssertPage("StartPage");
+			SaveWithTypeAndDepartment(3);
 			var saved = App.ExpensesFolder.draftList.Concat(App.ExpensesFolder.submittedList).Concat(App.ExpensesFolder.reminderList).Single();
 			Assert.Equal(new[] { "Karen Blixen/Rungsted AS" }, saved.attendeeList.Select(a => a.Name + "/" + a.Company));
 		}
@@ -174,15 +150,5 @@ namespace ZennoRa.Tests
 			byte[] jpeg = Jpeg(60, 80), exif = System.Text.Encoding.ASCII.GetBytes("Exif\0\0").Concat(tiff.ToArray()).ToArray();
 			return jpeg.Take(2).Concat(new byte[] { 0xFF, 0xE1, 0, (byte)(exif.Length + 2) }).Concat(exif).Concat(jpeg.Skip(2)).ToArray();
 		}
-
-		string WriteFile(string name, byte[] content)
-		{
-			Directory.CreateDirectory(DeviceFolder);
-			string path = Path.Combine(DeviceFolder, name);
-			File.WriteAllBytes(path, content);
-			return path;
-		}
-
-		void AssertShows(string text) => Assert.True(Device.WaitFor(() => Device.Show().Contains(text)), "Expected \"" + text + "\", the device shows:\n" + Device.Show());
 	}
 }

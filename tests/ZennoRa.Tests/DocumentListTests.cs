@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Net.Http;
 using System.Text.Json;
 using Xunit;
 using ZennoRa.Resx;
@@ -19,9 +18,7 @@ namespace ZennoRa.Tests
 		/// <summary>Creates an expense from the start page's Expense tile and saves it.</summary>
 		protected void SaveNewExpense(string payment, string amount, string expenseType, DateTime? date = null)
 		{
-			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
-			AssertPage("DocumentPage");
-			Answer(payment);
+			NewExpense(payment);
 			Device.Type(1, amount);
 			if (date != null)
 			{
@@ -45,9 +42,9 @@ namespace ZennoRa.Tests
 		string[] Amounts() => Rows().Select(r => r.Split(" | ").Last()).ToArray();
 
 		/// <summary>The server stand-in's id of the user's document with that amount.</summary>
-		string ServerDocumentId(HttpClient client, double amount)
+		string ServerDocumentId(double amount)
 		{
-			using var documents = JsonDocument.Parse(client.GetStringAsync(ServerUrl + "/admin/documents").GetAwaiter().GetResult());
+			using var documents = JsonDocument.Parse(Admin("documents"));
 			return documents.RootElement.EnumerateArray()
 				.Where(d => double.TryParse(d.GetProperty("amountLCY").GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double a) && a == amount)
 				.Select(d => d.GetProperty("id").GetString()).FirstOrDefault();
@@ -83,10 +80,9 @@ namespace ZennoRa.Tests
 			Device.Tap("search_white.png");
 
 			// Both were uploaded; the service approves one, and a pull on the list brings that change.
-			using var client = new HttpClient();
 			string id = null;
-			Assert.True(Device.WaitFor(() => ServerDocumentId(client, 250) != null && (id = ServerDocumentId(client, 40)) != null), "The saved documents did not reach the service");
-			Assert.True(client.PostAsync(ServerUrl + "/admin/documents/" + id + "/status?value=approved", null).GetAwaiter().GetResult().IsSuccessStatusCode);
+			Assert.True(Device.WaitFor(() => ServerDocumentId(250) != null && (id = ServerDocumentId(40)) != null), "The saved documents did not reach the service");
+			SetStatus(id, "approved");
 			Device.Pull();
 			Assert.True(Device.WaitFor(() => Rows().Length == 1 && Rows()[0].EndsWith("250.00")), "The approved document is still open:\n" + Device.Show());
 			Device.Tap(DalrodexResources.StartPage_HistoryLabel.ToUpper());
@@ -106,11 +102,10 @@ namespace ZennoRa.Tests
 			LoginBob();
 			SaveNewExpense(DalrodexResources.PaymentType_CashPrivate_Cap, "40", "TAXI | Taxi");
 			SaveNewExpense(DalrodexResources.PaymentType_CorporateCard_Cap, "250", "HOTEL | Hotel");
-			using var client = new HttpClient();
 			string rejected = null, paid = null;
-			Assert.True(Device.WaitFor(() => (rejected = ServerDocumentId(client, 40)) != null && (paid = ServerDocumentId(client, 250)) != null), "The saved documents did not reach the service");
-			client.PostAsync(ServerUrl + "/admin/documents/" + rejected + "/status?value=rejected", null).GetAwaiter().GetResult().EnsureSuccessStatusCode();
-			client.PostAsync(ServerUrl + "/admin/documents/" + paid + "/status?value=paid", null).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+			Assert.True(Device.WaitFor(() => (rejected = ServerDocumentId(40)) != null && (paid = ServerDocumentId(250)) != null), "The saved documents did not reach the service");
+			SetStatus(rejected, "rejected");
+			SetStatus(paid, "paid");
 
 			Device.Tap(DalrodexResources.StartPage_OpenLabel.ToUpper());
 			Device.Pull();

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
@@ -11,15 +10,9 @@ namespace ZennoRa.Tests
 	/// shows in the history; a document is reconciled, reopened and deleted on the service from the lists' row menus.</summary>
 	public class DocumentTests : DeviceTest
 	{
-		readonly HttpClient server = new HttpClient();
+		string Documents() => Admin("documents");
 
-		string Documents() => server.GetStringAsync(ServerUrl + "/admin/documents").Result;
-
-		void SetStatus(string value)
-		{
-			string id = Regex.Match(Documents(), "\"id\":\"([^\"]+)").Groups[1].Value;
-			server.PostAsync(ServerUrl + "/admin/documents/" + id + "/status?value=" + value, null).Result.EnsureSuccessStatusCode();
-		}
+		void SetStatus(string value) => SetStatus(Regex.Match(Documents(), "\"id\":\"([^\"]+)").Groups[1].Value, value);
 
 		/// <summary>Holds the row and taps its menu action; when the list renews its rows meanwhile, the user holds again.</summary>
 		void HoldAndTap(string row, string action)
@@ -28,17 +21,13 @@ namespace ZennoRa.Tests
 			Device.Tap(action);
 		}
 
-		void DragSubmitSlider() => Device.Tap((Device.Items().FindIndex(i => i.Kind == "slider") + 1).ToString());
-
 		/// <summary>Logs in as bob, fills a new expense (with a camera photo when given) and drags the Submit slider.</summary>
 		void SubmitNewExpense(string expenseType, string description, string photo)
 		{
 			Launch("LoginPage");
 			Login("bob", "bob123");
 			AssertPage("StartPage");
-			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
-			AssertPage("DocumentPage");
-			Answer("Cash/Private Card");
+			NewExpense();
 			Device.Type(1, "120.50");
 			Device.Tap("(blank)");
 			Device.Tap("EUR");
@@ -82,9 +71,7 @@ namespace ZennoRa.Tests
 		public void SubmittedExpenseReachesServiceWithImageAndShowsServiceStatus()
 		{
 			if (InFreshApp()) return;
-			string photo = Path.Combine(DeviceFolder, "receipt.jpg");
-			Directory.CreateDirectory(DeviceFolder);
-			File.WriteAllBytes(photo, server.GetByteArrayAsync(ServerUrl + "/maps/api/staticmap?size=200x200&zoom=15&center=55.67,12.56").Result);
+			string photo = WriteFile("receipt.jpg", new HttpClient().GetByteArrayAsync(ServerUrl + "/maps/api/staticmap?size=200x200&zoom=15&center=55.67,12.56").Result);
 
 			SubmitNewExpense("Hotel", "Hotel in Oslo", photo);
 			Assert.Matches("\"description\":\"Hotel in Oslo\".*\"attachments\":\\[\"[^\"]+\\.jpg\"\\]", Documents());
@@ -106,9 +93,7 @@ namespace ZennoRa.Tests
 			Launch("LoginPage");
 			Login("bob", "bob123");
 			AssertPage("StartPage");
-			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
-			AssertPage("DocumentPage");
-			Answer("Cash/Private Card");
+			NewExpense();
 			Device.Type(1, "80");
 			Device.Tap("Expense Type");
 			Device.Tap("Hotel");

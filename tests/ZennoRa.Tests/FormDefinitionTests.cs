@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Net.Http;
 using Xunit;
 using ZennoRa.Resx;
 
@@ -14,15 +13,12 @@ namespace ZennoRa.Tests
 		public void NewExpenseFromFieldSetupIsSavedEditedAndDeleted()
 		{
 			if (InFreshApp()) return;
-			var server = new HttpClient();
-			string Documents() => server.GetStringAsync(ServerUrl + "/admin/documents").Result;
+			string Documents() => Admin("documents");
 			Launch("LoginPage");
 			Login("bob", "bob123");
 			AssertPage("StartPage");
 
-			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
-			AssertPage("DocumentPage");
-			Answer("Cash/Private Card");
+			NewExpense();
 			Device.Type(1, "120.50");
 			Device.Tap("(blank)");
 			AssertPage("LookupSearchPage");

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using SkiaSharp;
 using Xunit;
 using ZennoRa.Device;
@@ -28,12 +27,7 @@ namespace ZennoRa.Tests
 			Assert.Contains("Attachments (1)", Device.Show());
 			Answer("Cash/Private Card");
 			Device.Type(1, "12.50");
-			Device.Tap("Expense Type");
-			Device.Pick(2);
-			Device.Tap("Department");
-			Device.Pick(2);
-			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
-			AssertPage("StartPage");
+			SaveWithTypeAndDepartment(2);
 			AssertAttachments(".pdf");
 
 			// A photo into that expense, picked in the list of open documents.
@@ -86,23 +80,13 @@ namespace ZennoRa.Tests
 			Device.Answer(DalrodexResources.Message_OK);
 		}
 
-		void AssertShows(string text) => Assert.True(Device.WaitFor(() => Device.Show().Contains(text)), "Expected \"" + text + "\", the device shows:\n" + Device.Show());
-
-		string WriteFile(string name, byte[] content)
-		{
-			Directory.CreateDirectory(DeviceFolder);
-			string path = Path.Combine(DeviceFolder, name);
-			File.WriteAllBytes(path, content);
-			return path;
-		}
-
 		/// <summary>Waits until the service holds one document with attachments of these extensions.</summary>
 		void AssertAttachments(params string[] extensions)
 		{
 			string documents = null;
 			bool found = Device.WaitFor(() =>
 			{
-				documents = new HttpClient().GetStringAsync(ServerUrl + "/admin/documents").GetAwaiter().GetResult();
+				documents = Admin("documents");
 				var list = Newtonsoft.Json.Linq.JArray.Parse(documents);
 				return list.Count == 1 && list[0]["attachments"].Select(a => Path.GetExtension((string)a)).SequenceEqual(extensions);
 			});

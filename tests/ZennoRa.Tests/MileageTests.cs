@@ -1,4 +1,3 @@
-using System.Net.Http;
 using AndroidStandIn;
 using Plugin.Connectivity;
 using Xunit;
@@ -31,7 +30,7 @@ namespace ZennoRa.Tests
 		public void MileageFromGpsToSearchedAddressViaAStopIsRoutedAndSaved()
 		{
 			if (InFreshApp()) return;
-			string Documents() => new HttpClient().GetStringAsync(ServerUrl + "/admin/documents").GetAwaiter().GetResult();
+			string Documents() => Admin("documents");
 			NewMileageWithHomeAddress();
 
 			Device.Tap("To address");

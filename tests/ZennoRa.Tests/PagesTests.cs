@@ -8,7 +8,7 @@ namespace ZennoRa.Tests
 	/// attendee typed on AttendeePage is listed on AttendeesAddedPage and shown in the document's attendee field.</summary>
 	public class PagesTests : DeviceTest
 	{
-		void NewExpense()
+		void LoginAndNewExpense()
 		{
 			Launch("LoginPage");
 			Login("bob", "bob123");
@@ -23,7 +23,7 @@ namespace ZennoRa.Tests
 		public void LookupSearchPagePicksTheSearchedValue()
 		{
 			if (InFreshApp()) return;
-			NewExpense();
+			LoginAndNewExpense();
 			Device.Tap("Expense Type");
 			AssertPage("LookupSearchPage");
 			Device.Type(1, "tra");
@@ -37,7 +37,7 @@ namespace ZennoRa.Tests
 		public void TypedAttendeeIsListedAndShownOnTheDocument()
 		{
 			if (InFreshApp()) return;
-			NewExpense();
+			LoginAndNewExpense();
 			Device.Tap("Attendees");
 			AssertPage("AttendeesAddedPage");
 			Device.Tap(DalrodexResources.HeaderAction_Add_Title);

@@ -18,12 +18,8 @@ namespace ZennoRa.Tests
 
 			Device.Tap(DalrodexResources.StartPage_NewPerDiemLabel);
 			AssertPage("DocumentPage");
-			Device.Tap("Departure Date Time");
-			Answer("2026-12-07");
-			Answer("08:00");
-			Device.Tap("Return Date Time");
-			Answer("2026-12-09");
-			Answer("17:30");
+			PickDateTime("Departure Date Time", "2026-12-07", "08:00");
+			PickDateTime("Return Date Time", "2026-12-09", "17:30");
 			Device.Tap("Departure Country/Region");
 			Device.Pick(2);
 			Device.Tap(string.Format(DalrodexResources.PerDiemDetail_ControlInfo, 3));
@@ -65,7 +61,7 @@ namespace ZennoRa.Tests
 			AssertPage("StartPage");
 
 			XElement perDiem = null;
-			Assert.True(Device.WaitFor(() => (perDiem = AllocationTests.ServiceDocument(ServerUrl, "PerDiem")) != null), "The service holds no per diem");
+			Assert.True(Device.WaitFor(() => (perDiem = ServiceDocument("PerDiem")) != null), "The service holds no per diem");
 			var days = perDiem.Descendants("PerDiemDetail").ToList();
 			Assert.Equal(3, days.Count);
 			Assert.All(days, day => Assert.Contains((string)day.Attribute("Breakfast"), new[] { "false", "0" }));
@@ -92,22 +88,16 @@ namespace ZennoRa.Tests
 
 			Device.Tap(DalrodexResources.StartPage_NewPerDiemLabel);
 			AssertPage("DocumentPage");
-			Device.Tap("Departure Date Time");
-			Answer("2026-12-07");
-			Answer("08:00");
+			PickDateTime("Departure Date Time", "2026-12-07", "08:00");
 
 			// More than 180 days gives no day lines.
-			Device.Tap("Return Date Time");
-			Answer("2027-07-01");
-			Answer("17:00");
+			PickDateTime("Return Date Time", "2027-07-01", "17:00");
 			Assert.True(Device.WaitFor(() => Device.Dialogs.Count > 0), "No message for a too long period:\n" + Device.Show());
 			Assert.Equal(string.Format(DalrodexResources.PerDiemDetail_ToManyDays_Error, 180), Device.Dialogs[0].Message);
 			Device.Answer(DalrodexResources.Message_OK);
 			Assert.DoesNotContain(" days", Device.Show());
 
-			Device.Tap("Return Date Time");
-			Answer("2026-12-08");
-			Answer("17:00");
+			PickDateTime("Return Date Time", "2026-12-08", "17:00");
 			Device.Tap("Departure Country/Region");
 			Device.Pick(2);
 			Device.Tap(string.Format(DalrodexResources.PerDiemDetail_ControlInfo, 2));

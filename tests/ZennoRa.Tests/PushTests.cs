@@ -1,4 +1,3 @@
-using System.Net.Http;
 using System.Text.Json;
 using Xunit;
 using ZennoRa.Device;
@@ -11,8 +10,6 @@ namespace ZennoRa.Tests
 	public class PushTests : DeviceTest
 	{
 		const string Nordlys = "6f1c2a4e-8b3d-4e5f-9a70-1c2d3e4f5a61";
-
-		string Admin(string what) => new HttpClient().GetStringAsync(ServerUrl + "/admin/" + what).GetAwaiter().GetResult();
 
 		string DocumentId() => JsonDocument.Parse(Admin("documents")).RootElement[0].GetProperty("id").GetString();
 
@@ -33,9 +30,7 @@ namespace ZennoRa.Tests
 			Login("bob", "bob123");
 			AssertPage("StartPage");
 			Assert.True(Device.WaitFor(() => Admin("installations").Contains("\"tags\":[\"bob\"]")), "The device did not register after the login: " + Admin("installations"));
-			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
-			AssertPage("DocumentPage");
-			Answer("Cash/Private Card");
+			NewExpense();
 			Device.Type(1, "77");
 			Device.Tap("Expense Type");
 			Device.Tap("Taxi");
@@ -61,7 +56,7 @@ namespace ZennoRa.Tests
 			Answer(DalrodexResources.Message_OK);
 			Assert.Equal("StartPage", Device.PageName);
 
-			Assert.True(new HttpClient().PostAsync(ServerUrl + "/admin/documents/" + id + "/status?value=approved", null).GetAwaiter().GetResult().IsSuccessStatusCode);
+			SetStatus(id, "approved");
 			Device.Pause();
 			Device.Start(DeviceHost.NotificationIntent(DeviceHost.NotificationData(data + ",notificationStatus=0,historyStatusEnum=1")));
 			AssertPage("DocumentPage");

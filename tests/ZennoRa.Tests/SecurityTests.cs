@@ -96,8 +96,7 @@ namespace ZennoRa.Tests
 
 		string ServerPassword(string user)
 		{
-			string users = new System.Net.Http.HttpClient().GetStringAsync(ServerUrl + "/admin/users").GetAwaiter().GetResult();
-			return Newtonsoft.Json.Linq.JArray.Parse(users).First(u => (string)u["id"] == user)["password"].ToString();
+			return Newtonsoft.Json.Linq.JArray.Parse(Admin("users")).First(u => (string)u["id"] == user)["password"].ToString();
 		}
 
 		[Fact]

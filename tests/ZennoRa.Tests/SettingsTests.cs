@@ -73,9 +73,8 @@ namespace ZennoRa.Tests
 				Device.Pause();
 				Device.Resume();
 			}
-			var client = new System.Net.Http.HttpClient();
 			string logs = null;
-			Assert.True(Device.WaitFor(() => (logs = client.GetStringAsync(ServerUrl + "/admin/logs").GetAwaiter().GetResult()).Contains("bob;LOGIN;"), 10), logs);
+			Assert.True(Device.WaitFor(() => (logs = Admin("logs")).Contains("bob;LOGIN;"), 10), logs);
 		}
 	}
 }

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZennoRa.Resx;
@@ -19,12 +18,8 @@ namespace ZennoRa.Tests
 			// An open per diem to put into the settlement.
 			Device.Tap(DalrodexResources.StartPage_NewPerDiemLabel);
 			AssertPage("DocumentPage");
-			Device.Tap("Departure Date Time");
-			Answer("2026-12-07");
-			Answer("08:00");
-			Device.Tap("Return Date Time");
-			Answer("2026-12-08");
-			Answer("17:00");
+			PickDateTime("Departure Date Time", "2026-12-07", "08:00");
+			PickDateTime("Return Date Time", "2026-12-08", "17:00");
 			Device.Tap("Departure Country/Region");
 			Device.Pick(2);
 			Device.Tap("Description");
@@ -35,21 +30,7 @@ namespace ZennoRa.Tests
 			Device.Pick(2);
 			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
 			AssertPage("StartPage");
-			Assert.True(Device.WaitFor(() => Document("PerDiem") != null), "The service holds no per diem");
-
-			Device.Tap(DalrodexResources.StartPage_NewSettlementLabel);
-			AssertPage("DocumentPage");
-			Device.Type(1, "Copenhagen week");
-			Device.Tap(DalrodexResources.StartPage_CreatLabel);
-			Assert.True(Device.WaitFor(() => Document("Settlement") != null), "The service holds no settlement");
-
-			Device.Tap("AssistMoreOptions_white.png");
-			Device.Tap("plus_white.png");
-			AssertPage("SelectDocumentPage");
-			Device.Pick(1);
-			Device.Tap(DalrodexResources.HeaderAction_Done_Title);
-			AssertPage("DocumentPage");
-			Assert.True(Device.WaitFor(() => (string)Document("PerDiem")["settlementId"] == (string)Document("Settlement")["id"]), "The per diem did not go into the settlement");
+			NewSettlementWithTheOpenDocument("Copenhagen week", "PerDiem");
 
 			Device.Tap("(1)");
 			AssertPage("SettlementListPage");
@@ -57,8 +38,7 @@ namespace ZennoRa.Tests
 			Device.Tap(DalrodexResources.HeaderAction_Back_Title);
 			AssertPage("DocumentPage");
 
-			int slider = Device.Items().FindIndex(i => i.Kind == "slider") + 1;
-			Device.Tap(slider.ToString());
+			DragSubmitSlider();
 			Answer(DalrodexResources.MessageConfirm_Yes);
 			Assert.True(Device.WaitFor(() => (bool)Document("Settlement")["completed"]), "The settlement was not completed on the service");
 
@@ -76,31 +56,15 @@ namespace ZennoRa.Tests
 			LoginWithFieldSetup("bob", "bob123");
 
 			// An open expense that lacks its mandatory department.
-			Device.Tap(DalrodexResources.StartPage_NewExpenseLabel);
-			AssertPage("DocumentPage");
-			Answer("Cash/Private Card");
+			NewExpense();
 			Device.Type(1, "50");
 			Device.Tap("Expense Type");
 			Device.Pick(2);
 			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
 			AssertPage("StartPage");
-			Assert.True(Device.WaitFor(() => Document("Receipt") != null), "The service holds no expense");
+			NewSettlementWithTheOpenDocument("Oslo week", "Receipt");
 
-			Device.Tap(DalrodexResources.StartPage_NewSettlementLabel);
-			AssertPage("DocumentPage");
-			Device.Type(1, "Oslo week");
-			Device.Tap(DalrodexResources.StartPage_CreatLabel);
-			Assert.True(Device.WaitFor(() => Document("Settlement") != null), "The service holds no settlement");
-			Device.Tap("AssistMoreOptions_white.png");
-			Device.Tap("plus_white.png");
-			AssertPage("SelectDocumentPage");
-			Device.Pick(1);
-			Device.Tap(DalrodexResources.HeaderAction_Done_Title);
-			AssertPage("DocumentPage");
-			Assert.True(Device.WaitFor(() => (string)Document("Receipt")["settlementId"] == (string)Document("Settlement")["id"]), "The expense did not go into the settlement");
-
-			int slider = Device.Items().FindIndex(i => i.Kind == "slider") + 1;
-			Device.Tap(slider.ToString());
+			DragSubmitSlider();
 			Answer(DalrodexResources.MessageConfirm_Yes);
 			Assert.True(Device.WaitFor(() => Device.Dialogs.Count > 0), "No message for the incomplete expense:\n" + Device.Show());
 			Assert.Equal(DalrodexResources.Settlement_OneOrMoreDocumentsCannotSubmit, Device.Dialogs[0].Message);
@@ -119,10 +83,25 @@ namespace ZennoRa.Tests
 			Assert.Contains("Oslo week", Device.Show());
 		}
 
-		JToken Document(string kind)
+		JToken Document(string kind) => JArray.Parse(Admin("documents")).FirstOrDefault(d => (string)d["kind"] == kind);
+
+		/// <summary>Once the service holds the open document of that kind, a new settlement is created and the document
+		/// picked into it (SelectDocumentPage); the service then links the two.</summary>
+		void NewSettlementWithTheOpenDocument(string description, string kind)
 		{
-			var documents = JArray.Parse(new HttpClient().GetStringAsync(ServerUrl + "/admin/documents").GetAwaiter().GetResult());
-			return documents.FirstOrDefault(d => (string)d["kind"] == kind);
+			Assert.True(Device.WaitFor(() => Document(kind) != null), "The service holds no " + kind);
+			Device.Tap(DalrodexResources.StartPage_NewSettlementLabel);
+			AssertPage("DocumentPage");
+			Device.Type(1, description);
+			Device.Tap(DalrodexResources.StartPage_CreatLabel);
+			Assert.True(Device.WaitFor(() => Document("Settlement") != null), "The service holds no settlement");
+			Device.Tap("AssistMoreOptions_white.png");
+			Device.Tap("plus_white.png");
+			AssertPage("SelectDocumentPage");
+			Device.Pick(1);
+			Device.Tap(DalrodexResources.HeaderAction_Done_Title);
+			AssertPage("DocumentPage");
+			Assert.True(Device.WaitFor(() => (string)Document(kind)["settlementId"] == (string)Document("Settlement")["id"]), "The " + kind + " did not go into the settlement");
 		}
 	}
 }

@@ -3,15 +3,20 @@
 // the phone keep their state in statics, so each test body runs as a fresh app process (InFreshApp), one test at
 // a time, on its test method's thread, which is the phone's UI thread.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Threading;
+using System.Xml.Linq;
 using AndroidStandIn;
 using Microsoft.AspNetCore.Builder;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using ZennoRa.Device;
 
@@ -137,6 +142,68 @@ namespace ZennoRa.Tests
 			Login(user, password);
 			AssertPage("StartPage");
 			Assert.True(Device.WaitFor(() => DataStructure.ReadXmlMetadataFromService()), "No field setup was read from the service");
+		}
+
+		/// <summary>What the server stand-in's admin view lists: "documents", "users", "installations" or "logs".</summary>
+		protected string Admin(string what) => new HttpClient().GetStringAsync(ServerUrl + "/admin/" + what).GetAwaiter().GetResult();
+
+		/// <summary>An approver's decision on the service: approved, approvedwithchanges, rejected or paid.</summary>
+		protected void SetStatus(string documentId, string value) =>
+			new HttpClient().PostAsync(ServerUrl + "/admin/documents/" + documentId + "/status?value=" + value, null).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+
+		/// <summary>The first document of that kind as the service answers GetDocument for bob, or null.</summary>
+		protected XElement ServiceDocument(string kind)
+		{
+			var client = new HttpClient();
+			var document = JArray.Parse(Admin("documents")).FirstOrDefault(d => (string)d["kind"] == kind);
+			if (document == null)
+				return null;
+			var login = new FormUrlEncodedContent(new Dictionary<string, string> { { "grant_type", "password" }, { "username", "bob" }, { "password", "bob123" } });
+			string token = (string)JObject.Parse(client.PostAsync(ServerUrl + "/token", login).GetAwaiter().GetResult().Content.ReadAsStringAsync().GetAwaiter().GetResult())["access_token"];
+			var request = new HttpRequestMessage(HttpMethod.Get, ServerUrl + "/api/v3/company/" + (string)document["company"] + "/App/GetDocument?documentId=" + (string)document["id"]);
+			request.Headers.Add("Authorization", "Bearer " + token);
+			string xml = client.SendAsync(request).GetAwaiter().GetResult().Content.ReadAsStringAsync().GetAwaiter().GetResult();
+			return XElement.Parse(xml).Descendants(kind).FirstOrDefault();
+		}
+
+		/// <summary>Taps the start page's Expense tile and answers the payment question.</summary>
+		protected void NewExpense(string payment = "Cash/Private Card")
+		{
+			Device.Tap(ZennoRa.Resx.DalrodexResources.StartPage_NewExpenseLabel);
+			AssertPage("DocumentPage");
+			Answer(payment);
+		}
+
+		/// <summary>Picks the expense type of that row and the second department, and saves the expense.</summary>
+		protected void SaveWithTypeAndDepartment(int expenseTypeRow)
+		{
+			Device.Tap("Expense Type");
+			Device.Pick(expenseTypeRow);
+			Device.Tap("Department");
+			Device.Pick(2);
+			Device.Tap(ZennoRa.Resx.DalrodexResources.HeaderAction_Save_Title);
+			AssertPage("StartPage");
+		}
+
+		/// <summary>Sets a date and time field ("2026-12-07", "08:00") through its two pickers.</summary>
+		protected void PickDateTime(string field, string date, string time)
+		{
+			Device.Tap(field);
+			Answer(date);
+			Answer(time);
+		}
+
+		protected void DragSubmitSlider() => Device.Tap((Device.Items().FindIndex(i => i.Kind == "slider") + 1).ToString());
+
+		protected void AssertShows(string text) => Assert.True(Device.WaitFor(() => Device.Show().Contains(text)), "Expected \"" + text + "\", the device shows:\n" + Device.Show());
+
+		/// <summary>A file on the phone's storage, as another app or the camera leaves it.</summary>
+		protected string WriteFile(string name, byte[] content)
+		{
+			Directory.CreateDirectory(DeviceFolder);
+			string path = Path.Combine(DeviceFolder, name);
+			File.WriteAllBytes(path, content);
+			return path;
 		}
 
 		public void Dispose()
