@@ -877,6 +877,7 @@ namespace ZennoRa
                                 AddToGroup(expense, false);
                             }
                         }
+                        await UpdateNoOfDocumentsForSettlement();
                     }
                 }
             }
@@ -1157,13 +1158,13 @@ namespace ZennoRa
 
         IEnumerable<Expense> SettlementDocuments(Guid settlementId)
         {
-            return AllDocuments.Where(x => settlementId != Guid.Empty && !x.IsSettlement && x.SettlementGuid == settlementId
+            return OpenDocuments.Concat(HistoryDocuments).Where(x => settlementId != Guid.Empty && !x.IsSettlement && x.SettlementGuid == settlementId
                 && x.ExpenseStatus != ExpenseStatusDefinition.Deleted && x.ExpenseStatus != ExpenseStatusDefinition.DeletedComplete && x.ExpenseStatus != ExpenseStatusDefinition.DeletedOnlyOnline);
         }
 
         public async Task UpdateNoOfDocumentsForSettlement()
         {
-            foreach (var settlement in AllDocuments.Where(x => x.IsSettlement).ToList())
+            foreach (var settlement in OpenDocuments.Concat(HistoryDocuments).Where(x => x.IsSettlement).ToList())
             {
                 NoOfSettlementDocuments(settlement.ExpenseId, settlement.ExpenseStatus, out int noOfExpenses, out int noOfMileages, out int noOfPerDiems);
                 settlement.NoOfExpensesBelongingToSettlement = noOfExpenses;

@@ -392,6 +392,9 @@ namespace ZennoRa
                         elements.Add(expense);
                 }
             }
+            // Documents that no start page list showed have their row values filled here.
+            foreach (var expense in elements)
+                expense.SetListLineValues();
             if (sortList)
                 SortElementList();
             else

@@ -47,6 +47,15 @@ namespace ZennoRa.Tests
 			Device.Tap(DalrodexResources.StartPage_OpenLabel.ToUpper());
 			Device.Pull();
 			Assert.DoesNotContain(Device.Items(), i => i.Kind == "row");
+
+			// In the history the settlement counts its per diem, and its list shows the per diem's row values.
+			Device.Tap("HISTORY");
+			Device.Pull();
+			AssertShows("Copenhagen week | " + string.Format(DalrodexResources.SettlementList_Expenses, 0) + " | " + string.Format(DalrodexResources.SettlementList_PerDiems, 1));
+			Assert.True(Device.WaitFor(() => { Device.Tap("Copenhagen week"); return Device.PageName == "DocumentPage"; }), Device.Show());
+			Device.Tap("(1)");
+			AssertPage("SettlementListPage");
+			Assert.Contains("Trip | 12/07/2026 | ", Device.Show());
 		}
 
 		[Fact]
