@@ -270,7 +270,8 @@ namespace ZennoRa
         private string perDiemDetailDestinations = string.Empty;
         public string PerDiemDetailDestinations
         {
-            get => perDiemDetailDestinations;
+            // Cleared, it is rebuilt from the day's destinations.
+            get => string.IsNullOrEmpty(perDiemDetailDestinations) ? string.Join(", ", perDiemDetailLocationList.OrderBy(x => x.Key).Select(x => x.Value)) : perDiemDetailDestinations;
             set { perDiemDetailDestinations = value; OnPropertyChanged(nameof(PerDiemDetailDestinations)); }
         }
 
@@ -406,7 +407,7 @@ namespace ZennoRa
                 return;
             ExpenseCellDataline1 = PerDiemDetailDate == DateTime.MaxValue ? string.Empty : PerDiemDetailDate.ToString("d", App.AppLocalCultureInfo);
             ExpenseLineDescription = PerDiemDetailDescription;
-            ExpenseCellDataline2 = PerDiemDetailAmount;
+            ExpenseCellDataline2 = string.IsNullOrEmpty(PerDiemDetailAmount) ? string.Empty : FormatAmountValue("PD-AMOUNT", PerDiemDetailAmount);
             ValueUnitCaption = PerDiemDetailCurrencyCode;
             PerDiemDetailDestinations = string.Join(", ", perDiemDetailLocationList.OrderBy(x => x.Key).Select(x => x.Value));
             OnPropertyChanged(nameof(PerDiemDetailHaveAmount));

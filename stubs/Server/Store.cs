@@ -310,7 +310,8 @@ namespace ZennoRa.Server
 
 		/// <summary>
 		/// A day's rate comes from the country the app shows as its current location: its last destination by arrival time, else the day before's, starting
-		/// from the departure country; each meal that is not claimed (its flag false) takes its share off. Without detail lines every started day counts in full.
+		/// from the departure country; each meal that is not claimed (its flag false) takes its share off, and the day's amount is given in the per diem's
+		/// currency. Without detail lines every started day counts in full.
 		/// </summary>
 		void ComputePerDiem(XElement p, CompanyData company)
 		{
@@ -329,10 +330,11 @@ namespace ZennoRa.Server
 				foreach (var meal in Data.MealDeductions)
 					if (detail.Attribute(meal.Key) != null && !Bool(Attr(detail, meal.Key)))
 						amount -= rate.Rate * meal.Value;
+				amount = Math.Round(ToLocal(amount, rate.Currency, company) / Math.Max(ToLocal(1, headerRate.Currency, company), 1e-9), 2);
 				detail.SetAttributeValue("Amount", Str(amount));
-				detail.SetAttributeValue("CurrencyCode", rate.Currency);
-				detail.SetAttributeValue("PD-CURRENCY", rate.Currency);
-				total += ToLocal(amount, rate.Currency, company) / Math.Max(ToLocal(1, headerRate.Currency, company), 1e-9);
+				detail.SetAttributeValue("CurrencyCode", headerRate.Currency);
+				detail.SetAttributeValue("PD-CURRENCY", headerRate.Currency);
+				total += amount;
 			}
 			if (details.Count == 0 && DateTime.TryParse(Attr(p, "DepartureDateTime"), Inv, DateTimeStyles.None, out var from)
 				&& DateTime.TryParse(Attr(p, "ReturnDateTime"), Inv, DateTimeStyles.None, out var to) && to > from)

@@ -78,6 +78,15 @@ namespace ZennoRa.Tests
 			Device.Tap(string.Format(DalrodexResources.PerDiemDetail_ControlInfo, 3));
 			AssertPage("PerDiemDetailsPage");
 			Assert.Contains("] " + amount, Device.Show());
+			// Each day's amount is given in the per diem's currency and formatted as the header's.
+			Assert.All(Device.Items().Where(i => i.Kind == "row"), day => Assert.Matches(@"\| \d[\d,]*\.\d\d \| DKK$", day.Text));
+
+			// A day left with Cancel keeps its destination in the list.
+			Device.Pick(2);
+			AssertPage("DocumentPage");
+			Device.Tap(DalrodexResources.HeaderAction_Cancel_Title);
+			AssertPage("PerDiemDetailsPage");
+			Assert.Contains("| DE |", Device.Show());
 		}
 
 		[Fact]
