@@ -1002,10 +1002,11 @@ namespace ZennoRa
                 dt = DateTime.Today;
             }
 
-            // MaxValue written as a string loses its sub-second ticks, so it parses back just
-            // below MaxValue. Any date within one hour of MaxValue therefore counts as "no date".
+            // MaxValue written as a string loses its sub-second ticks, and the service sends an
+            // empty date as 9999-12-31. Any date from DataStructure.MaxDateTime on therefore
+            // counts as "no date", as the document reads it.
             maxDate = new TimeSpan(0, 1, 0, 0);
-            IsAssigned = dt <= DateTime.MaxValue - maxDate;
+            IsAssigned = dt < DataStructure.MaxDateTime;
 
             IsCreated = true;
 
@@ -3625,7 +3626,7 @@ namespace ZennoRa
                         dt = DateTime.Today;
                     }
                     TimeSpan maxDate = new TimeSpan(0, 1, 0, 0);
-                    IsAssigned = dt <= DateTime.MaxValue - maxDate;
+                    IsAssigned = dt < DataStructure.MaxDateTime;
 
                     if (IsAssigned)
                     {

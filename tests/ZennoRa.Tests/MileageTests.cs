@@ -71,6 +71,9 @@ namespace ZennoRa.Tests
 			Device.Pick(1);
 			AssertPage("DocumentPage");
 			Assert.True(Device.WaitFor(() => Device.Show().Contains("] 951.67")), "The service's amount is not shown:\n" + Device.Show());
+			// The Travel Date never set stays empty.
+			var items = Device.Items();
+			Assert.Equal("Travel time", items[items.FindIndex(i => i.Text == "Travel Date") + 2].Text);
 			Device.Tap("Customer Roskilde");
 			AssertPage("AddressSearchPage");
 			Device.Type(1, "Banegårdspladsen");
