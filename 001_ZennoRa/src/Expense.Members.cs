@@ -267,12 +267,14 @@ namespace ZennoRa
         public bool PerDiemDetailAccommodation { get; set; }
         public int PerDiemDetailDocumentDayCount { get; set; }
 
-        private string perDiemDetailDestinations = string.Empty;
+        /// <summary>
+        /// The day's destinations, always read from its location list; callers that clear it after
+        /// changing the list make its row read them again.
+        /// </summary>
         public string PerDiemDetailDestinations
         {
-            // Cleared, it is rebuilt from the day's destinations.
-            get => string.IsNullOrEmpty(perDiemDetailDestinations) ? string.Join(", ", perDiemDetailLocationList.OrderBy(x => x.Key).Select(x => x.Value)) : perDiemDetailDestinations;
-            set { perDiemDetailDestinations = value; OnPropertyChanged(nameof(PerDiemDetailDestinations)); }
+            get => string.Join(", ", perDiemDetailLocationList.OrderBy(x => x.Key).Select(x => x.Value));
+            set => OnPropertyChanged(nameof(PerDiemDetailDestinations));
         }
 
         public bool PerDiemDetailHaveAmount => !string.IsNullOrEmpty(PerDiemDetailAmount);
@@ -409,7 +411,7 @@ namespace ZennoRa
             ExpenseLineDescription = PerDiemDetailDescription;
             ExpenseCellDataline2 = string.IsNullOrEmpty(PerDiemDetailAmount) ? string.Empty : FormatAmountValue("PD-AMOUNT", PerDiemDetailAmount);
             ValueUnitCaption = PerDiemDetailCurrencyCode;
-            PerDiemDetailDestinations = string.Join(", ", perDiemDetailLocationList.OrderBy(x => x.Key).Select(x => x.Value));
+            OnPropertyChanged(nameof(PerDiemDetailDestinations));
             OnPropertyChanged(nameof(PerDiemDetailHaveAmount));
             OnPropertyChanged(nameof(PerDiemDetailIsPending));
         }

@@ -56,7 +56,7 @@ namespace ZennoRa.Tests
 			// Opened again, its last attachment deleted and saved, the service holds none.
 			Device.Tap("OPEN");
 			AssertShows("42.00");
-			Assert.True(Device.WaitFor(() => { Device.Tap("42.00"); return Device.PageName == "DocumentPage"; }), Device.Show());
+			OpenFromList("42.00");
 			Device.Tap("Attachments (");
 			Device.Tap(".thm");
 			AssertPage("ImagePage");

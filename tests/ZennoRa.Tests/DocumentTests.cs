@@ -57,8 +57,7 @@ namespace ZennoRa.Tests
 		{
 			Device.Tap("HISTORY");
 			Device.Pull();
-			// The list lets one tap through each 1.5 s: the user taps again until the document opens.
-			Assert.True(Device.WaitFor(() => { Device.Tap(description); return Device.PageName == "DocumentPage"; }), Device.Show());
+			OpenFromList(description);
 			var items = Device.Items();
 			string status = items[items.FindIndex(i => i.Text == "Status") + 1].Text;
 			Assert.Equal("switch on", items[items.FindIndex(i => i.Text == "Cash/Private Card") + 1].ToString());
@@ -128,7 +127,7 @@ namespace ZennoRa.Tests
 			Assert.DoesNotContain("\"completed\":true", Documents());
 
 			// A train ticket is submitted without asking.
-			Assert.True(Device.WaitFor(() => { Device.Tap("80.00"); return Device.PageName == "DocumentPage"; }), Device.Show());
+			OpenFromList("80.00");
 			Device.Tap("TAXI");
 			Device.Tap("Train ticket");
 			DragSubmitSlider();

@@ -26,6 +26,17 @@ namespace ZennoRa.Tests
 			Assert.True(Device.WaitFor(() => Device.Show().Contains("Rådhuspladsen 1")), Device.Show());
 		}
 
+		/// <summary>Taps an address field, searches and picks the first address found; the page it goes back to shows the text.</summary>
+		void PickAddress(string field, string search, string backTo, string shows)
+		{
+			Device.Tap(field);
+			AssertPage("AddressSearchPage");
+			Device.Type(1, search);
+			Device.Pick(1);
+			AssertPage(backTo);
+			AssertShows(shows);
+		}
+
 		[Fact]
 		public void MileageFromGpsToSearchedAddressViaAStopIsRoutedAndSaved()
 		{
@@ -33,12 +44,7 @@ namespace ZennoRa.Tests
 			string Documents() => Admin("documents");
 			NewMileageWithHomeAddress();
 
-			Device.Tap("To address");
-			AssertPage("AddressSearchPage");
-			Device.Type(1, "Algade");
-			Device.Pick(1);
-			AssertPage("DocumentPage");
-			Assert.True(Device.WaitFor(() => Device.Show().Contains("] 30.8")), "No distance:\n" + Device.Show());
+			PickAddress("To address", "Algade", "DocumentPage", "] 30.8");
 
 			Device.Tap("3 routes");
 			Device.Tap(".thm");
@@ -49,12 +55,7 @@ namespace ZennoRa.Tests
 			AssertPage("MapPage");
 			Device.Back();
 			AssertPage("AddressDistanceDetails");
-			Device.Tap("Add stop");
-			AssertPage("AddressSearchPage");
-			Device.Type(1, "Vestergade");
-			Device.Pick(1);
-			AssertPage("AddressDistanceDetails");
-			Assert.True(Device.WaitFor(() => Device.Show().Contains("251.1")), "The stop did not change the route:\n" + Device.Show());
+			PickAddress("Add stop", "Vestergade", "AddressDistanceDetails", "251.1");
 			Device.Tap(DalrodexResources.HeaderAction_Done_Title);
 			AssertPage("DocumentPage");
 			Assert.Contains("] 251.1", Device.Show());
@@ -74,12 +75,7 @@ namespace ZennoRa.Tests
 			// The Travel Date never set stays empty.
 			var items = Device.Items();
 			Assert.Equal("Travel time", items[items.FindIndex(i => i.Text == "Travel Date") + 2].Text);
-			Device.Tap("Customer Roskilde");
-			AssertPage("AddressSearchPage");
-			Device.Type(1, "Banegårdspladsen");
-			Device.Pick(1);
-			AssertPage("DocumentPage");
-			Assert.True(Device.WaitFor(() => Device.Show().Contains("] 156.5")), "No new distance:\n" + Device.Show());
+			PickAddress("Customer Roskilde", "Banegårdspladsen", "DocumentPage", "] 156.5");
 			Assert.DoesNotContain("951.67", Device.Show());
 		}
 	

@@ -52,7 +52,7 @@ namespace ZennoRa.Tests
 			Device.Tap("HISTORY");
 			Device.Pull();
 			AssertShows("Copenhagen week | " + string.Format(DalrodexResources.SettlementList_Expenses, 0) + " | " + string.Format(DalrodexResources.SettlementList_PerDiems, 1));
-			Assert.True(Device.WaitFor(() => { Device.Tap("Copenhagen week"); return Device.PageName == "DocumentPage"; }), Device.Show());
+			OpenFromList("Copenhagen week");
 			Device.Tap("(1)");
 			AssertPage("SettlementListPage");
 			Assert.Contains("Trip | 12/07/2026 | ", Device.Show());

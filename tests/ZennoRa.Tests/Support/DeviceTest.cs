@@ -195,6 +195,9 @@ namespace ZennoRa.Tests
 
 		protected void DragSubmitSlider() => Device.Tap((Device.Items().FindIndex(i => i.Kind == "slider") + 1).ToString());
 
+		/// <summary>Taps a list row until its document opens: the list lets one tap through each 1.5 s.</summary>
+		protected void OpenFromList(string caption) => Assert.True(Device.WaitFor(() => { Device.Tap(caption); return Device.PageName == "DocumentPage"; }), Device.Show());
+
 		protected void AssertShows(string text) => Assert.True(Device.WaitFor(() => Device.Show().Contains(text)), "Expected \"" + text + "\", the device shows:\n" + Device.Show());
 
 		/// <summary>A file on the phone's storage, as another app or the camera leaves it.</summary>
