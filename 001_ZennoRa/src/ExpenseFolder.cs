@@ -843,7 +843,7 @@ namespace ZennoRa
         }
 
         /// <summary>
-        /// Reads the completed documents of the last year from the service into the history list.
+        /// Reads the completed documents of the last year from the service into the history list and their status group.
         /// </summary>
         public async Task GetHistoryDataFromOnline(bool loadMore = false)
         {
@@ -871,11 +871,9 @@ namespace ZennoRa
                             historyList.RemoveAll(x => x.ExpenseId == id);
                             historyList.Add(expense);
                             if (local != null)
-                            {
                                 RemoveFromGroups(local);
-                                await expense.SaveLocalAsync();
-                                AddToGroup(expense, false);
-                            }
+                            await expense.SaveLocalAsync();
+                            AddToGroup(expense, false);
                         }
                         await UpdateNoOfDocumentsForSettlement();
                     }

@@ -56,6 +56,22 @@ namespace ZennoRa.Tests
 			Device.Tap("(1)");
 			AssertPage("SettlementListPage");
 			Assert.Contains("Trip | 12/07/2026 | ", Device.Show());
+
+			// After a logout the phone holds none of them: the history read back from the service lists them again.
+			Device.Back();
+			Device.Back();
+			AssertPage("StartPage");
+			Device.Tap("BurgerMenuAction.png");
+			Device.Tap(DalrodexResources.Button_Logout);
+			AssertPage("LoginPage");
+			Login("bob", "bob123");
+			AssertPage("StartPage");
+			Device.Tap("HISTORY");
+			Device.Pull();
+			OpenFromList("Copenhagen week");
+			Device.Tap("(1)");
+			AssertPage("SettlementListPage");
+			Assert.Contains("Trip | 12/07/2026 | ", Device.Show());
 		}
 
 		[Fact]
