@@ -984,7 +984,6 @@ namespace ZennoRa
         private void CreateDateElement()
         {
             DateTime dt;
-            TimeSpan maxDate;
 
             try
             {
@@ -1005,7 +1004,6 @@ namespace ZennoRa
             // MaxValue written as a string loses its sub-second ticks, and the service sends an
             // empty date as 9999-12-31. Any date from DataStructure.MaxDateTime on therefore
             // counts as "no date", as the document reads it.
-            maxDate = new TimeSpan(0, 1, 0, 0);
             IsAssigned = dt < DataStructure.MaxDateTime;
 
             IsCreated = true;
@@ -3625,7 +3623,6 @@ namespace ZennoRa
                     {
                         dt = DateTime.Today;
                     }
-                    TimeSpan maxDate = new TimeSpan(0, 1, 0, 0);
                     IsAssigned = dt < DataStructure.MaxDateTime;
 
                     if (IsAssigned)

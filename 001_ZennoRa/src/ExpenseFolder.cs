@@ -870,8 +870,6 @@ namespace ZennoRa
                                 continue;
                             historyList.RemoveAll(x => x.ExpenseId == id);
                             historyList.Add(expense);
-                            if (local != null)
-                                RemoveFromGroups(local);
                             await expense.SaveLocalAsync();
                             AddToGroup(expense, false);
                         }
@@ -1156,13 +1154,13 @@ namespace ZennoRa
 
         IEnumerable<Expense> SettlementDocuments(Guid settlementId)
         {
-            return OpenDocuments.Concat(HistoryDocuments).Where(x => settlementId != Guid.Empty && !x.IsSettlement && x.SettlementGuid == settlementId
+            return AllDocuments.Where(x => settlementId != Guid.Empty && !x.IsSettlement && x.SettlementGuid == settlementId
                 && x.ExpenseStatus != ExpenseStatusDefinition.Deleted && x.ExpenseStatus != ExpenseStatusDefinition.DeletedComplete && x.ExpenseStatus != ExpenseStatusDefinition.DeletedOnlyOnline);
         }
 
         public async Task UpdateNoOfDocumentsForSettlement()
         {
-            foreach (var settlement in OpenDocuments.Concat(HistoryDocuments).Where(x => x.IsSettlement).ToList())
+            foreach (var settlement in AllDocuments.Where(x => x.IsSettlement).ToList())
             {
                 NoOfSettlementDocuments(settlement.ExpenseId, settlement.ExpenseStatus, out int noOfExpenses, out int noOfMileages, out int noOfPerDiems);
                 settlement.NoOfExpensesBelongingToSettlement = noOfExpenses;
