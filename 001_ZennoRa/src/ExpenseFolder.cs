@@ -902,7 +902,7 @@ namespace ZennoRa
                 var document = ParseDocumentList(response)?.Select(x => x.Value).FirstOrDefault(x => DataStructure.ReadRegAttributeGuid(x, "Id", Guid.Empty) == expense.ExpenseId);
                 if (document == null)
                     return "DOC-COULD-NOT-OPEN";
-                historyList.Remove(expense);
+                historyList.RemoveAll(x => x.ExpenseId == expense.ExpenseId);
                 await expense.ParseExpenseXml(document.ToString(), true, false);
                 expense.ExpenseStatus = ExpenseStatusDefinition.Reminder;
                 await expense.SaveLocalAsync();

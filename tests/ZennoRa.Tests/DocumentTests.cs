@@ -151,6 +151,9 @@ namespace ZennoRa.Tests
 			Assert.Contains(DalrodexResources.HeaderAction_Save_Title, Device.Show());
 			Assert.Contains("\"status\":\"open\",\"completed\":false", Documents());
 			Device.Back();
+			Device.Tap(DalrodexResources.StartPage_HistoryLabel);
+			Device.Pull();
+			Assert.DoesNotContain("Taxi in Oslo", Device.Show());
 
 			Device.Tap(DalrodexResources.StartPage_OpenLabel);
 			HoldAndTap("Taxi in Oslo", DalrodexResources.ActionMenu_Delete);
