@@ -22,10 +22,11 @@ namespace ZennoRa
         }
 
         /// <summary>
-        /// The base implementation is not called, so only the Height check runs here.
+        /// The base implementation is called first, then the Height check runs here.
         /// </summary>
         protected override void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
         {
+            base.OnPropertyChanged(propertyName);
             // The action position depends on the final height, which is known only after layout; a
             // null template is skipped.
             if ( ( propertyName == "Height" ) && (mainPageTemplate != null ))
