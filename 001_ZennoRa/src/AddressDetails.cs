@@ -242,16 +242,18 @@ namespace ZennoRa
                 {
                     DataStructure.mileageAddressList[addressIndex].AddressName = addressName;
                     DataStructure.mileageAddressList[addressIndex].AddressDetails = MileageAddress.FormatDetails(addressDetails);
-                    // The stored location is replaced only after a geocode has produced one;
+                    // The stored location is replaced by the accepted location when one is known;
                     // otherwise the old location is kept.
-                    if (!String.IsNullOrEmpty(changedGeoLocation))
-                        DataStructure.mileageAddressList[addressIndex].AddressLocation = changedGeoLocation;
+                    if (!String.IsNullOrEmpty(geoLocation))
+                        DataStructure.mileageAddressList[addressIndex].AddressLocation = geoLocation;
                 }
                 else
                 {
                     // A new address is inserted at the front of the list, and addressIndex is set
                     // to 0 so that a repeated save updates it instead of adding another.
                     DataStructure.mileageAddressList.Insert(0, new MileageAddress(addressName, addressDetails, false, Guid.NewGuid(), false));
+                    if (!String.IsNullOrEmpty(geoLocation))
+                        DataStructure.mileageAddressList[0].AddressLocation = geoLocation;
                     addressIndex = 0;
                 }
                 await DataStructure.SaveAddressFileAsync();
