@@ -507,6 +507,7 @@ namespace ZennoRa
                     GeoStructure.CurrentViapointList.RemoveAt(viapointIndex);
                 AllowChange = true;
                 viapointStackList.Remove(id);
+                viapointStackList = new Dictionary<Guid, ViaPointContainer>(viapointStackList);
                 routeLayout.SetTapBoxVisibility(!GeoStructure.CurrentViapointList.Any());
                 UpdateAddressDetails();
             }
