@@ -25,6 +25,7 @@ namespace ZennoRa
         StackLayout searchStack;
         StackLayout blockStack;
         MenuItem deleteThis, saveThis, editActions, openMapAction, favoriteAction, homeAddressAction;
+        View mainView;
 
 		/// <summary>
 		/// The page is kept to route every tap and menu action back to it; the cell holds no
@@ -270,6 +271,7 @@ namespace ZennoRa
             }
 
             View = grayBackingPanel;
+            mainView = grayBackingPanel;
             
 		}
 
@@ -327,8 +329,8 @@ namespace ZennoRa
         }
 
         /// <summary>
-        /// Runs on every rebind. Removals below are never undone for a later item, so a recycled
-        /// cell keeps the reduced action set.
+        /// Runs on every rebind. The default layout and action set are restored first, so a recycled
+        /// cell does not keep the reduced action set.
         /// </summary>
         protected override void OnBindingContextChanged()
         {
@@ -336,6 +338,19 @@ namespace ZennoRa
             var addrDesc = (AddressSearchDescription)BindingContext;
             if (addrDesc != null)
             {
+                if (View != mainView) { View = mainView; Height = -1; }
+                if (descriptionStack.Children.Count < 2)
+                {
+                    descriptionStack.Children.Insert(1, searchDescriptionLabel);
+                    descriptionStack.Margin = Device.RuntimePlatform == Device.Android ? new Thickness(10, 0, 0, 0) : new Thickness(10, 5, 0, 0);
+                    descriptionStack.HeightRequest = 40;
+                }
+                ContextActions.Clear();
+                ContextActions.Add(editActions);
+                ContextActions.Add(deleteThis);
+                ContextActions.Add(homeAddressAction);
+                if (Device.RuntimePlatform == Device.Android) { ContextActions.Add(favoriteAction); }
+
                 // This fixed Id marks one special row: it shows only its header and offers save
                 // and map instead of edit, delete and home.
                 if (addrDesc.Id == Guid.Parse("64D05DBE-3019-461A-8C8D-BA6DE74C814F"))
