@@ -121,7 +121,7 @@ namespace ZennoRa
         public void UpdateField()
         {
             // Within UpdateField, the count is shown only for more than one allocation. With
-            // exactly one, only the caption is reset and the value label keeps its earlier text,
+            // exactly one, the caption is reset and the value label is cleared,
             // so the empty-text check below decides the final state.
             if (DocumentExpense.HaveAllocations)
             {
@@ -142,6 +142,7 @@ namespace ZennoRa
                     // Update elements
                     elementcaptionLabel.Text = DalrodexResources.Allocation_AddAllocationCaption;
                     elementCaption = DalrodexResources.Allocation_AddAllocationCaption;
+                    elementValueLabel.Text = string.Empty;
                 }
             }
             else
