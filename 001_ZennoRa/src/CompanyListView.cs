@@ -221,7 +221,12 @@ namespace ZennoRa
             {
                 // Tapping the row that is already active reloads nothing and keeps the home page
                 // as it is.
-                if ((CompanyData.CompanyName == DataStructure.CurrentCompanyName) && (CompanyData.CompanyGuid == DataStructure.WebCompanyGuid) && (CompanyData.DelegateId == DataStructure.DelegateForId))
+                String tappedCompanyName;
+                String tappedAdUserId;
+                String tappedDelegateId;
+                String tappedLanguage;
+                DataStructure.ParseCompanyValueXML(CompanyData.CompanyDataXml, out tappedCompanyName, out tappedAdUserId, out tappedDelegateId, out tappedLanguage);
+                if ((CompanyData.CompanyName == DataStructure.CurrentCompanyName) && (CompanyData.CompanyGuid == DataStructure.WebCompanyGuid) && (tappedDelegateId == DataStructure.DelegateForId))
                 {
                     // same company no change. Do not load the startpage
                 }
