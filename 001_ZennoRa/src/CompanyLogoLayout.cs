@@ -124,7 +124,7 @@ namespace ZennoRa
             string CompanyN = companyName;
             if (string.IsNullOrEmpty(CompanyN))
                 return "?";
-            IEnumerable<char> l = from s in CompanyN.Split(' ')
+            IEnumerable<char> l = from s in CompanyN.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
                                   select s[0];
             int numberToShow = 0;
             foreach (char c in l)
