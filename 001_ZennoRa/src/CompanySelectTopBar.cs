@@ -46,9 +46,20 @@ namespace ZennoRa
 			InitializeSelectionTopBar ();
 			SetupTopBar ();
 
-			// The subscription is removed only in the finalizer, and the event source keeps a
-			// reference to this handler.
-			App.ExpensesFolder.startPageInfoPart.PropertyChanged += StartPageInfoPart_PropertyChanged;
+			// The event source holds this bar only through a weak reference, and the handler
+			// removes itself once the bar has been collected.
+			var source = App.ExpensesFolder.startPageInfoPart;
+			var weakSelf = new System.WeakReference<CompanySelectTopBar> (this);
+			PropertyChangedEventHandler handler = null;
+			handler = (s, e) => {
+				CompanySelectTopBar bar;
+				if (weakSelf.TryGetTarget (out bar)) {
+					bar.StartPageInfoPart_PropertyChanged (s, e);
+				} else {
+					source.PropertyChanged -= handler;
+				}
+			};
+			source.PropertyChanged += handler;
 		}
 
 		bool NavigationStackContainsLoginPage {
@@ -128,13 +139,6 @@ namespace ZennoRa
 						break;
 				}
 			});
-		}
-
-		~ CompanySelectTopBar ()
-		{
-			if (App.ExpensesFolder.startPageInfoPart != null) {
-				App.ExpensesFolder.startPageInfoPart.PropertyChanged -= StartPageInfoPart_PropertyChanged;
-			}
 		}
 
 		void SetupTopBar ()
