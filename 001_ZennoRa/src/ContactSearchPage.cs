@@ -186,7 +186,7 @@ namespace ZennoRa
             var lastItem = (ContactDescription)e.Item;
 
             // Loading starts when the last row scrolls into view.
-            if (lastContactInList != null && lastItem.ContactHeader == lastContactInList.ContactHeader && !updatingList)
+            if (lastContactInList != null && lastItem.ContactHeader == lastContactInList.ContactHeader && !updatingList && ContactResult.Any(c => ReferenceEquals(c, lastContactInList)))
             {
                 updatingList = true;
                 documentPageContent.IsProgressing = true;
@@ -261,7 +261,10 @@ namespace ZennoRa
                     // company.
                     if (!IsAttendeeAdded(item))
                     {
-                        ContactResult.Add(new ContactDescription(item.Id, item.Name, item.Company) { ContactCompany = item.Company, ContactAddress = item.Address, ContactEmail = item.Email, ContactType = item.Type, IsFavorite = true });
+                        ContactDescription saved = new ContactDescription(item.Id, item.Name, item.Company) { ContactCompany = item.Company, ContactAddress = item.Address, ContactEmail = item.Email, ContactType = item.Type, IsFavorite = true };
+                        int savedIndex = GetIndexInCollection(saved);
+                        if (!firstStartup && savedIndex != -1) saved.ContactSelected = searchCollection[savedIndex].ContactSelected;
+                        ContactResult.Add(saved);
                         zeroPos++;
                         if (firstStartup) searchCollection.Add(new ContactDescription(item.Id, item.Name, item.Company) { ContactCompany = item.Company, ContactAddress = item.Address, ContactEmail = item.Email });
                         found = true;
@@ -277,11 +280,15 @@ namespace ZennoRa
 
             foreach (ContactDetail item in App.ExpensesFolder.contactList)
             {
-                // Always false here, so every contact starts unselected and only the 100 limit
-                // decides what is shown.
+                // Always false here, so only the 100 limit decides what is shown.
                 bool removed = false;
 
                 ContactDescription cd = new ContactDescription(item.Id, item.DisplayName, item.Company(0)) { ContactSelected = removed, ContactCompany = item.Company(0), ContactAddress = item.AddressShort(0), ContactEmail = item.Email(0) };
+                if (!firstStartup)
+                {
+                    int selIndex = GetIndexInCollection(cd);
+                    if (selIndex != -1) cd.ContactSelected = searchCollection[selIndex].ContactSelected;
+                }
 
                 if (!removed && contactCounter < 100)
                 {
@@ -317,6 +324,8 @@ namespace ZennoRa
                     ContactDetail item = App.ExpensesFolder.contactList[contactCounter++];
 
                     ContactDescription cd = new ContactDescription(item.Id, item.DisplayName, item.Company(0)) { ContactSelected = false, ContactCompany = item.Company(0), ContactAddress = item.AddressShort(0), ContactEmail = item.Email(0) };
+                    int selIndex = GetIndexInCollection(cd);
+                    if (selIndex != -1) cd.ContactSelected = searchCollection[selIndex].ContactSelected;
 
                     ContactResult.Add(cd);
                     lastContactInList = cd;
