@@ -299,7 +299,7 @@ namespace ZennoRa.Custom_Controls
                 }
 
                 // show the gray transparent window and the message box window asking for option
-                double halfHeight = actionsToShow * (boxHeight + 30);
+                double halfHeight = (actionsToShow * (boxHeight + 10) - 10) / 2;
                 // The gray overlay is added before the boxes so they draw above it. It covers the
                 // whole page, so taps outside the boxes do nothing.
                 boxLayout.Children.Add(grayBoxView, new Rectangle(0, 0, App.PageWidth, App.PageHeight));
