@@ -363,8 +363,8 @@ namespace ZennoRa.Custom_Controls
             {
                 yAllignment = contentHeight - ToolbarHeight;
                 // Centre alignment: with a 400-wide page, a toolbar height of 60 and 3 actions, x
-                // is 200 + 30 - 180 = 50.
-                xAllignment = (App.PageWidth / 2) + (ToolbarHeight / 2) - (controlActions.Count * cellWidth);
+                // is 200 - 90 = 110.
+                xAllignment = (App.PageWidth / 2) - (controlActions.Count * cellWidth / 2);
             }
             else
             {
