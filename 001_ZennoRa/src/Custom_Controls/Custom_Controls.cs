@@ -413,10 +413,9 @@ namespace ZennoRa.Custom_Controls
 						var deltaY = _panStartY - yCoor;
 						var deltaX = _panStartX - xCoor;
 
-						// The lower bound is the full scaled width, not the overflow, so the image
-						// can pan further than on iOS.
-						TranslationX = Math.Max(Math.Min(0, _lastTransX + deltaX), -Width * Scale);
-						TranslationY = Math.Max(Math.Min(0, _lastTransY + deltaY), -Height * Scale);
+						// The lower bound is the overflow of the scaled image, as on iOS.
+						TranslationX = Math.Max(Math.Min(0, _lastTransX + deltaX), -Width * (Scale - 1));
+						TranslationY = Math.Max(Math.Min(0, _lastTransY + deltaY), -Height * (Scale - 1));
 					}
 				}
 			}
