@@ -125,8 +125,8 @@ namespace ZennoRa.Custom_Controls
             set
             {
                 // Stores a copy of the list, so later changes to the caller's list are not seen
-                // here. The current mapIndex is kept, not reset, so the same route position stays
-                // selected after a refresh.
+                // here. The current mapIndex is kept while it is in range, so the same route position
+                // stays selected after a refresh.
                 this.routeDetailList = value.ToList();
                 // Alternative routes are not offered while via points are in use, so the arrows
                 // stay hidden even with several routes.
@@ -145,12 +145,17 @@ namespace ZennoRa.Custom_Controls
 
                 if (this.routeDetailList != null && this.routeDetailList.Any())
                 {
+                    if (this.mapIndex >= this.routeDetailList.Count())
+                    {
+                        this.mapIndex = 0;
+                    }
+
                     this.CalculatedDistance = expense.GetDistanceInLocalUnit(this.routeDetailList[this.mapIndex].DistanceOrg);
                     this.FerryDistance = expense.GetDistanceInLocalUnit(this.routeDetailList[this.mapIndex].FerryDistance);
                     // The entered distance goes back to the value captured when the control was
                     // built, not to the route's own distance.
                     this.EnteredDistance = this.firstEnteredDistance;
-                    this.MapFilename = expense.imageList.Any()
+                    this.MapFilename = expense.imageList.Count() > this.mapIndex
                         ? this.expense.GetOrgRouteImageFilename(expense.imageList[this.mapIndex])
                         : string.Empty;
                 }
@@ -274,6 +279,7 @@ namespace ZennoRa.Custom_Controls
             this.tabImageRight.IsVisible = !isProcessing &&
                                            this.RouteDetailList != null &&
                                            this.RouteDetailList.Count() > 1 && !isUseViaPoints;
+            this.tabBoxLeft.IsVisible = this.tabBoxRight.IsVisible = this.tabImageLeft.IsVisible && this.allowEditRoute;
             // A semi-transparent grey overlay dims the map while processing. It is cleared back to
             // transparent afterwards.
             this.backgroudBoxView.Color = isProcessing
