@@ -62,7 +62,8 @@ namespace ZennoRa
             }
             else
             {
-                localFormat = Format;
+                if (Format != " ... ")
+                    localFormat = Format;
                 Format = " ... ";
 
             }
