@@ -41,6 +41,7 @@ namespace ZennoRa
 
         protected override void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
+            base.OnPropertyChanged(propertyName);
             if (propertyName == "HeightRequest") //need to match the messages/effects for this
             {
                 // Mirrors this layout's HeightRequest onto the entry so both keep the same height.
