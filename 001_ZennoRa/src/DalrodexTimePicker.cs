@@ -37,7 +37,9 @@ namespace ZennoRa
                 Time = NullableTime.Value;
             } else {
                 // Saves the current format so it can be put back when a time arrives.
-                localFormat = this.Format;
+                if (this.Format != "...") {
+                    localFormat = this.Format;
+                }
                 Format = "...";
             }
         }
