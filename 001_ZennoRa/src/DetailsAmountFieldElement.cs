@@ -153,6 +153,7 @@ namespace ZennoRa
 			{
 				this.allocationsPage = (AllocationsPage)parentPage;
                 IsEnabled = allocationsPage.AllowEdit;
+                ElementIsEnabled = allocationsPage.AllowEdit;
             } else {
                 if (parentPage is PerDiemDetailsPage)
                 {
@@ -387,6 +388,7 @@ namespace ZennoRa
 				{
 					var tooLargeAlert = allocationsPage.DisplayAlert(DalrodexResources.ErrorMessageTitle, DalrodexResources.AmountToLarge_Err, DalrodexResources.Message_OK);
 					decimalValue.Text = string.Empty;
+					tempAmountDec = 0;
 				} else
 				{
 					// Runs before the display formatting so FormatDoubleValue below follows the
@@ -470,9 +472,10 @@ namespace ZennoRa
                 } else {
 					FieldValue = amountFieldBefore;
                 }
-				// HeaderAmount is set even when the user declines, although FieldValue has been
-				// reset to the previous amount.
-				AllocationDefinition.HeaderAmount = tempAmountDec;
+				// HeaderAmount is set only when the allocation was replaced; a declined change
+				// keeps the previous amount.
+				if (createAllocation)
+					AllocationDefinition.HeaderAmount = tempAmountDec;
 			}
 	    }
 	}
