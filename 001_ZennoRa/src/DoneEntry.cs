@@ -53,7 +53,7 @@ namespace ZennoRa
         if (sender is Entry entry)
         {
           string input = (sender as Entry).Text;
-          if (input.Contains(DataStructure.ThousandSeparator))
+          if (input != null && input.Contains(DataStructure.ThousandSeparator))
           {
             // Fix for dot input
             string validatedInput = input.Replace(",", DataStructure.DecimalSeparator);
