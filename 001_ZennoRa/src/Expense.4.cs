@@ -857,8 +857,7 @@ namespace ZennoRa
                 if (name != null && name.LocalName == "Error")
                 {
                     // The cast returns null when the Message attribute is missing.
-                    // ExpenseIsProcessed calls ToUpper on this result, so an Error element without
-                    // Message would throw there.
+                    // ExpenseIsProcessed treats a null result as an empty message.
                     return (string)xml.Attribute("Message");
                 }
                 return string.Empty;
@@ -908,7 +907,7 @@ namespace ZennoRa
             // 4 settlement already sent or null. Callers decide what each value means.
             if ( !(string.IsNullOrEmpty(errorMessage)) || (statusCode == "500"))
             {
-                string msg = errorMessage.ToUpper();
+                string msg = (errorMessage ?? string.Empty).ToUpper();
 
                 string additionalInfo = string.Empty;
 
