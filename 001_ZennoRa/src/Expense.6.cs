@@ -190,7 +190,7 @@ namespace ZennoRa
                                 try
                                 {
                                     DateTime result = Convert.ToDateTime(kvp.Value);
-                                    fieldValue = result.Date.ToString("yyyy/MM/dd");
+                                    fieldValue = result.Date.ToString("yyyy/MM/dd", culture);
                                     dim.SetAttributeValue("FieldValue", fieldValue);
                                 }
                                 catch
