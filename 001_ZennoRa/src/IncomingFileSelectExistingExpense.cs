@@ -118,9 +118,9 @@ namespace ZennoRa
 		{
 			Expense expenseForAttachment = null;
 
-			// Every selected expense in the reminder list is visited, and the last one wins;
-			// drafts are never searched here, even when they were the ones listed.
-			foreach ( Expense expense in App.ExpensesFolder.reminderList )
+			// Every selected expense in the listed source (drafts with API version 1, otherwise the
+			// reminder list) is visited, and the last one wins.
+			foreach ( Expense expense in ( DataStructure.IsApiVersion1 ? (IEnumerable<Expense>) App.ExpensesFolder.draftList : App.ExpensesFolder.reminderList ) )
 			{
 				if ( expense.IsExpense && App.ExpensesFolder.IsExpenseSelected ( expense.Filename ) )
 				{
