@@ -32,9 +32,8 @@ namespace ZennoRa
 
             InitiallizeIncomingFileStart();
             CreateIncomingFileStart();
-            // The handler is removed in the finalizer. While subscribed, expenseInfoPart holds a
-            // reference to this page through the delegate.
-            App.ExpensesFolder.expenseInfoPart.PropertyChanged += ExpenseInfoPart_PropertyChanged;
+            // The handler is added in OnAppearing and removed in OnDisappearing. While subscribed,
+            // expenseInfoPart holds a reference to this page through the delegate.
             Content = documentPageContent;
         }
 
@@ -262,7 +261,15 @@ namespace ZennoRa
         protected override void OnAppearing()
         {
             base.OnAppearing();
+            App.ExpensesFolder.expenseInfoPart.PropertyChanged -= ExpenseInfoPart_PropertyChanged;
+            App.ExpensesFolder.expenseInfoPart.PropertyChanged += ExpenseInfoPart_PropertyChanged;
             LoadingData(App.ExpensesFolder.expenseInfoPart.MetadataIsLoading);
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            App.ExpensesFolder.expenseInfoPart.PropertyChanged -= ExpenseInfoPart_PropertyChanged;
         }
     }
 }
