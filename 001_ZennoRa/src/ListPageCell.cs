@@ -28,6 +28,9 @@ namespace ZennoRa
 
         bool truncate;
 
+        View regularView;
+        double regularHeight;
+
         public ListPageCell(object parentPage)
         {
             if (parentPage is ContactSearchPage)
@@ -276,6 +279,8 @@ namespace ZennoRa
             }
 
             View = layout;
+            regularView = layout;
+            regularHeight = Height;
         }
 
         /// <summary>
@@ -291,7 +296,7 @@ namespace ZennoRa
                 if (context.IsUnderline)
                 {
                     // Separator rows swap in the 6-high block and drop all context actions. The
-                    // regular layout is not restored if the cell is later rebound to a normal
+                    // regular layout is restored if the cell is later rebound to a normal
                     // contact.
                     View = blockStack;
                     ContextActions.Clear();
@@ -299,6 +304,14 @@ namespace ZennoRa
                 }
                 else
                 {
+                    View = regularView;
+                    Height = regularHeight;
+                    ContextActions.Clear();
+                    if (attendeesAddedPage != null)
+                    {
+                        ContextActions.Add(editThis);
+                        ContextActions.Add(deleteThis);
+                    }
                     if (string.IsNullOrEmpty(context.ContactHeader))
                     {
                         // Slot 0 of descriptionStack always holds either the header or the red
@@ -314,8 +327,8 @@ namespace ZennoRa
                     }
                     if (context.IsFavorite && contactSearchPage != null)
                     {
-                        // Delete is added on each bind of a favorite search row without clearing
-                        // first, so repeated rebinding of the same cell can add it more than once.
+                        // Context actions are cleared above, so Delete is added once per bind of a
+                        // favorite search row.
                         ContextActions.Add(deleteThis);
                     }
                 }
