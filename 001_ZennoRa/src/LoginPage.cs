@@ -509,7 +509,7 @@ namespace ZennoRa
                 // a work-account token regardless of the password box; otherwise nothing happens.
                 if ((passwordTextBox.Text != passwordStart && !string.IsNullOrEmpty(passwordTextBox.Text)) || !String.IsNullOrEmpty(DataStructure.windowsAccessToken))
                 {
-                    this.userPasswordData = this.passwordTextBox.Text;
+                    this.userPasswordData = this.passwordTextBox.Text != passwordStart ? this.passwordTextBox.Text : this.userPasswordData;
                     await LoginRequest();
                     DownloadDocumentsDetails.ClearAllCounters();
 
