@@ -160,18 +160,25 @@ namespace ZennoRa
             {
                 if(string.IsNullOrEmpty(descriptionItem.SearchHeader))
                 {
-                    // A blank header swaps the whole view for the thin separator block; this swap
-                    // is never undone here, so a reused cell keeps the separator even when a later
-                    // item has a header.
+                    // A blank header swaps the whole view for the thin separator block; a later
+                    // item with a header restores the normal layout.
                     View = blockStack;
                     Height = 5;
+                }
+                else
+                {
+                    View = lookupLayout;
+                    Height = -1;
                 }
 
                 if (descriptionItem.IsCurrent)
                 {
-                    // The highlight is only ever set, never cleared, so a reused cell keeps the
-                    // selected colour after a non-current item is bound to it.
+                    // The highlight is set for the current item and cleared for any other.
                     lookupLayout.BackgroundColor = HelperConstants.SelectedRowColor;
+                }
+                else
+                {
+                    lookupLayout.BackgroundColor = Color.White;
                 }
 
             }
