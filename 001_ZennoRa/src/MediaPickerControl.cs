@@ -21,6 +21,8 @@ namespace ZennoRa
         /// </summary>
         public async Task<byte[]> GetPicture()
         {
+            var processingLock = new object();
+            bool pickerReturned = false;
             try
             {
                 if (Device.OS == TargetPlatform.Android) {
@@ -31,18 +33,24 @@ namespace ZennoRa
 
 #pragma warning disable CS4014 // Because this call is not awaited, execution of the current method continues before the call is completed
                 // Fire-and-forget: the processing flag is raised one second later on a pool
-                // thread. If the picker returns within that second, this can set the flag back to
-                // true after the cancel path below has cleared it.
+                // thread, unless the picker has already returned within that second.
                 Task.Run(async () =>
                 {
                     await Task.Delay(1000);
-                    App.ExpensesFolder.expenseInfoPart.CameraPictureIsProcessing = true;
+                    lock (processingLock)
+                    {
+                        if (!pickerReturned)
+                        {
+                            App.ExpensesFolder.expenseInfoPart.CameraPictureIsProcessing = true;
+                        }
+                    }
                 });
 #pragma warning restore CS4014 // Because this call is not awaited, execution of the current method continues before the call is completed
 
                 // Take the photo from the user
                 var picOptions = new PickMediaOptions();
                 var file = await CrossMedia.Current.PickPhotoAsync(picOptions);
+                lock (processingLock) { pickerReturned = true; }
 
                 if (file == null)
                 {
@@ -97,6 +105,7 @@ namespace ZennoRa
             }
             catch (Exception)
             {
+                lock (processingLock) { pickerReturned = true; }
                 if (App.ExpensesFolder.expenseInfoPart.CameraPictureIsProcessing)
                 {
                     App.ExpensesFolder.expenseInfoPart.CameraPictureIsProcessing = false;
@@ -115,6 +124,8 @@ namespace ZennoRa
             // values.
             await CrossMedia.Current.Initialize();
 
+            var processingLock = new object();
+            bool cameraReturned = false;
             try
             {
                 if (CrossMedia.Current.IsCameraAvailable == false || CrossMedia.Current.IsTakePhotoSupported == false)
@@ -139,7 +150,13 @@ namespace ZennoRa
                     Task.Run(async () =>
                     {
                         await Task.Delay(1000);
-                        App.ExpensesFolder.expenseInfoPart.CameraPictureIsProcessing = true;
+                        lock (processingLock)
+                        {
+                            if (!cameraReturned)
+                            {
+                                App.ExpensesFolder.expenseInfoPart.CameraPictureIsProcessing = true;
+                            }
+                        }
                     });
 #pragma warning restore CS4014 // Because this call is not awaited, execution of the current method continues before the call is completed
 
@@ -147,6 +164,7 @@ namespace ZennoRa
                     App.ExpensesFolder.expenseInfoPart.OpenPinCodeLoginPage = 2;
 
                     MediaFile file = await CrossMedia.Current.TakePhotoAsync(storeOption);
+                    lock (processingLock) { cameraReturned = true; }
 
                     if (file == null)
                     {
@@ -198,6 +216,7 @@ namespace ZennoRa
             }
             catch (Exception)
             {
+                lock (processingLock) { cameraReturned = true; }
                 if (App.ExpensesFolder.expenseInfoPart.CameraPictureIsProcessing)
                 {
                     App.ExpensesFolder.expenseInfoPart.CameraPictureIsProcessing = false;
