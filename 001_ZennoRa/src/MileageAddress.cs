@@ -79,8 +79,8 @@ namespace ZennoRa
         }
 
         /// <summary>
-        /// Splits the details on commas and requires the same number of parts, but the loop
-        /// compares every part except the last.
+        /// Splits the details on commas and requires the same number of parts, and the loop
+        /// compares every part.
         /// </summary>
         public static bool AreEqual2(MileageAddress address1, MileageAddress address2)
         {
@@ -96,7 +96,7 @@ namespace ZennoRa
 
             var i = 0;
             var c = addresses2.Count();
-            while (i < c - 1)
+            while (i < c)
             {
                 if (addresses1[i] != addresses2[i])
                     return false;
