@@ -27,6 +27,10 @@ namespace ZennoRa
 
         private ActivityIndicator indicator;
 
+        private bool isCollapsing;
+
+        private int toggleVersion;
+
         public MileageRouteControl(DocumentPage documentPage, int noOfRoutes)
         {
             this.documentPage = documentPage;
@@ -110,24 +114,33 @@ namespace ZennoRa
         {
             // Acts only when the visibility actually changes, so repeated calls with the same
             // value do not restart the animation.
-            if (!IsVisible && isVisible)
+            if ((!IsVisible || isCollapsing) && isVisible)
             {
+                toggleVersion++;
+                isCollapsing = false;
+                this.AbortAnimation("CollapseElement");
                 IsVisible = true;
 
                 Animation a = new Animation(d => HeightRequest = d, 0, HelperConstants.DocumentElementHeight, Easing.Linear);
                 a.Commit(this, "ExpandElement", length: 300);
             }
-            else if (IsVisible && !isVisible)
+            else if (IsVisible && !isCollapsing && !isVisible)
             {
+                int version = ++toggleVersion;
+                isCollapsing = true;
                 Animation a = new Animation(d => HeightRequest = d, HelperConstants.DocumentElementHeight, 0, Easing.Linear);
                 a.Commit(this, "CollapseElement", length: 300);
 
                 // Waits 350 ms, slightly longer than the 300 ms collapse, before hiding, so the
-                // shrink finishes first. A show call during this wait sees the control as still
-                // visible and is ignored, and the control is then hidden.
+                // shrink finishes first. A show call during this wait cancels the collapse and
+                // expands the control again, and the control is then left visible.
                 await Task.Delay(350);
 
-                IsVisible = false;
+                if (version == toggleVersion)
+                {
+                    isCollapsing = false;
+                    IsVisible = false;
+                }
             }
         }
 
