@@ -1656,9 +1656,9 @@ namespace ZennoRa
                         }
                     }
                 }
-                // The general document check also runs for settlements, after the settlement
-                // check.
-                if ((submitStatusCode = await App.ExpensesFolder.DocumentStatusIsFine(expense)) != 0)
+                // The general document check also runs for settlements, but only when the settlement
+                // check let the send go on.
+                if (sendExpense && (submitStatusCode = await App.ExpensesFolder.DocumentStatusIsFine(expense)) != 0)
                 {
                     sendExpense = false;
                     double allocationLinesDifference = 0;
