@@ -761,6 +761,7 @@ namespace ZennoRa
 									DalrodexResources.Message_OK);
 
 								await ClosePage();
+								return;
 							}
 
 							// A wrong old PIN restarts at step 1. If the old PIN was right and
