@@ -124,6 +124,9 @@ namespace ZennoRa
 			if (Children.Contains(passwordValue))
 				Children.Remove(passwordValue);
 
+			if (Children.Contains(entryImage))
+				Children.Remove(entryImage);
+
 			double yPasswordPos;
 			double xPasswordPos;
 			double yEntryPos;
