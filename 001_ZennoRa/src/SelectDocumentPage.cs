@@ -131,9 +131,8 @@ namespace ZennoRa
 
                 if (thisExpense.ExpenseSelected)
                 {
-                    // Dictionary.Add throws on a key that already exists; it stays unique because
-                    // the entry is removed when the item is deselected.
-                    _DocumentPage.selectionList.Add(thisExpense.ExpenseId, thisExpense.RegistrationType);
+                    // The indexer adds the entry or overwrites one kept from an earlier visit.
+                    _DocumentPage.selectionList[thisExpense.ExpenseId] = thisExpense.RegistrationType;
                 }
                 else if (_DocumentPage.selectionList.ContainsKey(thisExpense.ExpenseId))
                 {
