@@ -95,12 +95,17 @@ namespace ZennoRa
             // A binding context that is not a SettlementDescription makes this cast throw; a null
             // context skips the highlight.
             var expense = (SettlementDescription)this.BindingContext;
-            // Only the selected colour is ever set here, so a reused cell that later shows an
-            // unselected item keeps the highlight.
+            // Unselected items reset the colour to white, so a reused cell that later shows an
+            // unselected item drops the highlight.
             if (expense != null && expense.SettlementSelected)
             {
                 settlementStack.BackgroundColor = HelperConstants.SelectedRowColor;
                 cellLayoutStack.BackgroundColor = HelperConstants.SelectedRowColor;
+            }
+            else
+            {
+                settlementStack.BackgroundColor = Color.White;
+                cellLayoutStack.BackgroundColor = Color.White;
             }
         }
     }
