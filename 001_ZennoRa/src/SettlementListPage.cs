@@ -498,7 +498,7 @@ namespace ZennoRa
                 // Status 10 marks the entry as deleted; it is moved out of its group and the
                 // deletion is uploaded.
                 expense.ExpenseStatus = 10;
-                expense.SaveLocalAsync();
+                await expense.SaveLocalAsync();
                 await App.ExpensesFolder.MoveExpenseFromGroup(expense, beforeStatus, true);
                 App.ExpensesFolder.UploadExpensesAsync();
             }
