@@ -50,8 +50,9 @@ namespace ZennoRa
 			pageCaption = fieldCaption;
 			InitializeSettlementSearchPage();
 			// Subscribes to the shared expense folder, so the page keeps receiving upload
-			// notifications until the finalizer unsubscribes.
+			// notifications until it leaves the navigation stack.
 			App.ExpensesFolder.expenseInfoPart.PropertyChanged += expenseInfoPart_PropertyChanged;
+			isSubscribed = true;
 
 			UpdateSettlementList();
 
@@ -174,7 +175,24 @@ namespace ZennoRa
 		protected override void OnAppearing()
 		{
 			base.OnAppearing();
+			if (!isSubscribed)
+			{
+				App.ExpensesFolder.expenseInfoPart.PropertyChanged += expenseInfoPart_PropertyChanged;
+				isSubscribed = true;
+			}
 			ShowStartupMessage();
+		}
+
+		bool isSubscribed;
+
+		protected override void OnDisappearing()
+		{
+			base.OnDisappearing();
+			if (isSubscribed && !this.Navigation.NavigationStack.Contains(this))
+			{
+				App.ExpensesFolder.expenseInfoPart.PropertyChanged -= expenseInfoPart_PropertyChanged;
+				isSubscribed = false;
+			}
 		}
 
 
