@@ -140,7 +140,7 @@ namespace ZennoRa
 
             checkmarkImage = new Image
 			{
-				Source = Xamarin.Forms.ImageSource.FromFile("arrowright_lightblue.png"),
+				Source = IsAssigned ? Xamarin.Forms.ImageSource.FromFile("checkmark_lightbue.png") : Xamarin.Forms.ImageSource.FromFile("arrowright_lightblue.png"),
 				WidthRequest = 25,
                 HeightRequest = 25,
                 Scale = 0.9,
