@@ -49,6 +49,7 @@ namespace ZennoRa
 
 			selectOpenDocumentsActionLabel = new Label
 			{
+				Text = selectOpenDocumentsActionText,
 				WidthRequest = boxWidth - 70,
 				HeightRequest = 45,
 				FontSize = 18,
@@ -59,6 +60,7 @@ namespace ZennoRa
 
 			createFromTemplateActionLabel = new Label
 			{
+				Text = createFromTemplateActionText,
 				WidthRequest = boxWidth - 70,
 				HeightRequest = 45,
 				FontSize = 18,
