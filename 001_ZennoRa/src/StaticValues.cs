@@ -64,9 +64,9 @@ namespace ZennoRa
             var address = segments[0] + ", " + segments[3] + ", " + segments[5];
 
             // Removes the separators left behind when a middle part is empty.
-            address = address.Replace(", , ", "");
+            address = address.Replace(", , ", ", ");
             address = address.Trim();
-            address = address.Trim(splitArray);
+            address = address.Trim(splitArray).Trim();
             return address;
         }
 
