@@ -67,12 +67,13 @@ namespace ZennoRa.Droid
                 dataStreamType = mimeType;
                 var dalrodexURI = (Android.Net.Uri)intent.GetParcelableExtra(Intent.ExtraStream);
                             
-                if(intent.Extras != null && intent.Extras.HasFileDescriptors )
+                if(dalrodexURI != null && intent.Extras != null && intent.Extras.HasFileDescriptors )
                 {
                     ContentResolver.OpenFileDescriptor(dalrodexURI, "r");
                 }
-                // Throws if the URI is null or unreadable, and this is not caught here.
-                dataStream = ContentResolver.OpenInputStream(dalrodexURI);
+                // Throws if the URI is unreadable, and this is not caught here.
+                if (dalrodexURI != null)
+                    dataStream = ContentResolver.OpenInputStream(dalrodexURI);
             }
             else if(Intent.ActionView.Equals(action) && type !=null)
             {
