@@ -1160,7 +1160,7 @@ namespace ZennoRa
                             int expenseStatusBefore = expense.ExpenseStatus;
 
                             expense.ExpenseStatus = Expense.ExpenseStatusCategory.Deleted;
-                            expense.SaveLocalAsync();
+                            await expense.SaveLocalAsync();
 
                             await App.ExpensesFolder.MoveExpenseFromGroup(expense, expenseStatusBefore, true);
                             App.ExpensesFolder.UploadExpensesAsync();
@@ -1245,7 +1245,7 @@ namespace ZennoRa
                                 int expenseStatusBefore = expense.ExpenseStatus;
 
                                 expense.ExpenseStatus = Expense.ExpenseStatusCategory.Deleted;
-                                expense.SaveLocalAsync();
+                                await expense.SaveLocalAsync();
 
                                 await App.ExpensesFolder.MoveExpenseFromGroup(expense, expenseStatusBefore, true);
 
