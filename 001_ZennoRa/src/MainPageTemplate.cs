@@ -87,14 +87,6 @@ namespace ZennoRa
             IsBurgerMenu = isBurgerMenu;
             InitializeMainPage(parentPage);
             SetupMainPage();
-            // The handler subscribes here and is removed only by the finalizer. The static-like
-            // App.ExpensesFolder keeps the handler, and with it this page, referenced.
-            App.ExpensesFolder.expenseInfoPart.PropertyChanged += ExpenseInfoPart_PropertyChanged;
-        }
-
-        ~MainPageTemplate()
-        {
-            App.ExpensesFolder.expenseInfoPart.PropertyChanged -= ExpenseInfoPart_PropertyChanged;
         }
 
         private void ExpenseInfoPart_PropertyChanged(object sender, PropertyChangedEventArgs e)
