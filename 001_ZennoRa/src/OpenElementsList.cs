@@ -69,16 +69,23 @@ namespace ZennoRa
             InitializeOpenElementsList();
             SetupOpenElementsList();
 
-            // The burger-menu instance does not subscribe to the folder's change events.
+            // The burger-menu instance does not subscribe to the folder's change events. The
+            // folder holds this list only through a weak reference, and each handler removes
+            // itself once the list has been collected.
             if (!IsBurgerMenu)
             {
-                App.ExpensesFolder.startPageInfoPart.PropertyChanged += StartPageInfoPart_PropertyChanged;
-                App.ExpensesFolder.expenseInfoPart.PropertyChanged += ExpenseInfoPart_PropertyChanged;
+                var folder = App.ExpensesFolder;
+                var weakSelf = new WeakReference<OpenElementsList>(this);
+                System.ComponentModel.PropertyChangedEventHandler onStart = null, onExpense = null;
+                onStart = (s, e) => { if (weakSelf.TryGetTarget(out var list)) list.StartPageInfoPart_PropertyChanged(s, e); else folder.startPageInfoPart.PropertyChanged -= onStart; };
+                onExpense = (s, e) => { if (weakSelf.TryGetTarget(out var list)) list.ExpenseInfoPart_PropertyChanged(s, e); else folder.expenseInfoPart.PropertyChanged -= onExpense; };
+                folder.startPageInfoPart.PropertyChanged += onStart;
+                folder.expenseInfoPart.PropertyChanged += onExpense;
             }
         }
 
         /// <summary>
-        /// Detaches the same handlers that were attached in initialisation and the constructor.
+        /// Detaches the handlers that were attached in initialisation.
         /// </summary>
         ~OpenElementsList()
         {
@@ -94,9 +101,6 @@ namespace ZennoRa
             {
                 searchBar.TextChanged -= SearchBar_TextChanged;
             }
-
-            App.ExpensesFolder.startPageInfoPart.PropertyChanged -= StartPageInfoPart_PropertyChanged;
-            App.ExpensesFolder.expenseInfoPart.PropertyChanged -= ExpenseInfoPart_PropertyChanged;
 
         }
 
