@@ -445,7 +445,7 @@ namespace ZennoRa
             routeLayout.firstEnteredDistance = expense.Distance.DistanceEntered;
             routeLayout.RouteDetailList = expense.routeDetailList;
             await routeLayout.DownloadStaticMap(0);
-            routeLayout.MapFilename = expense.GetOrgRouteImageFilename(expense.imageList[0]);
+            routeLayout.MapFilename = expense.imageList.Any() ? expense.GetOrgRouteImageFilename(expense.imageList[0]) : string.Empty;
             routeLayout.IsProcessing(false);
         }
 
