@@ -79,6 +79,9 @@ namespace ZennoRa
 			ToggleControlVisibility(DocumentExpense.detailList.Any());
 		}
 
+		bool isCollapsing;
+		int toggleVersion;
+
 		/// <summary>
 		/// Showing expands HeightRequest from 0 to DocumentElementHeight over 300 ms in 16 ms
 		/// frames. Hiding runs the reverse animation, and IsVisible is cleared only afterwards.
@@ -86,21 +89,30 @@ namespace ZennoRa
 		public async void ToggleControlVisibility(bool isVisible)
 		{
 			// Show control
-			if (!IsVisible & isVisible)
+			if ((!IsVisible || isCollapsing) & isVisible)
 			{
+				toggleVersion++;
+				isCollapsing = false;
+				this.AbortAnimation("CollapseElement");
 				IsVisible = true;
 				new Animation(d => HeightRequest = d, 0, HelperConstants.DocumentElementHeight, Easing.Linear).Commit(this, "ExpandElement", 16, 300);
 			}
 			// Hide control
-			else if (IsVisible && !isVisible)
+			else if (IsVisible && !isCollapsing && !isVisible)
 			{
+				int version = ++toggleVersion;
+				isCollapsing = true;
 				new Animation(d => HeightRequest = d, HelperConstants.DocumentElementHeight, 0, Easing.Linear).Commit(this, "CollapseElement", 16, 300);
 
 				// This wait is 350 ms, a little longer than the 300 ms collapse, so the element is
 				// not hidden before it reaches zero height.
 				await Task.Delay(350);
 
-				IsVisible = false;
+				if (version == toggleVersion)
+				{
+					isCollapsing = false;
+					IsVisible = false;
+				}
 			}
 		}
 

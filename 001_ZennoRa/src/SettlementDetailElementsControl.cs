@@ -691,6 +691,9 @@ namespace ZennoRa
             GestureRecognizers.Add(clickFieldRecognizer);
 		}
 
+		bool isCollapsing;
+		int toggleVersion;
+
 		/// <summary>
 		/// async void because it is called from synchronous code; callers cannot await the collapse
 		/// and its hiding runs after they return.
@@ -699,21 +702,30 @@ namespace ZennoRa
 		{
             // Animates only on a real change of visibility, so repeated calls with the same value
             // do nothing and do not restart an animation.
-            if (!IsVisible && isVisible) 
+            if ((!IsVisible || isCollapsing) && isVisible) 
 			{
+                toggleVersion++;
+                isCollapsing = false;
+                this.AbortAnimation("CollapseElement");
                 IsVisible = true;
 
                 var animation = new Animation(d => this.HeightRequest = d, 0, HelperConstants.DocumentElementHeight, Easing.Linear);
                 animation.Commit(this, "ExpandElement", length: 300, rate: 16, easing: null);
 			} 
-            else if (IsVisible && !isVisible) 
+            else if (IsVisible && !isCollapsing && !isVisible) 
 			{
+                int version = ++toggleVersion;
+                isCollapsing = true;
                 var animation = new Animation(d => this.HeightRequest = d, HelperConstants.DocumentElementHeight, 0, Easing.Linear);
                 animation.Commit(this, "CollapseElement", length: 300, rate: 16, easing: null);
                 // Waits a little longer than the 300 ms animation so the element reaches zero
                 // height before it is hidden; hiding earlier would cut the collapse short.
                 await Task.Delay(350);
-                IsVisible = false;
+                if (version == toggleVersion)
+                {
+                    isCollapsing = false;
+                    IsVisible = false;
+                }
 			}
 		}
 

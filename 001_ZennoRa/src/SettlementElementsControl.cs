@@ -126,6 +126,9 @@ namespace ZennoRa
             ToggleControlVisibility(value);
 		}
 
+		bool isCollapsing;
+		int toggleVersion;
+
 		/// <summary>
 		/// Animates height between 0 and DocumentElementHeight over 300 ms in 16 ms steps. When the
 		/// requested state already matches the current one, nothing happens.
@@ -133,16 +136,21 @@ namespace ZennoRa
 		public async void ToggleControlVisibility(bool isVisible)
 		{
 			// IsVisible is set before expanding so the growing height is actually drawn.
-			if (!IsVisible & isVisible)
+			if ((!IsVisible || isCollapsing) & isVisible)
 			{
+				toggleVersion++;
+				isCollapsing = false;
+				this.AbortAnimation("CollapseElement");
 				IsVisible = true;
 				new Animation(d =>
 				{
 					HeightRequest = d;
 				}, 0, HelperConstants.DocumentElementHeight, Easing.Linear).Commit(this, "ExpandElement", 16, 300);
 			}
-			else if (IsVisible && !isVisible)
+			else if (IsVisible && !isCollapsing && !isVisible)
 			{
+				int version = ++toggleVersion;
+				isCollapsing = true;
 				new Animation(d =>
 				{
 					HeightRequest = d;
@@ -151,7 +159,11 @@ namespace ZennoRa
 				// The wait is slightly longer than the 300 ms animation, so the row is hidden only
 				// after it has fully collapsed.
 				await Task.Delay(350);
-				IsVisible = false;
+				if (version == toggleVersion)
+				{
+					isCollapsing = false;
+					IsVisible = false;
+				}
 			}
 		}
 
