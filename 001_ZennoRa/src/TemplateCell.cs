@@ -30,6 +30,7 @@ namespace ZennoRa
 		MenuItem saveThis;
 		MenuItem editActions;
 		MenuItem openMapAction;
+		View mainView;
 
 		public TemplateCell(TemplateListPage routeTemplatePage)
 		{
@@ -219,6 +220,7 @@ namespace ZennoRa
 
 		
 			View = absoluteLayout;
+			mainView = absoluteLayout;
 
 		}
 
@@ -265,6 +267,18 @@ namespace ZennoRa
 			var template = (Expense)BindingContext;
 			if (template != null)
 			{
+				// A reused cell first gets the regular view, description and actions back.
+				if (View != mainView) { View = mainView; Height = -1; }
+				if (descriptionStack.Children.Count < 2)
+				{
+					descriptionStack.Children.Insert(1, searchDescriptionLabel);
+					descriptionStack.Margin = new Thickness(0, 5, 0, 0);
+					descriptionStack.HeightRequest = HelperConstants.DocumentElementHeight - 10;
+				}
+				ContextActions.Clear();
+				ContextActions.Add(editActions);
+				ContextActions.Add(deleteThis);
+
 				// This one fixed template id gets a different row: the description is hidden and
 				// the actions change to save and map.
 				if (template.ExpenseId == Guid.Parse("64D05DBE-3019-461A-8C8D-BA6DE74C814F"))
@@ -290,8 +304,8 @@ namespace ZennoRa
 					if (template.IsSeparator)
 					{	
 						// A separator swaps the whole view for the thin block and drops all
-						// actions, leaving nothing to tap. Cells reused afterwards keep this view,
-						// because nothing puts it back.
+						// actions, leaving nothing to tap. A cell reused afterwards gets the
+						// regular view back above.
 						View = blockStack;
 						Height = 5;
 						while (ContextActions != null && ContextActions.Count() > 0)
