@@ -487,6 +487,8 @@ namespace ZennoRa.Droid
             if (Android.Content.Intent.ActionSend.Equals(action) && type != null)
             {
                 Android.Net.Uri urii = (Android.Net.Uri)intent.GetParcelableExtra(Android.Content.Intent.ExtraStream);
+                if (urii == null)
+                    return;
                 if (intent.Extras != null && intent.Extras.HasFileDescriptors)
                 {
                     ContentResolver.OpenFileDescriptor(urii, "r");
