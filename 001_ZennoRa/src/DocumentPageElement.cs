@@ -3181,6 +3181,7 @@ namespace ZennoRa
                 {
                     documentPage.DisplayAlert(DalrodexResources.ErrorMessageTitle, DalrodexResources.AmountToLarge_Err, DalrodexResources.Message_OK);
                     decimalValue.Text = string.Empty;
+                    tempAmountDec = 0;
                 }
                 else
                 {
