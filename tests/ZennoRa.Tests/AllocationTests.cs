@@ -70,6 +70,17 @@ namespace ZennoRa.Tests
 			AssertPage("AllocationsPage");
 			Assert.Contains("200.00", Device.Show());
 			Assert.DoesNotContain("300.00", Device.Show());
+			// So does one declined on the allocations page: a new line may still take only what the expense leaves.
+			Device.Type(1, "300");
+			Answer(DalrodexResources.MessageConfirm_No);
+			Device.Tap("plus_white.png");
+			AssertPage("DocumentPage");
+			Device.Type(1, "250");
+			Assert.True(Device.WaitFor(() => Device.Dialogs.Count > 0), "No message for a line above the expense:\n" + Device.Show());
+			Assert.Equal(string.Format(DalrodexResources.Allocation_AmountToBig_Err, "120.00"), Device.Dialogs[0].Message);
+			Device.Answer(DalrodexResources.Message_OK);
+			Device.Tap(DalrodexResources.HeaderAction_Cancel_Title);
+			AssertPage("AllocationsPage");
 			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
 			AssertPage("DocumentPage");
 
@@ -78,6 +89,14 @@ namespace ZennoRa.Tests
 			Answer(DalrodexResources.MessageConfirm_Yes);
 			Assert.True(Device.WaitFor(() => Device.Show().Contains(DalrodexResources.Allocation_AddAllocationCaption)), "The lines stayed:\n" + Device.Show());
 			Assert.DoesNotContain(string.Format(DalrodexResources.Allocation_NumberOfAllocationLines, 2), Device.Show());
+
+			// An amount above 1E+12 is refused and not kept.
+			Device.Type(1, "2000000000000");
+			Answer(DalrodexResources.Message_OK);
+			SaveWithTypeAndDepartment(2);
+			Device.Tap(DalrodexResources.StartPage_OpenLabel);
+			AssertShows("row#1");
+			Assert.DoesNotContain("2,000,000,000,000", Device.Show());
 		}
 	}
 }
