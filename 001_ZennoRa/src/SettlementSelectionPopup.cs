@@ -92,6 +92,7 @@ namespace ZennoRa
 				selectOpenDocumentsAction.MainAction();
             }); 
 			selectOpenDocumentsActionRecognizer.NumberOfTapsRequired = 1;
+			selectOpenDocumentsActionLabel.GestureRecognizers.Add(selectOpenDocumentsActionRecognizer);
 
 
 			var createFromTemplateActionStack = new StackLayout
@@ -114,6 +115,7 @@ namespace ZennoRa
 				createFromTemplateAction.MainAction();
 			});
 			createFromTemplateActionRecognizer.NumberOfTapsRequired = 1;
+			createFromTemplateActionLabel.GestureRecognizers.Add(createFromTemplateActionRecognizer);
 			
 
 			var actionStack = new StackLayout
