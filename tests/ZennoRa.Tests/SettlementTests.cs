@@ -103,6 +103,8 @@ namespace ZennoRa.Tests
 			Device.Tap(DalrodexResources.StartPage_OpenLabel.ToUpper());
 			Device.Tap("HOTEL");
 			AssertPage("DocumentPage");
+			var items = Device.Items();
+			Assert.Equal("checkmark_lightbue.png", items.Skip(items.FindIndex(i => i.Text == "Oslo week")).First(i => i.Kind == "image" && !i.Text.StartsWith("MandatoryMark")).Text);
 			Device.Tap("Oslo week");
 			AssertPage("SettlementSearchPage");
 			Assert.Contains("Oslo week", Device.Show());
@@ -121,7 +123,14 @@ namespace ZennoRa.Tests
 			Device.Tap(DalrodexResources.StartPage_CreatLabel);
 			Assert.True(Device.WaitFor(() => Document("Settlement") != null), "The service holds no settlement");
 			Device.Tap("AssistMoreOptions_white.png");
-			Device.Tap("plus_white.png");
+			Device.Tap(DalrodexResources.SettlementList_SelectDocument);
+			AssertPage("SelectDocumentPage");
+			// A pick left with Back may be picked again on the next visit.
+			Device.Pick(1);
+			Device.Back();
+			AssertPage("DocumentPage");
+			Device.Tap("AssistMoreOptions_white.png");
+			Device.Tap(DalrodexResources.SettlementList_SelectDocument);
 			AssertPage("SelectDocumentPage");
 			Device.Pick(1);
 			Device.Tap(DalrodexResources.HeaderAction_Done_Title);
