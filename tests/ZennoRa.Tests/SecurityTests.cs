@@ -92,6 +92,23 @@ namespace ZennoRa.Tests
 			AssertPage("SecuritySettingsPage");
 			Assert.Equal(string.Empty, DataStructure.AppUserPinCode);
 			Assert.False(DataStructure.TouchIdEnabled);
+
+			// PIN on again, then changes with a wrong old PIN each time: the last try closes the page with one message.
+			TapItem("switch", null, 1);
+			Pin("1234");
+			Pin("1234");
+			AssertPage("SecuritySettingsPage");
+			Device.Tap(DalrodexResources.PinCode_NewPinCodeLabel);
+			for (int i = 1; i <= DataStructure.PinCodeAttemptMax; i++)
+			{
+				Pin("9999");
+				Pin("1111");
+				Pin("1111");
+				Answer(DalrodexResources.Message_OK);
+			}
+			AssertPage("SecuritySettingsPage");
+			Assert.False(Device.WaitFor(() => Device.Dialogs.Count > 0, 3), Device.Show());
+			Assert.Equal("1234", DataStructure.AppUserPinCode);
 		}
 
 		string ServerPassword(string user)
