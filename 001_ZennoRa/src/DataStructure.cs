@@ -10,7 +10,7 @@ using Plugin.Connectivity;
 namespace ZennoRa
 {
     /// <summary>
-    /// The values that Expense.3.cs reads through DataStructureBase.
+    /// The values that Expense.Parsing.cs reads through DataStructureBase.
     /// </summary>
     public class DataStructureBase
     {
