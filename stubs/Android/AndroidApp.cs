@@ -1,6 +1,6 @@
 // Stand-in for the Android platform binding Android.App: activities with their lifecycle (driven by
 // the phone stand-in), the application context, the manifest attributes, and the services
-// 002_ZennoRaDroid asks for.
+// ZennoRa.Droid asks for.
 using System;
 using System.Linq;
 using Android.Content;

@@ -1,6 +1,6 @@
 // Stand-in for the Android platform bindings Android.OS, Android.Runtime, Android.Util, Android.Net,
 // Android.Locations, Android.Database, Android.Provider, Android.Webkit and Android.Manifest: the
-// members 002_ZennoRaDroid calls, answered from what the phone stand-in (AndroidStandIn.Phone) holds.
+// members ZennoRa.Droid calls, answered from what the phone stand-in (AndroidStandIn.Phone) holds.
 using System;
 using System.Collections.Generic;
 using System.IO;

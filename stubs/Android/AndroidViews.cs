@@ -1,5 +1,5 @@
 // Stand-in for the Android platform bindings Android.Views and Android.Widget: the native views that
-// the renderers of 002_ZennoRaDroid touch, and toasts, which the phone stand-in records.
+// the renderers of ZennoRa.Droid touch, and toasts, which the phone stand-in records.
 using System;
 using Android.Content;
 using Android.Content.Res;

@@ -1,5 +1,5 @@
 // Stand-in for the AndroidX bindings (AppCompat, Core: ContextCompat, FileProvider,
-// NotificationManagerCompat, FingerprintManagerCompat) that 002_ZennoRaDroid calls.
+// NotificationManagerCompat, FingerprintManagerCompat) that ZennoRa.Droid calls.
 using Android.Content;
 using Android.Content.PM;
 using AndroidStandIn;

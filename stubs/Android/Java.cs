@@ -1,4 +1,4 @@
-// Stand-in for the Java binding types that 002_ZennoRaDroid names: Java.Lang.Object (the base of
+// Stand-in for the Java binding types that ZennoRa.Droid names: Java.Lang.Object (the base of
 // every bound Android object), Java.IO.File and the Java.Util namespace.
 using System;
 

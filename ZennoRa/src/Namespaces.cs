@@ -1,4 +1,4 @@
-// Namespaces that using directives of 001_ZennoRa and 002_ZennoRaDroid name and that hold no type of
+// Namespaces that using directives of ZennoRa and ZennoRa.Droid name and that hold no type of
 // their own; each gets one empty internal marker so that it exists in the assembly.
 
 namespace DalrodexOfflineLibrary.ExpenseEntry { internal static class NamespaceMarker { } }
