@@ -4,7 +4,7 @@ using ZennoRa.Resx;
 
 namespace ZennoRa.Tests
 {
-	/// <summary>Job 10 (and issue 3): the service's field setup builds the new expense form; its lookups offer the service's
+	/// <summary>Job 10: the service's field setup builds the new expense form; its lookups offer the service's
 	/// values, the task lookup only the tasks of the chosen job; the expense is saved as a draft (uploaded), edited again and
 	/// deleted.</summary>
 	public class FormDefinitionTests : DeviceTest

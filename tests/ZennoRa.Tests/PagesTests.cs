@@ -3,7 +3,7 @@ using ZennoRa.Resx;
 
 namespace ZennoRa.Tests
 {
-	/// <summary>Issue 5: the pages that the first commit opens but did not hold. Job 10: a lookup field opens
+	/// <summary>Pages that the app opens. Job 10: a lookup field opens
 	/// LookupSearchPage, whose search filters the values and whose row writes the code into the field. Job 13: an
 	/// attendee typed on AttendeePage is listed on AttendeesAddedPage and shown in the document's attendee field.</summary>
 	public class PagesTests : DeviceTest
