@@ -495,9 +495,9 @@ namespace ZennoRa
                 int beforeStatus = expense.ExpenseStatus;
                 if (elements.Contains(expense))
                     elements.Remove(expense);
-                // Status 10 marks the entry as deleted; it is moved out of its group and the
-                // deletion is uploaded.
-                expense.ExpenseStatus = 10;
+                // The deleted status moves the entry out of its group, and the deletion is
+                // uploaded.
+                expense.ExpenseStatus = Expense.ExpenseStatusCategory.Deleted;
                 await expense.SaveLocalAsync();
                 await App.ExpensesFolder.MoveExpenseFromGroup(expense, beforeStatus, true);
                 App.ExpensesFolder.UploadExpensesAsync();
