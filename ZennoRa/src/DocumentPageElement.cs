@@ -1144,7 +1144,7 @@ namespace ZennoRa
                     {
                         elementcaptionLabel.CaptionSize = "Small";
                         Children.Add(elementStack, new Point(16, 10));
-                        ((DoneEntry)integerValue).Text = elementValue;
+                        integerValue.Text = elementValue;
                         integerValue.IsVisible = true;
                     }
                     else
@@ -1163,7 +1163,7 @@ namespace ZennoRa
                     {
                         elementcaptionLabel.CaptionSize = "Small";
                         Children.Add(elementStack, new Point(10, 10));
-                        ((DoneEntry)integerValue).Text = elementValue;
+                        integerValue.Text = elementValue;
                         integerValue.IsVisible = true;
                     }
                     else
@@ -1181,7 +1181,7 @@ namespace ZennoRa
                         elementcaptionLabel.CaptionSize = "Small";
                         Children.Add(elementStack, new Point(16, 10));
                         integerValue.IsVisible = true;
-                        ((DoneEntry)integerValue).Text = elementValue;
+                        integerValue.Text = elementValue;
                     }
                     else
                     {
