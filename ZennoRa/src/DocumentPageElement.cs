@@ -1354,7 +1354,7 @@ namespace ZennoRa
                     {
                         elementcaptionLabel.CaptionSize = "Small";
                         Children.Add(elementStack, new Point(16, 8));
-                        ((DoneEntry)decimalValue).Text = elementValue;
+                        decimalValue.Text = elementValue;
                         decimalValue.IsVisible = true;
 
                     }
@@ -1375,7 +1375,7 @@ namespace ZennoRa
                     {
                         elementcaptionLabel.CaptionSize = "Small";
                         Children.Add(elementStack, new Point(10, 10));
-                        ((DoneEntry)decimalValue).Text = elementValue;
+                        decimalValue.Text = elementValue;
                         decimalValue.IsVisible = true;
                     }
                     else
@@ -1395,7 +1395,7 @@ namespace ZennoRa
                         elementcaptionLabel.CaptionSize = "Small";
                         Children.Add(elementStack, new Point(16, 10));
                         decimalValue.IsVisible = true;
-                        ((DoneEntry)decimalValue).Text = elementValue;
+                        decimalValue.Text = elementValue;
                     }
                     else
                     {
