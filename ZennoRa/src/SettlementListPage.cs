@@ -489,8 +489,8 @@ namespace ZennoRa
 
             var alertTitle = expense.IsMileage ? DalrodexResources.PageTitle_Mileage : DalrodexResources.ExpensePageTitle;
             var alertMessage = expense.IsMileage ? DalrodexResources.DeleteMileage_Confirm : DalrodexResources.DeleteExpense_Confirm;
-            var dative = await DisplayAlert(alertTitle, alertMessage, DalrodexResources.MessageConfirm_Yes, DalrodexResources.MessageConfirm_No);
-            if (dative)
+            var deleteConfirmed = await DisplayAlert(alertTitle, alertMessage, DalrodexResources.MessageConfirm_Yes, DalrodexResources.MessageConfirm_No);
+            if (deleteConfirmed)
             {
                 int beforeStatus = expense.ExpenseStatus;
                 if (elements.Contains(expense))
