@@ -164,13 +164,10 @@ namespace ZennoRa
 			listView.ItemTapped += ListView_ItemTapped;
 
 			string amountCaption = DocumentExpense.GetFieldCaption("AMOUNT");
-			// The name onlyZeroAmounts is kept as is; the value only controls whether the currency
-			// code is shown.
-			bool onlyZeroAmounts = documentPage.IsCurrencyCodeVisible;
 			amountField = new DetailsAmountFieldElement(this, DocumentExpense, amountCaption, DocumentExpense.Amount)
 			{
 				CurrencyCode = DocumentExpense.CurrencyCode,
-				IsCurrencyCodeVisible = onlyZeroAmounts,
+				IsCurrencyCodeVisible = documentPage.IsCurrencyCodeVisible,
 
 				ActionPressWarningImage = async () =>
 				{
