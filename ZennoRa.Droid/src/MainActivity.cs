@@ -708,7 +708,7 @@ namespace ZennoRa.Droid
         {
             // Runs at every stop, so any stored notification elements are lost once the app leaves
             // the screen.
-            DeleteFileAsync("NotificationHanderElements.xml"); // Clear remaining in Notification Hander Element Model
+            DeleteLocalFile("NotificationHanderElements.xml"); // Clear remaining in Notification Hander Element Model
 
             appIsInForground = false;
             // Must stay the final App call. The same time is also written in OnPause, and this
@@ -729,8 +729,8 @@ namespace ZennoRa.Droid
             base.OnPause();
         }
 
-        // Despite its name, this runs synchronously. A missing file or a delete error is ignored.
-        private void DeleteFileAsync(string filename)
+        // Runs synchronously. A missing file or a delete error is ignored.
+        private void DeleteLocalFile(string filename)
         {
             string path = GetFilePath(filename);
 
