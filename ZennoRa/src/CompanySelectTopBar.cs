@@ -46,20 +46,8 @@ namespace ZennoRa
 			InitializeSelectionTopBar ();
 			SetupTopBar ();
 
-			// The event source holds this bar only through a weak reference, and the handler
-			// removes itself once the bar has been collected.
-			var source = App.ExpensesFolder.startPageInfoPart;
-			var weakSelf = new System.WeakReference<CompanySelectTopBar> (this);
-			PropertyChangedEventHandler handler = null;
-			handler = (s, e) => {
-				CompanySelectTopBar bar;
-				if (weakSelf.TryGetTarget (out bar)) {
-					bar.StartPageInfoPart_PropertyChanged (s, e);
-				} else {
-					source.PropertyChanged -= handler;
-				}
-			};
-			source.PropertyChanged += handler;
+			// The event source holds this bar only weakly, so the bar can be collected.
+			App.ExpensesFolder.startPageInfoPart.SubscribeWeakly (this, (bar, s, e) => bar.StartPageInfoPart_PropertyChanged (s, e));
 		}
 
 		bool NavigationStackContainsLoginPage {

@@ -262,8 +262,7 @@ namespace ZennoRa
                     if (!IsAttendeeAdded(item))
                     {
                         ContactDescription saved = new ContactDescription(item.Id, item.Name, item.Company) { ContactCompany = item.Company, ContactAddress = item.Address, ContactEmail = item.Email, ContactType = item.Type, IsFavorite = true };
-                        int savedIndex = GetIndexInCollection(saved);
-                        if (!firstStartup && savedIndex != -1) saved.ContactSelected = searchCollection[savedIndex].ContactSelected;
+                        if (!firstStartup) KeepSelection(saved);
                         ContactResult.Add(saved);
                         zeroPos++;
                         if (firstStartup) searchCollection.Add(new ContactDescription(item.Id, item.Name, item.Company) { ContactCompany = item.Company, ContactAddress = item.Address, ContactEmail = item.Email });
@@ -284,11 +283,7 @@ namespace ZennoRa
                 bool removed = false;
 
                 ContactDescription cd = new ContactDescription(item.Id, item.DisplayName, item.Company(0)) { ContactSelected = removed, ContactCompany = item.Company(0), ContactAddress = item.AddressShort(0), ContactEmail = item.Email(0) };
-                if (!firstStartup)
-                {
-                    int selIndex = GetIndexInCollection(cd);
-                    if (selIndex != -1) cd.ContactSelected = searchCollection[selIndex].ContactSelected;
-                }
+                if (!firstStartup) KeepSelection(cd);
 
                 if (!removed && contactCounter < 100)
                 {
@@ -324,8 +319,7 @@ namespace ZennoRa
                     ContactDetail item = App.ExpensesFolder.contactList[contactCounter++];
 
                     ContactDescription cd = new ContactDescription(item.Id, item.DisplayName, item.Company(0)) { ContactSelected = false, ContactCompany = item.Company(0), ContactAddress = item.AddressShort(0), ContactEmail = item.Email(0) };
-                    int selIndex = GetIndexInCollection(cd);
-                    if (selIndex != -1) cd.ContactSelected = searchCollection[selIndex].ContactSelected;
+                    KeepSelection(cd);
 
                     ContactResult.Add(cd);
                     lastContactInList = cd;
@@ -334,6 +328,15 @@ namespace ZennoRa
 
             updatingList = false;
             documentPageContent.IsProgressing = false;
+        }
+
+        /// <summary>
+        /// A row built anew keeps the selection that searchCollection holds for its contact.
+        /// </summary>
+        void KeepSelection(ContactDescription row)
+        {
+            int index = GetIndexInCollection(row);
+            if (index != -1) row.ContactSelected = searchCollection[index].ContactSelected;
         }
 
         private int GetIndexInCollection(ContactDescription item)

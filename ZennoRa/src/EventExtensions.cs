@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 
 namespace ZennoRa
 {
@@ -28,6 +29,25 @@ namespace ZennoRa
             handler.Invoke(sender, args);
 
             return true;
+        }
+
+        /// <summary>
+        /// Passes the source's changes to the target while it lives: the source holds the target
+        /// only through a weak reference, and the subscription removes itself once the target has
+        /// been collected.
+        /// </summary>
+        public static void SubscribeWeakly<T>(this INotifyPropertyChanged source, T target, Action<T, object, PropertyChangedEventArgs> handler) where T : class
+        {
+            var weakTarget = new WeakReference<T>(target);
+            PropertyChangedEventHandler relay = null;
+            relay = (sender, e) =>
+            {
+                if (weakTarget.TryGetTarget(out T alive))
+                    handler(alive, sender, e);
+                else
+                    source.PropertyChanged -= relay;
+            };
+            source.PropertyChanged += relay;
         }
     }
 }

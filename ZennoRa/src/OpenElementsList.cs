@@ -70,17 +70,11 @@ namespace ZennoRa
             SetupOpenElementsList();
 
             // The burger-menu instance does not subscribe to the folder's change events. The
-            // folder holds this list only through a weak reference, and each handler removes
-            // itself once the list has been collected.
+            // folder holds this list only weakly, so the list can be collected.
             if (!IsBurgerMenu)
             {
-                var folder = App.ExpensesFolder;
-                var weakSelf = new WeakReference<OpenElementsList>(this);
-                System.ComponentModel.PropertyChangedEventHandler onStart = null, onExpense = null;
-                onStart = (s, e) => { if (weakSelf.TryGetTarget(out var list)) list.StartPageInfoPart_PropertyChanged(s, e); else folder.startPageInfoPart.PropertyChanged -= onStart; };
-                onExpense = (s, e) => { if (weakSelf.TryGetTarget(out var list)) list.ExpenseInfoPart_PropertyChanged(s, e); else folder.expenseInfoPart.PropertyChanged -= onExpense; };
-                folder.startPageInfoPart.PropertyChanged += onStart;
-                folder.expenseInfoPart.PropertyChanged += onExpense;
+                App.ExpensesFolder.startPageInfoPart.SubscribeWeakly(this, (list, s, e) => list.StartPageInfoPart_PropertyChanged(s, e));
+                App.ExpensesFolder.expenseInfoPart.SubscribeWeakly(this, (list, s, e) => list.ExpenseInfoPart_PropertyChanged(s, e));
             }
         }
 
