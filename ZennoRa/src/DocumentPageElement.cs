@@ -3224,6 +3224,7 @@ namespace ZennoRa
                     string dispVal = DocumentExpense.FormatDoubleValue("AMOUNT", AllocationDefinition.MasterAmount(DocumentExpense.AllocationId), true, true, false);
                     await documentPage.DisplayAlert("Expense", string.Format(DalrodexResources.Allocation_AmountToBig_Err, dispVal), DalrodexResources.Message_OK);
                     elementValue = amountFieldBefore;
+                    DocumentExpense.Amount = amountFieldBefore;
                 }
             }
             else if (DocumentExpense.HaveAllocations)
