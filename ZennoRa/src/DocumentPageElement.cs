@@ -1453,9 +1453,11 @@ namespace ZennoRa
             }
             else
             {
-                // Only the amount and the pre-approval amount may stay negative after formatting.
+                // The amount and the pre-approval amount are formatted as amounts, with grouping.
                 bool allowNegative = FieldName == "AMOUNT" || FieldName == "S-PREAPPROVAL AMOUNT";
                 var maxPlaces = DocumentExpense.GetMaxDecimalPlaces(fieldName);
+                // The value is kept with the decimals that are shown, e.g. 12.34 as 12.3 when one is allowed.
+                dec = Math.Round(dec, maxPlaces, MidpointRounding.AwayFromZero);
 
                 var txt = DocumentExpense.FormatDoubleValue(fieldName, dec, allowNegative, true, false);
                 decControl.SetTextNoDelimiterValidate(txt);

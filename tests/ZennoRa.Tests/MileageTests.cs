@@ -77,6 +77,14 @@ namespace ZennoRa.Tests
 			Assert.Equal("Travel time", items[items.FindIndex(i => i.Text == "Travel Date") + 2].Text);
 			PickAddress("Customer Roskilde", "Banegårdspladsen", "DocumentPage", "] 156.5");
 			Assert.DoesNotContain("951.67", Device.Show());
+
+			// A distance typed with more decimals than the field shows is kept as shown: 12.3 km at 3.79.
+			Device.Type(1, "12.34");
+			AssertShows("] 12.3");
+			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
+			Answer(DalrodexResources.MileageSaveAction_Submit);
+			AssertPage("StartPage");
+			Assert.True(Device.WaitFor(() => Documents().Contains("\"amountLCY\":\"46.62\"")), "The typed distance did not reach the service as shown:\n" + Documents());
 		}
 	
 		/// <summary>The To address from the current position: offline only the GPS position is kept (if the user wants),
