@@ -148,7 +148,8 @@ namespace ZennoRa
         {
 			// Page type decides the mode: allocation pages take their edit permission from
 			// AllowEdit, per-diem pages are always enabled. Alerts are shown through
-			// allocationsPage, which stays null for other page types.
+			// allocationsPage, which stays null for other page types; the bank-transaction alert
+			// goes through the per-diem page there.
 			if (parentPage is AllocationsPage)
 			{
 				this.allocationsPage = (AllocationsPage)parentPage;
@@ -335,7 +336,7 @@ namespace ZennoRa
 				if (DocumentExpense.BankTransaction)
 				{
 					var errMessage = string.Format(DalrodexResources.Expense_NotPossibleToChangeField_Err, DocumentExpense.GetFieldCaption("AMOUNT"));
-                    allocationsPage.DisplayAlert(DalrodexResources.ExpenseAllocation_PageTitle, errMessage, DalrodexResources.Message_OK);
+                    ((Page)allocationsPage ?? perDiemDetailsPage).DisplayAlert(DalrodexResources.ExpenseAllocation_PageTitle, errMessage, DalrodexResources.Message_OK);
 					return;
 				}
                 if (!IsAssigned)
