@@ -20,7 +20,7 @@ namespace ZennoRa
         {
             WidthRequest = width;
             // A circle is square and sized from width. For a circle, the height argument then only
-            // feeds Diameter and the corner radius below.
+            // feeds Diameter.
             HeightRequest = isCircle == RoundedFrameBoxType.Circle ? width : height;
             IsCircle = isCircle == RoundedFrameBoxType.Circle;
             HighContrastShadow = highContrastShadow;
@@ -44,14 +44,14 @@ namespace ZennoRa
             BackgroundColor = Color.White;
 
             // This block runs after SetCircleCornerRadius and overwrites its result, so the final
-            // radius comes from the height argument rather than the larger side. A
+            // radius comes from the box's height, which is the width for a circle. A
             // RoundedRectangle of height 40 gets a radius of 20, or 40 on Android.
             if (isCircle != RoundedFrameBoxType.Rectangle)
             {
                 if (Device.RuntimePlatform == "Android")
-                    this.CornerRadius = (float)height / 2 + 20;
+                    this.CornerRadius = (float)HeightRequest / 2 + 20;
                 else
-                    this.CornerRadius = (float)height / 2;
+                    this.CornerRadius = (float)HeightRequest / 2;
             }
             else
                 this.CornerRadius = 15;
