@@ -56,7 +56,7 @@ namespace ZennoRa.Tests
 			Assert.True(Device.WaitFor(() => Device.Dialogs.Count > 0), "No message for a line above the expense:\n" + Device.Show());
 			Assert.Equal(string.Format(DalrodexResources.Allocation_AmountToBig_Err, "200.00"), Device.Dialogs[0].Message);
 			Device.Answer(DalrodexResources.Message_OK);
-			// The refused amount is not kept: the line saves with no second message, and opens again empty.
+			// The refused amount is not kept: the line saves with no second message, and opens again.
 			Device.Tap(DalrodexResources.HeaderAction_Save_Title);
 			AssertPage("AllocationsPage");
 			Device.Pick(2);
